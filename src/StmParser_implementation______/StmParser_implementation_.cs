@@ -1,0 +1,123 @@
+using System;
+using System.Linq;
+using PABCSystem;
+using System.Collections.Generic;
+using static PABCSystem.PABCSystem;
+using static System.Math;
+
+using StmParser;
+using static StmParser.StmParser;
+using PABCImpl = PABCSystem_implementation______.PABCSystem_implementation______;
+
+using LocaleData;
+
+namespace StmParser_implementation______
+{
+	public class StmParserImplMarker : Attribute
+	{
+	}
+	
+	[StmParserImplMarker]
+	public class StmParser_implementation______
+	{
+		
+		/// <summary>
+		/// Flattens the optimized statements of a chain of blocks into stm_lst, following the next
+		/// links and constant calls. Returns false once a loop or a jump ends the chain. ind_lst
+		/// records where each block's statements end.
+		/// </summary>
+		public static bool GetBlockChain(StmBlock bl, List<StmBlock> bl_lst, List<StmBase> stm_lst, List<int> ind_lst, bool allow_final_opt)
+		{
+			bool result = true;
+			StmBlock CurrBlock = bl;
+			HashSet<string> nvn = new HashSet<string>(), svn = new HashSet<string>(), ovn = new HashSet<string>();
+			while (CurrBlock != null)
+			{
+				int ind = bl_lst.IndexOf(CurrBlock);
+				if (ind != -1)
+					if (ind != 0)
+					{
+						// A block seen again means a loop. The chain is cut back to where that
+						// block began, and bl.next points to it.
+						bl.next = bl_lst[ind];
+						int c = ind_lst[ind - 1];
+						stm_lst.RemoveRange(c, stm_lst.Count - c);
+						bl_lst.RemoveRange(ind, bl_lst.Count - ind);
+						result = false;
+						break;
+					}
+					else
+					{
+						result = false;
+						break;
+					}
+				else
+					bl_lst.Add(CurrBlock);
+				foreach (StmBase CurrStm in CurrBlock.Statements)
+				{
+					
+					var tmp = !allow_final_opt ? CurrStm.Optimize(nvn, svn) : CurrStm.FinalOptimize(nvn, svn, ovn);
+					// A null result from a context jump stops this block and redirects bl.next.
+					if (tmp != null) stm_lst.Add(tmp); else if (CurrStm is IContextJumpOper)
+					{
+						bl.next = CurrStm.Block.next;
+						break;
+					}
+				}
+				if (stm_lst.Count != 0)
+				{
+					OperConstCall ps = null;
+					OperConstCall call = null;
+					if (PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<OperConstCall>(stm_lst[stm_lst.Count - 1], ref ps))
+					{
+						PABCImpl.Deconstruct<OperConstCall>(ps, ref call);
+						// The call is replaced by the statements of the called block, inlined
+						// recursively.
+						PABCImpl.RemoveLast<StmBase>(stm_lst);
+						ind_lst.Add(stm_lst.Count);
+						if (!GetBlockChain(call.CalledBlock, bl_lst, stm_lst, ind_lst, allow_final_opt))
+						{
+							result = false;
+							break;
+						}
+					}
+					else
+						ind_lst.Add(stm_lst.Count);
+					// A final jump or call ends the chain, so bl.next is cleared.
+					if (stm_lst[stm_lst.Count - 1] is IJumpCallOper)
+					{
+						bl.next = null;
+						result = false;
+						break;
+					}
+				}
+				CurrBlock = CurrBlock.next;
+			}
+			return result;
+		}
+		
+		public static void LoadParsingLocale()
+		{
+			
+			try
+			{
+				// On failure, the error is printed and the method waits for input before going on.
+				LocaleData.LocaleData.LoadLocale("#Parsing");
+			}
+			catch (Exception ex)
+			{
+				Writeln(ex);
+				PABCSystem.PABCSystem.Readln();
+			}
+			
+		}
+		
+		public static object[] FirstScratchObjects;
+		
+		public static object[] SecondScratchObjects;
+		
+		public static object[] ThirdScratchObjects;
+		
+	}
+	
+}
