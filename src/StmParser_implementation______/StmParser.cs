@@ -3,7 +3,6 @@ using System.Windows.Forms;
 
 using ExprParser;
 using ExprParser_implementation______;
-using ExprParser_common;
 using StmParser;
 
 namespace StmParser_implementation______
