@@ -52,4 +52,26 @@ namespace ExprParser
     {
         IEnumerable<OptExprBase> GetPositive();
     }
+    /// <summary>
+    /// A leaf: a literal or a variable.
+    /// </summary>
+    public interface IOptSimpleExpr : IOptExpr
+    {
+    }
+    public interface IOptLiteralExpr : IOptSimpleExpr
+    {
+    }
+    public interface IOptVarExpr : IOptSimpleExpr
+    {
+    }
+    /// <summary>
+    /// The chained Calc steps of a whole tree.
+    /// </summary>
+    public delegate void CalcProcDelegate();
+    public delegate void OpCollector(ExprParser_implementation______.ArithOp op);
+    /// <summary>
+    /// Save tags of OptOMltExpr: category 3 (product), kind 4 (object).
+    /// </summary>
+    public enum ExpressionType : byte { OtherTypeExpr = 3 }
+    public enum OtherTypeExpressionType : byte { MltExpr = 4 }
 }

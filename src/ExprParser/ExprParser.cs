@@ -510,9 +510,21 @@ if (!CB_N) throw new ConflictingExprTypesException(null, null);
 ExecuteOnEverySubExpr(DVTE.DeduceNumeric);
 }
 
+/// <summary>
+/// Every operand's steps come before this node's Calc, so Calc adds the values just computed.
+/// Steps are produced lazily, so each enumeration calls GetCalc on every operand again and yields a
+/// fresh sequence.
+/// </summary>
 public override  IEnumerable<Action> GetCalc()
 {
-Action im = () => { Calc();};  yield return im;
+var pn = Positive.Concat(Negative);
+foreach (var n in pn)
+{
+var cc = n.GetCalc();
+foreach (var c in cc)
+yield return c;
+}
+yield return Calc;
 }
 
 /// <summary>

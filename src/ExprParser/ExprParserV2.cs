@@ -15,6 +15,10 @@ namespace ExprParser
         protected internal ExtraCharsException()
         {
         }
+
+        public ExtraCharsException(string str, int i1, int i2, int im)
+        :
+        base(str, string.Format(LocaleData.LocaleData.Translate("Expr|ExtraChars"), str.Substring(i1 - 1, i2 - i1 + 1), im)) { }
     }
 
     public class EmptyExprException : ExprParsingException
@@ -22,6 +26,10 @@ namespace ExprParser
         protected internal EmptyExprException()
         {
         }
+
+        public EmptyExprException(string str, int pos)
+        :
+        base(str, string.Format(LocaleData.LocaleData.Translate("Expr|EmptyExpr"), pos)) { }
     }
 
     public class CanNotParseException : ExprParsingException
@@ -29,6 +37,10 @@ namespace ExprParser
         protected internal CanNotParseException()
         {
         }
+
+        public CanNotParseException(string str)
+        :
+        base(str, LocaleData.LocaleData.Translate("Expr|CanNotParse")) { }
     }
 
     public class InvalidUseOfStrCut : ExprParsingException
@@ -36,6 +48,10 @@ namespace ExprParser
         protected internal InvalidUseOfStrCut()
         {
         }
+
+        public InvalidUseOfStrCut(string str)
+        :
+        base(str, LocaleData.LocaleData.Translate("Expr|InvalidStrCut")) { }
     }
 
     public class InvalidVarException : ExprParsingException
@@ -43,6 +59,10 @@ namespace ExprParser
         protected internal InvalidVarException()
         {
         }
+
+        public InvalidVarException(string vname, string why)
+        :
+        base(vname, string.Format(LocaleData.LocaleData.Translate("Expr|InvalidVar"), why)) { }
     }
 
     public abstract class ExprCompilingException : Exception
@@ -70,6 +90,10 @@ namespace ExprParser
         protected internal UnknownFunctionNameException()
         {
         }
+
+        public UnknownFunctionNameException(object sender, string func_name)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|UnknownFunction"), func_name)) { }
     }
 
     public class InvalidFuncParamCountException : ExprCompilingException
@@ -77,6 +101,10 @@ namespace ExprParser
         protected internal InvalidFuncParamCountException()
         {
         }
+
+        public InvalidFuncParamCountException(object sender, string func_name, int exp_c, int fnd_c)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|FuncParamCount"), func_name, exp_c, fnd_c)) { }
     }
 
     public class InvalidFuncParamTypesException : ExprCompilingException
@@ -84,6 +112,10 @@ namespace ExprParser
         protected internal InvalidFuncParamTypesException()
         {
         }
+
+        public InvalidFuncParamTypesException(object sender, string func_name, int param_n, Type exp_t, Type fnd_t)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|FuncParamType"), func_name, param_n + 1, exp_t, (object)fnd_t ?? "null")) { }
     }
 
     public class CannotSubStringExprException : ExprCompilingException
@@ -91,6 +123,10 @@ namespace ExprParser
         protected internal CannotSubStringExprException()
         {
         }
+
+        public CannotSubStringExprException(object sender, object sub)
+        :
+        base(sender, LocaleData.LocaleData.Translate("Expr|CannotSubString"), new KeyValuePair<string, object>("sub", sub)) { }
     }
 
     public class CannotDivStringExprException : ExprCompilingException
@@ -98,6 +134,10 @@ namespace ExprParser
         protected internal CannotDivStringExprException()
         {
         }
+
+        public CannotDivStringExprException(object sender, object numr, object denomr)
+        :
+        base(sender, LocaleData.LocaleData.Translate("Expr|CannotDivString"), new KeyValuePair<string, object>("numr", numr), new KeyValuePair<string, object>("denomr", denomr)) { }
     }
 
     public class CannotMltALotStringsException : ExprCompilingException
@@ -105,6 +145,10 @@ namespace ExprParser
         protected internal CannotMltALotStringsException()
         {
         }
+
+        public CannotMltALotStringsException(object sender, object strs)
+        :
+        base(sender, LocaleData.LocaleData.Translate("Expr|CannotMltStrings"), new KeyValuePair<string, object>("strs", strs)) { }
     }
 
     public class CannotPowStringException : ExprCompilingException
@@ -112,6 +156,10 @@ namespace ExprParser
         protected internal CannotPowStringException()
         {
         }
+
+        public CannotPowStringException(object sender)
+        :
+        base(sender, LocaleData.LocaleData.Translate("Expr|CannotPowString")) { }
     }
 
     public class TooBigStringException : ExprCompilingException
@@ -119,6 +167,10 @@ namespace ExprParser
         protected internal TooBigStringException()
         {
         }
+
+        public TooBigStringException(object sender, System.Numerics.BigInteger str_l)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|TooBigString"), str_l)) { }
     }
 
     public class CanNotMltNegStringException : ExprCompilingException
@@ -126,6 +178,10 @@ namespace ExprParser
         protected internal CanNotMltNegStringException()
         {
         }
+
+        public CanNotMltNegStringException(object sender, System.Numerics.BigInteger k)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|CanNotMltNegString"), k)) { }
     }
 
     public class ExpectedNumValueException : ExprCompilingException
@@ -133,6 +189,10 @@ namespace ExprParser
         protected internal ExpectedNumValueException()
         {
         }
+
+        public ExpectedNumValueException(object sender)
+        :
+        base(sender, LocaleData.LocaleData.Translate("Expr|ExpectedNum")) { }
     }
 
     public class CannotConvertToIntException : ExprCompilingException
@@ -140,6 +200,10 @@ namespace ExprParser
         protected internal CannotConvertToIntException()
         {
         }
+
+        public CannotConvertToIntException(object sender, object val)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|CannotConvertToInt"), val)) { }
     }
 
     public class CutOutOfRangeException : ExprCompilingException
@@ -147,6 +211,10 @@ namespace ExprParser
         protected internal CutOutOfRangeException()
         {
         }
+
+        public CutOutOfRangeException(object sender, string s, System.Numerics.BigInteger i1, System.Numerics.BigInteger i2)
+        :
+        base(sender, string.Format(LocaleData.LocaleData.Translate("Expr|CutOutOfRange"), s, i1, i2, s.Length)) { }
     }
 
     public abstract class LoadException : InnerException
@@ -165,6 +233,10 @@ namespace ExprParser
         protected internal InvalidExprTException()
         {
         }
+
+        public InvalidExprTException(byte t1, byte t2)
+        :
+        base(string.Format(LocaleData.LocaleData.Translate("Expr|InvalidExprT"), t1, t2)) { }
     }
 
     public class InvalidFuncTException : LoadException
@@ -172,6 +244,10 @@ namespace ExprParser
         protected internal InvalidFuncTException()
         {
         }
+
+        public InvalidFuncTException(byte t)
+        :
+        base(string.Format(LocaleData.LocaleData.Translate("Expr|InvalidFuncT"), t)) { }
     }
 
     public sealed class SimpleExprContextArea : ExprContextArea
@@ -618,7 +694,7 @@ namespace ExprParser
             if ((this as object is OptSExprBase) & !CB_S)
                 throw new ConflictingExprTypesException(null, null);
 
-            ExecuteOnEverySubExpr(a => a.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn));
+            ExecuteOnEverySubExpr(new TypeDeducer(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn).DeduceAll);
         }
 
         public virtual void Save(BinaryWriter bw)

@@ -248,7 +248,7 @@ namespace ExprParser
 		    bw.Write(this.n_vars_names.Length); foreach (var x in this.n_vars_names) bw.Write(x);
 		    bw.Write(this.s_vars_names.Length); foreach (var x in this.s_vars_names) bw.Write(x);
 		    bw.Write(this.o_vars_names.Length); foreach (var x in this.o_vars_names) bw.Write(x);
-		    ((IOptExpr)GetMain()).Save(bw);
+		    GetMain().Save(bw);
 		}
 		
 		public static OptExprWrapper Load(BinaryReader br)

@@ -338,16 +338,16 @@ namespace ExprParser
         /// </summary>
         public override IEnumerable<Action> GetCalc()
         {
+            // Positive operands come before Negative ones; the order of steps follows this
+            // concatenation, so swapping it changes evaluation order.
+            var pn = Positive.Concat(Negative);
+            foreach (var n in pn)
             {
-                foreach (var i in (this).Positive)
-                foreach (var f in i.GetCalc())
-                    yield return f;
-                foreach (var i in (this).Negative)
-                foreach (var f in i.GetCalc())
-                    yield return f;
-                foreach (var f in (this).GetDoCalc())
-                    yield return f;
+                var cc = n.GetCalc();
+                foreach (var c in cc)
+                    yield return c;
             }
+            yield return Calc;
         }
 
         /// <summary>

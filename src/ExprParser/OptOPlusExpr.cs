@@ -193,8 +193,14 @@ namespace ExprParser
 		
 		public override System.Collections.Generic.IEnumerable<System.Action> GetCalc()
 		{
-			var calc = new ExprPairCalcEnumerator{sl = this};
-			return calc;
+			var pn = System.Linq.Enumerable.Concat<OptExprBase>(Positive, Negative);
+			foreach (var n in pn)
+			{
+				var cc = n.GetCalc();
+				foreach (var c in cc)
+					yield return c;
+			}
+			yield return Calc;
 		}
 		
 		/// <summary>

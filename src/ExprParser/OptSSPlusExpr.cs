@@ -209,10 +209,18 @@ namespace ExprParser
 			ExecuteOnEverySubExpr(deducer.DeduceString);
 		}
 		
+		/// <summary>
+		/// Only Positive operands are walked here; there is no Negative list.
+		/// </summary>
 		public override System.Collections.Generic.IEnumerable<System.Action> GetCalc()
 		{
-			var calc = new ExprPositiveCalcEnumerator{td = this};
-			return calc;
+			foreach (var n in Positive)
+			{
+				var cc = n.GetCalc();
+				foreach (var c in cc)
+					yield return c;
+			}
+			yield return Calc;
 		}
 		
 		public override void Save(System.IO.BinaryWriter bw)

@@ -85,9 +85,9 @@ namespace ExprParser_implementation______
 
     public override IEnumerable<Action> GetCalc()
     {
-      var verbatim_temp_b = new LengthCalcState();
-      verbatim_temp_b.wq = this;
-      return verbatim_temp_b;
+      foreach (var n in base.GetCalc())
+        yield return n;
+      yield return Calc;
     }
 
     public override void Save(BinaryWriter bw)
@@ -184,9 +184,9 @@ namespace ExprParser_implementation______
 
     public override IEnumerable<Action> GetCalc()
     {
-      var verbatim_temp_b = new NumCalcState();
-      verbatim_temp_b.wh = this;
-      return verbatim_temp_b;
+      foreach (var n in base.GetCalc())
+        yield return n;
+      yield return Calc;
     }
 
     public override ExprParser.IOptExpr Optimize()
@@ -309,11 +309,15 @@ namespace ExprParser_implementation______
 
     public IEnumerable<Action> GetBaseOrdCalc() => base.GetCalc();
 
+    /// <summary>
+    /// Ordering is the same as in the other overrides here: base steps, then this node's Calc
+    /// as the last step.
+    /// </summary>
     public override IEnumerable<Action> GetCalc()
     {
-      var verbatim_temp_b = new OrdCalcState();
-      verbatim_temp_b.vy = this;
-      return verbatim_temp_b;
+      foreach (var n in base.GetCalc())
+        yield return n;
+      yield return Calc;
     }
 
     public override void Save(BinaryWriter bw)
@@ -423,11 +427,14 @@ namespace ExprParser_implementation______
 
     public IEnumerable<Action> GetBaseDeflyNumCalc() => base.GetCalc();
 
+    /// <summary>
+    /// The overridden base GetCalc runs first; if it yields nothing, the sequence is just Calc.
+    /// </summary>
     public override IEnumerable<Action> GetCalc()
     {
-      var verbatim_temp_b = new DeflyNumCalcState();
-      verbatim_temp_b.vp = this;
-      return verbatim_temp_b;
+      foreach (var n in base.GetCalc())
+        yield return n;
+      yield return Calc;
     }
 
     public override void Save(BinaryWriter bw)
@@ -533,9 +540,9 @@ namespace ExprParser_implementation______
 
     public override IEnumerable<Action> GetCalc()
     {
-      var verbatim_temp_b = new StrCalcState();
-      verbatim_temp_b.vf = this;
-      return verbatim_temp_b;
+      foreach (var n in base.GetCalc())
+        yield return n;
+      yield return Calc;
     }
 
     public override void Save(BinaryWriter bw)
@@ -662,11 +669,15 @@ namespace ExprParser_implementation______
 
     public IEnumerable<Action> GetBaseCutStrCalc() => base.GetCalc();
 
+    /// <summary>
+    /// Steps from the base class come before this node's own Calc, so Calc can rely on whatever
+    /// the base steps produce.
+    /// </summary>
     public override IEnumerable<Action> GetCalc()
     {
-      var verbatim_temp_b = new CutStrCalcState();
-      verbatim_temp_b.uw = this;
-      return verbatim_temp_b;
+      foreach (var n in base.GetCalc())
+        yield return n;
+      yield return Calc;
     }
 
     public override void Save(BinaryWriter bw)
@@ -1154,9 +1165,9 @@ namespace ExprParser_implementation______
       optexprwrapper_1.n_vars_names = new string[0];
       optexprwrapper_1.s_vars_names = new string[0];
       optexprwrapper_1.o_vars_names = ioptexpr_1.GetVarNames(
-        (List<string>)null,
-        (List<string>)null,
-        (List<string>)null
+        (string[])null,
+        (string[])null,
+        (string[])null
       ).ToArray<string>();
       optexprwrapper_1.n_vars = new double[0];
       optexprwrapper_1.s_vars = new string[0];

@@ -86,7 +86,7 @@ namespace ExprParser_implementation______
 				// below never reads past the end.
 				while (n + str.Length - 1 < self.Length)
 				{
-					if (self[n - 1] == '\"') n = FindNext(self, n + 1, '\"'); else if (self[n - 1] == '(') n = FindNext(self, n + 1, ')'); else if (PABCImpl.To(1, str.Length).All(i => self[n + i - 1] == str[i - 1]))
+					if (self[n - 1] == '\"') n = FindNext(self, n + 1, '\"'); else if (self[n - 1] == '(') n = FindNext(self, n + 1, ')'); else if (PABCImpl.To(1, str.Length).All(i => self[n + i - 2] == str[i - 1]))
 					{
 						indexes.Add(n);
 						if (indexes.Count == c) break;
@@ -224,7 +224,7 @@ namespace ExprParser_implementation______
 		/// </summary>
 		public static ComplexExpr ParseOrderedOps(string text, List<ExprCoord> cl)
 		{
-			LinkedList<Tuple<ArithOp, Expr>> operations = new LinkedList<Tuple<ArithOp, Expr>>(from ec in cl select Tuple.Create<ArithOp, Expr>(ec.order.Fr_ord(text), GetSimpleExpr(text, ec)));
+			LinkedList<Tuple<ArithOp, Expr>> operations = new LinkedList<Tuple<ArithOp, Expr>>(from ec in cl select Tuple.Create<ArithOp, Expr>(ec.Op, GetSimpleExpr(text, ec)));
 			{
 				List<Tuple<ArithOp, Expr>> powGroup = new List<Tuple<ArithOp, Expr>>(); bool inPows = false;
 				// Starts at the second item, because an operator joins a node to the one before
@@ -370,6 +370,29 @@ namespace ExprParser_implementation______
 			}
 		}
 		
+	}
+	
+	/// <summary>
+	/// Extension form of ExprParser_implementation______.SmartSplit, for line.SmartSplit(" ", 2).
+	/// </summary>
+	public static class SmartSplitExtension
+	{
+		public static string[] SmartSplit(this string self, string str = " ", int c = -1) => ExprParser_implementation______.SmartSplit(self, str, c);
+	}
+	
+	/// <summary>
+	/// Holds an Action by reference, such as the DeflyNum "ifnot" callback.
+	/// </summary>
+	public class ActionWrapper
+	{
+		public Action a;
+		
+		public ActionWrapper(Action a)
+		{
+			this.a = a;
+		}
+		
+		public void Invoke() => a();
 	}
 	
 }

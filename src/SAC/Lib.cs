@@ -70,7 +70,7 @@ namespace SAC
             void ClearRow()
             {
                 Console.SetCursorPosition(0, row);
-                Write(new string(' ', (Program.WH - row) * Program.WW - 1));
+                Write(new string(' ', (ScriptAutoClicker.Program.ConsoleHeight - row) * ScriptAutoClicker.Program.ConsoleWidth - 1));
                 Console.SetCursorPosition(0, row);
             }
             Console.Clear();
@@ -79,7 +79,7 @@ namespace SAC
             {
                 WritelnFormat(LocaleData.LocaleData.Translate("LibView|RootLib"), root.name);
             }
-            Write(new string('=', Program.WW));
+            Write(new string('=', ScriptAutoClicker.Program.ConsoleWidth));
             // Row tracks how many console lines the header and listing use, so ClearRow starts
             // just below them; the header is two lines, plus one when a parent is shown.
             row = (root != null) ? 3 : 2;
@@ -112,7 +112,7 @@ namespace SAC
             {
                 if (!NoProblems)
                 {
-                    Write(new string('-', Program.WW));
+                    Write(new string('-', ScriptAutoClicker.Program.ConsoleWidth));
                 }
                 Writeln(LocaleData.LocaleData.Translate("LibView|Scripts"));
                 int count2 = Scripts.Count;
@@ -142,7 +142,7 @@ namespace SAC
             {
                 if (!NoProblems)
                 {
-                    Write(new string('-', Program.WW));
+                    Write(new string('-', ScriptAutoClicker.Program.ConsoleWidth));
                 }
                 Writeln(LocaleData.LocaleData.Translate("LibView|LibBack"));
                 row += (!NoProblems) ? 3 : 2;
@@ -150,7 +150,7 @@ namespace SAC
             }
             if (!NoProblems)
             {
-                Write(new string('=', Program.WW));
+                Write(new string('=', ScriptAutoClicker.Program.ConsoleWidth));
                 row += 1;
             }
             while (true)

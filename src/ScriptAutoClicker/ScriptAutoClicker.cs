@@ -1,3 +1,5 @@
+using SAC;
+
 namespace ScriptAutoClicker
 {
   public class Program
@@ -32,8 +34,13 @@ namespace ScriptAutoClicker
       System.Console.Clear();
       // The window is shrunk before the buffer because the buffer may not be set smaller than the
       // current window. Doing it the other way round throws.
-      System.Console.SetWindowSize(60, 50);
-      System.Console.SetBufferSize(60, 50);
+      try
+      {
+        System.Console.SetWindowSize(60, 50);
+        System.Console.SetBufferSize(60, 50);
+      }
+      // A terminal that can't be resized (as under Mono) keeps the size it has.
+      catch (System.NotImplementedException) { }
       // The size actually granted is cached for other code to lay out the console.
       ConsoleWidth = System.Console.BufferWidth;
       ConsoleHeight = System.Console.BufferHeight;
@@ -1083,6 +1090,11 @@ namespace ExprParser
     {
       InitializeReadRange();
     }
+    
+    public ReadingOutOfRangeException(System.String text, int i) : base(text, string.Format(LocaleData.LocaleData.Translate("Expr|ReadingOutOfRange"), i))
+    {
+      InitializeReadRange();
+    }
   }
   public class UnexpectedNegativePow : InnerException
   {
@@ -1095,6 +1107,11 @@ namespace ExprParser
     {
       InitializeNegativePow();
     }
+    
+    public UnexpectedNegativePow(global::System.Object source) : base(source, LocaleData.LocaleData.Translate("Expr|NegativePow"))
+    {
+      InitializeNegativePow();
+    }
   }
   public class UnexpectedExprTypeException : InnerException
   {
@@ -1104,6 +1121,11 @@ namespace ExprParser
     }
     
     protected internal UnexpectedExprTypeException() : base()
+    {
+      InitializeExprType();
+    }
+    
+    public UnexpectedExprTypeException(global::System.Object source, System.Type t) : base(source, string.Format(LocaleData.LocaleData.Translate("Expr|UnexpectedExprType"), t))
     {
       InitializeExprType();
     }
@@ -1131,6 +1153,11 @@ namespace ExprParser
     {
       InitializeSaveState();
     }
+    
+    public SaveNotImplementedException(global::System.Object sender) : base(sender, LocaleData.LocaleData.Translate("Expr|SaveNotImplemented"))
+    {
+      InitializeSaveState();
+    }
   }
   public class ConflictingExprTypesException : InnerException
   {
@@ -1140,6 +1167,11 @@ namespace ExprParser
     }
     
     protected internal ConflictingExprTypesException() : base()
+    {
+      InitializeConflictTypes();
+    }
+    
+    public ConflictingExprTypesException(System.Type t1, System.Type t2) : base(null, t1 == null && t2 == null ? LocaleData.LocaleData.Translate("Expr|ConflictingTypes") : string.Format(LocaleData.LocaleData.Translate("Expr|ConflictingTypesOf"), t1, t2))
     {
       InitializeConflictTypes();
     }
@@ -1181,6 +1213,11 @@ namespace ExprParser
     }
     
     protected internal UnexpectedExprContextDataException() : base()
+    {
+      InitializeContextData();
+    }
+    
+    public UnexpectedExprContextDataException(ExprContextArea data) : base(data, LocaleData.LocaleData.Translate("Expr|ContextData"))
     {
       InitializeContextData();
     }
@@ -1226,6 +1263,11 @@ namespace ExprParser
     {
       InitializeCorrespondingChar();
     }
+    
+    public CorrespondingCharNotFoundException(System.String str, char ch, int from) : base(str, string.Format(LocaleData.LocaleData.Translate("Expr|CharNotFound"), ch, from))
+    {
+      InitializeCorrespondingChar();
+    }
   }
   public class InvalidCharException : ExprParsingException
   {
@@ -1235,6 +1277,11 @@ namespace ExprParser
     }
     
     protected internal InvalidCharException() : base()
+    {
+      InitializeInvalidChar();
+    }
+    
+    public InvalidCharException(System.String str, int pos) : base(str, string.Format(LocaleData.LocaleData.Translate("Expr|InvalidChar"), str[pos - 1], pos))
     {
       InitializeInvalidChar();
     }

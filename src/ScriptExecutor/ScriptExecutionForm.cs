@@ -39,7 +39,7 @@ namespace ScriptExecutor
         /// Local functions below share the control variables declared here, which are assigned
         /// later in the try block before any thread or event can use them.
         /// </summary>
-        internal ScriptExecutionForm(string entry_point, ExecParams ep = null)
+        internal ScriptExecutionForm(string entry_point, ExecParams ep = default)
         {
             Button SetKey;
             Func<byte, byte> NGetKeyState = GetKeyState;

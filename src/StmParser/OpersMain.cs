@@ -1125,7 +1125,7 @@ namespace StmParser
         /// <returns></returns>
         public override ExprParser.OptExprWrapper[] FindVarUsages(string vn)
         {
-            return new ExprParser.OptExprWrapper[] { CalledBlock1.FindVarUsages(vn), CalledBlock2.FindVarUsages(vn) };
+            return new ExprParser.OptExprWrapper[] { Expr1.DoesUseVar(vn) ? Expr1 : null, Expr2.DoesUseVar(vn) ? Expr2 : null, CalledBlock1.FindVarUsages(vn), CalledBlock2.FindVarUsages(vn) };
         }
         
         /// <summary>

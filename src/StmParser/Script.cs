@@ -84,12 +84,12 @@ namespace StmParser
 
         /// <summary>
         /// Returns false when the file was already loaded, so each file is read at most once;
-        /// anything after '#' in lbl is ignored. Throws RefFileNotFound when the file does not
-        /// exist.
+        /// anything after '#' in lbl is ignored and a file is known by its full path. Throws
+        /// RefFileNotFound when the file does not exist.
         /// </summary>
         internal bool ReadFile(object context, string lbl)
         {
-            lbl = lbl.Split('#')[0];
+            lbl = Path.GetFullPath(lbl.Split('#')[0]);
             if (!LoadedFiles.Add(lbl))
                 return false;
             var fi = new FileInfo(lbl);
@@ -216,8 +216,8 @@ namespace StmParser
         }
 
         /// <summary>
-        /// Builds a path from directory p1 to p2 using backslash segments. For example p1 =
-        /// "C:\a\b" and p2 = "C:\a\c\f.txt" give two matching positions... only "C:" and "a" match,
+        /// Builds a path from directory p1 to p2 using backslash segments ('/' separates too).
+        /// For example p1 = "C:\a\b" and p2 = "C:\a\c\f.txt" give two matching positions... only "C:" and "a" match,
         /// so ni = 2 and the result is "..\c\f.txt". The count is of matching positions, not of a
         /// common prefix, and pp2 must have at least as many segments as pp1.
         /// </summary>
@@ -225,8 +225,8 @@ namespace StmParser
         {
             string res = "";
             var sb = new StringBuilder();
-            var pp1 = p1.Split('\\');
-            var pp2 = p2.Split('\\');
+            var pp1 = p1.Split('\\', '/');
+            var pp2 = p2.Split('\\', '/');
             int ni = pp1.Numerate(0).Count(a => a.Item2 == pp2[a.Item1]);
             for (int i = 1; i <= pp1.Length - ni; i++)
                 sb.Append("..\\");
@@ -304,7 +304,10 @@ namespace StmParser
                     if (!UsedDic.Add(tmp1))
                         continue;
                     var lst = new List<StmBase>();
-                    StmParser_implementation______.StmParser_implementation______.GetBlockChain(tmp1, new List<StmBlock>(), lst, new List<int>(), ret_copy.Contains(tmp1));
+                    // A chain that ran to its end is now wholly in tmp1's statements, so nothing
+                    // follows tmp1.
+                    if (StmParser_implementation______.StmParser_implementation______.GetBlockChain(tmp1, new List<StmBlock>(), lst, new List<int>(), ret_copy.Contains(tmp1)))
+                        tmp1.next = null;
                     tmp1.Statements = lst;
                     // Reachability is followed only while every reference seen is static; the
                     // first dynamic reference stops further expansion, because its target cannot
@@ -320,9 +323,11 @@ namespace StmParser
                         UnUsedDic.Add(r);
                     UnUsedDic.Add(tmp1.next);
                 }
+                // Without a start position every block is a root and stays, also the blocks of
+                // files read during this pass, which were not among the roots yet.
                 foreach (var pair in sbs.ToList())
                 {
-                    if (!UsedDic.Contains(pair.Value))
+                    if (start_pos_def && !UsedDic.Contains(pair.Value))
                         sbs.Remove(pair.Key);
                 }
                 foreach (var sb in sbs.Values)
@@ -332,6 +337,8 @@ namespace StmParser
                     {
                         var var_usg = new List<Tuple<StmBase, OptExprWrapper>>();
                         var stms = sb.Statements.SkipWhile(a => a != expr).Skip(1);
+                        // A block that ends in a jump or call may go where the value is read.
+                        var force_res = sb.Statements.Last() is IJumpCallOper;
                         foreach (var curr_stm in stms)
                         {
                             var_usg.AddRange(curr_stm.FindVarUsages(expr.e.vname).Where(a => a != null).Select(a => Tuple.Create(curr_stm, a)));
@@ -339,12 +346,18 @@ namespace StmParser
                             // see the new value.
                             if (curr_stm is ExprStm && allow_remove && ((ExprStm)curr_stm).e.vname == expr.e.vname)
                                 break;
+                            // Past a change of a variable the expression reads, later uses can no
+                            // longer take the expression, so they keep reading the assignment.
+                            if (curr_stm is ExprStm && expr.e.e.DoesUseVar(((ExprStm)curr_stm).e.vname))
+                            {
+                                force_res = true;
+                                break;
+                            }
                         }
-                        var force_res = false;
                         if (sb.next != null)
                         {
                             var rnxts_mem = new HashSet<StmBase>();
-                            foreach (var rn_stm in (sb.next).EnumrNextStms())
+                            foreach (var rn_stm in StmParser_implementation______.StmParser.EnumrNextStms(sb.next))
                             {
                                 // A null statement or a use in a following block means the value
                                 // is still needed after this block, so the assignment must stay.
@@ -361,6 +374,10 @@ namespace StmParser
                                     break;
                             }
                         }
+                        // An assignment that stays and reads its own variable cannot be copied
+                        // into the uses, which run after it.
+                        if (force_res && expr.e.e.DoesUseVar(expr.e.vname))
+                            continue;
                         var main_expr = expr.e.e.GetMain();
                         // Simple values, or values used at most once, are substituted into their
                         // uses; the assignment is removed only when no later block reads it.
@@ -458,8 +475,8 @@ namespace StmParser
             BinaryWriter bw = new BinaryWriter(str);
             string start_file_path = read_start_lbl_name.Split('#')[0];
 
-            string startspath_nofname = start_file_path.Split('\\').SkipLast(1).JoinIntoString(@"\");
-            bw.Write(start_file_path.Split('\\').Last());
+            string startspath_nofname = start_file_path.Split('\\', '/').SkipLast(1).JoinIntoString(@"\");
+            bw.Write(start_file_path.Split('\\', '/').Last());
 
             // Keys are "path#label"; blocks are grouped by file and each file path is stored
             // relative to the start file's directory.
@@ -489,7 +506,7 @@ namespace StmParser
         {
             string pp2 = br.ReadString();
             string n = main_path;
-            string last_lbl = n.Split('\\').Last();
+            string last_lbl = n.Split('\\', '/').Last();
             main_path = Path.GetDirectoryName(main_path);
             int ldr;
             for (ldr = br.ReadInt32(); ldr > 0; ldr--)
@@ -500,6 +517,8 @@ namespace StmParser
                 if (fname == pp2)
                     fname = last_lbl;
                 fname = CombinePaths(main_path, fname);
+                // The file counts as read, so a reference to it finds these blocks.
+                LoadedFiles.Add(fname);
                 int b = br.ReadInt32();
                 StmBlock[] blks = new StmBlock[b];
                 // All blocks of a file are created before any is loaded, so StmBlock.Load can

@@ -80,7 +80,7 @@ namespace StmParser
 			// The comparison sign must be exactly one character, one of '=', '<' or '>'.
 			if(par[2].Length!=1) throw new InvalidCompNameException(sb.Script,par[2]);
 			switch(par[2][0]){
-			case '=':compr=comprT.equ;break;
+			case '=':compr=comprT.Equal;break;
 			case '<':compr=comprT.less;break;
 			case '>':compr=comprT.more;break;
 			default:throw new InvalidCompNameException(sb.Script,par[2]);
@@ -100,7 +100,7 @@ namespace StmParser
 				// as a number against a string, is compared as text through ObjToStr.
 				if(o1 is double && o2 is double){
 							switch(compr){
-								case comprT.equ:
+								case comprT.Equal:
 									r=(double)o1==(double)o2;
 									break;
 								case comprT.less:
@@ -112,7 +112,7 @@ namespace StmParser
 							}
 						}else{
 							switch(compr){
-								case comprT.equ:
+								case comprT.Equal:
 									r=ObjToStr(o1)==ObjToStr(o2);
 									break;
 								case comprT.less:
@@ -158,7 +158,7 @@ namespace StmParser
 		}
 		#endregion optimize
 		public override OptExprWrapper[] FindVarUsages(string vn) {
-			return new OptExprWrapper[]{CalledBlock1.FindVarUsages(vn),CalledBlock2.FindVarUsages(vn)};
+			return new OptExprWrapper[]{LeftExpr.DoesUseVar(vn)?LeftExpr:null,RightExpr.DoesUseVar(vn)?RightExpr:null,CalledBlock1.FindVarUsages(vn),CalledBlock2.FindVarUsages(vn)};
 		}
 		public override void Save(BinaryWriter bw){
 			base.Save(bw);
@@ -180,7 +180,7 @@ namespace StmParser
 			r.LeftExpr=ExprParser.OptExprWrapper.Load(br);
 			var i=br.ReadByte();
 			switch(i){
-				case 1:r.compr=comprT.equ;break;
+				case 1:r.compr=comprT.Equal;break;
 				case 2:r.compr=comprT.less;break;
 				case 3:r.compr=comprT.more;break;
 				default:throw new InvalidComprTException(i);
@@ -561,15 +561,15 @@ this.Script=bl.Script;
 
 namespace StmParser_implementation______
 {
-	public class StmExprPairFactory{public StmParser.StmBase Statement;
+	public class StmExprPairFactory{public global::StmParser.StmBase Statement;
 	public void Initialize(){}
-	public Tuple<StmParser.StmBase,ExprParser.OptExprWrapper> CreatePair(ExprParser.OptExprWrapper ae){var nexpr=ae;return Tuple.Create(Statement,nexpr);}
+	public Tuple<global::StmParser.StmBase,ExprParser.OptExprWrapper> CreatePair(ExprParser.OptExprWrapper ae){var nexpr=ae;return Tuple.Create(Statement,nexpr);}
 	public StmExprPairFactory()=>Initialize();}
-	public class ExprStmFilter{public StmParser.ExprStm Expr;
+	public class ExprStmFilter{public global::StmParser.ExprStm Expr;
 	public void Initialize(){}
 	/// <summary>
 	/// Compares by reference, so only the exact held statement is filtered out, not an equal one.
 	/// </summary>
-	public bool IsNotExprStm(StmParser.StmBase a){var s=a;return (object)s!=(object)Expr;}
+	public bool IsNotExprStm(global::StmParser.StmBase a){var s=a;return (object)s!=(object)Expr;}
 	public ExprStmFilter()=>Initialize();}
 }

@@ -39,7 +39,7 @@ namespace StmParser {
             // contains "=", it becomes an expression statement, and anything else is an operator
             // statement.
             var res = s.StartsWith("!")
-              ? DrctStmBase.FromString(sb, s)
+              ? DrctStmBase.FromString(sb, par)
               : (par[0].Contains("=") ? new ExprStm(sb, s) as StmBase : OperStmBase.FromString(sb, par));
             
             // A null result is returned without setting Block or Script.
@@ -162,39 +162,7 @@ namespace StmParser {
         }
         
         public IEnumerable<StmBlockRef> GetAllFRefs() {
-            foreach (var st in this.Statements)
-                if (st is ExprStm) {
-                    var e = (st as ExprStm).e;
-                    if (e is OptCalcExpr) {
-                        var oce = e as OptCalcExpr;
-                        // Only OptCalcExpr trees are searched for block references; other
-                        // expression kinds yield nothing here.
-                        foreach (var be in PABCSystem.PABCSystem.flat_expr(oce))
-                            if (be is BlRefExpr)
-                                yield return (be as BlRefExpr).bl;
-                    }
-                }
-                else if (st is OperStmBase) {
-                    var os = st as OperStmBase;
-                    if (os is Expr2OperStmBase) {
-                        var er = (os as Expr2OperStmBase).er;
-                        if (er is OptCalcExpr) {
-                            foreach (var be in PABCSystem.PABCSystem.flat_expr(er as OptCalcExpr))
-                                if (be is BlRefExpr)
-                                    yield return (be as BlRefExpr).bl;
-                        }
-                    }
-                    else if (os is BlRefOperStmBase) {
-                        var bros = os as BlRefOperStmBase;
-                        yield return bros.blr;
-                        // A RandStm yields its blr first and then every entry of blrs.
-                        if (bros is RandStm) {
-                            var rs = bros as RandStm;
-                            foreach (var blr in rs.blrs)
-                                yield return blr;
-                        }
-                    }
-                }
+            return StmParser_implementation______.StmParser.EnumrNextFileStms(this);
         }
         
         /// <summary>
@@ -245,10 +213,10 @@ namespace StmParser {
         }
 
         public void SaveId(System.IO.BinaryWriter bw) {
-            // The id is the block's zero-based position in Script.sbs.Values, so Load only
-            // resolves it if sbs is filled in that same order. A block not found in that
-            // collection makes First throw.
-            bw.Write(PABCSystem_implementation______.PABCSystem_implementation______.Numerate(Script.sbs.Values, 0).First(a => a.Item2 == this).Item1);
+            // The id is the block's zero-based position among the blocks of its own file in
+            // Script.sbs.Values, which is the order Script.Save writes them in and the array
+            // Script.Load resolves ids against. A block not found there makes First throw.
+            bw.Write(PABCSystem_implementation______.PABCSystem_implementation______.Numerate(Script.sbs.Values.Where(a => a.fname == fname), 0).First(a => a.Item2 == this).Item1);
         }
 
         /// <summary>

@@ -28,5 +28,15 @@ namespace StmParser
 		public const comprT less = comprT.less;
 		
 		public const comprT more = comprT.more;
+		
+		/// <summary>
+		/// First byte of every saved statement; StmBase.Load dispatches on it.
+		/// </summary>
+		public enum stmT : byte { ExprStm, OperStm, DrctStm }
+		
+		/// <summary>
+		/// First byte of a saved block reference; StmBlockRef.Load dispatches on it.
+		/// </summary>
+		public enum StmBlockRefT : byte { StaticStmBlockRef, DynamicStmBlockRef }
 	}
 }

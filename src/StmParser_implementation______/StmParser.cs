@@ -14,9 +14,9 @@ namespace StmParser_implementation______
         /// Collects references only from the statements of this block itself; statements in
         /// Block.next are not visited.
         /// </summary>
-        public static IEnumerable<StmBlockRef> EnumrNextFileStms(StmBase Block)
+        public static IEnumerable<StmBlockRef> EnumrNextFileStms(StmBlock Block)
         {
-            foreach (var s in Block.stms)
+            foreach (var s in Block.Statements)
             {
                 if (s is IFileRefStm ifrs)
                 {
@@ -26,18 +26,20 @@ namespace StmParser_implementation______
             }
         }
 
-        public static IEnumerable<StmBase> EnumrNextStms(this StmBase Block)
+        public static IEnumerable<StmBase> EnumrNextStms(this StmBlock Block)
         {
-            foreach (var ss in Block.stms)
+            foreach (var ss in Block.Statements)
                 yield return ss;
 
-            // Assumes stms is not empty, since an empty list makes the index -1 and throws.
-            if (Block.stms[Block.stms.Count - 1] is IJumpCallOper)
+            // An empty block has no last statement, so it only passes on to its next block.
+            if (Block.Statements.Count != 0 && Block.Statements[Block.Statements.Count - 1] is IJumpCallOper)
                 yield return null;  //контрольный переход
             else
             if (Block.next != null)
             {
-                foreach (var ss in Block.next.EnumrNextStms())
+                // Called by its class: as an extension call, StmBlock's own EnumrNextStms, which
+                // never yields the mark, would be chosen.
+                foreach (var ss in EnumrNextStms(Block.next))
                     yield return ss;
             }
         }

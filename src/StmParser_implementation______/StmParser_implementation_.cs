@@ -48,6 +48,9 @@ namespace StmParser_implementation______
 					}
 					else
 					{
+						// Back at the first block: its statements now hold the whole loop, which
+						// starts over at that block.
+						bl.next = bl_lst[0];
 						result = false;
 						break;
 					}
@@ -83,10 +86,12 @@ namespace StmParser_implementation______
 					}
 					else
 						ind_lst.Add(stm_lst.Count);
-					// A final jump or call ends the chain, so bl.next is cleared.
+					// A final jump or call ends the chain, so bl.next is cleared; after a call it
+					// stays, since the call returns to its block's next.
 					if (stm_lst[stm_lst.Count - 1] is IJumpCallOper)
 					{
-						bl.next = null;
+						if (!(stm_lst[stm_lst.Count - 1] is ICallOper))
+							bl.next = null;
 						result = false;
 						break;
 					}
