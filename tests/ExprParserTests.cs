@@ -51,6 +51,7 @@ namespace ScriptAutoClicker.Tests
 
         [Theory]
         [InlineData("a+2*a^2", 21.0)]
+        [InlineData("-a*2", -6.0)]
         [InlineData("(a+1)/2", 2.0)]
         [InlineData("2^3^2", 64.0)]
         [InlineData("b+\"z\"", "xyz")]

@@ -60,13 +60,16 @@ namespace ScriptAutoClicker.Tests
             Assert.True((DateTime.Now - start).TotalMilliseconds >= 15);
         }
 
+        const string Calls = "CallIf 1 = 1 \"#s1\" \"#s2\"\nOutput \"after1\"\nRandom r\nCallIf r > 1 \"#s1\" \"#s2\"\nOutput \"after2\"\n" +
+            "Call \"#s\"+str(r*0+1)\nOutput \"after3\"\nJump \"#e\"\n#s1\nOutput \"s1\"\nReturn\n#s2\nOutput \"s2\"\nReturn\n#e\n";
+
         [Theory]
         // JumpIf compares strings in ordinal order ("B" < "b"), numbers as numbers.
         [InlineData("s=\"b\"\nJumpIf s > \"a\" \"#y\" \"#n\"\n#y\nOutput \"y\"\nJumpIf \"B\" < s \"#y2\" \"#n\"\n#y2\nOutput \"y2\"\nJumpIf 10 < 9 \"#n\" \"#e\"\n#n\nOutput \"n\"\n#e\n", "y|y2")]
         // A block without a jump falls through into the next label.
         [InlineData("Output \"a\"\n#b\nOutput \"b\"\n#c\nOutput \"c\"\n", "a|b|c")]
         // Call and CallIf, decided before the run or at run time, come back to the next line.
-        [InlineData("CallIf 1 = 1 \"#s1\" \"#s2\"\nOutput \"after1\"\nRandom r\nCallIf r > 1 \"#s1\" \"#s2\"\nOutput \"after2\"\nCall \"#s\"+str(r*0+1)\nOutput \"after3\"\nJump \"#e\"\n#s1\nOutput \"s1\"\nReturn\n#s2\nOutput \"s2\"\nReturn\n#e\n", "s1|after1|s2|after2|s1|after3")]
+        [InlineData(Calls, "s1|after1|s2|after2|s1|after3")]
         // A loop that enters its first label by falling through from an earlier one.
         [InlineData("i=0\n#a\nOutput \"a\"+str(i)\n#b\ni=i+1\nOutput \"b\"\nJumpIf i < 2 \"#a\" \"#e\"\n#e\n", "a0|b|a1|b")]
         // A value set inside a loop is still there after the loop has jumped out.
@@ -91,6 +94,7 @@ namespace ScriptAutoClicker.Tests
 
         [Theory]
         [InlineData(Job)]
+        [InlineData(Calls)]
         [InlineData("Output \"main\"\nCall \"@/lib.sac#hello\"\nOutput \"back\"\nJump \"@/lib.sac#loop\"\n")]
         // The device operators are saved and loaded but not run.
         [InlineData("!FRef \"@/lib.sac\"\nRandom r\nCallIf r < 1 \"#s\" \"@/lib.sac#hello\"\nOutput \"after\"\nJumpIf r < 1 \"#e\" \"#dev\"\n#s\nOutput \"s\"\nSleep 1\nReturn\n" +
@@ -98,6 +102,7 @@ namespace ScriptAutoClicker.Tests
         public void Job7_8_PrecompiledScriptRunsAsItsSource(string script)
         {
             var src = new Script(Write("main.sac", script, "lib.sac", Lib));
+            src.susp_called = () => { };
             var expected = Run(src);
             var pre = Path.Combine(dir, "pre.sac");
             src.Save(File.Create(pre));

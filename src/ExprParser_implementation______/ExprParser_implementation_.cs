@@ -320,7 +320,7 @@ namespace ExprParser_implementation______
 			ComplexExpr result;
 			// Multiply and divide are the only values above 2, so this branch is taken when every
 			// remaining item is multiplicative.
-			if (operations.Count == 1) result = operations.First.Value.Item2 as ComplexExpr; else if ((from a in operations select (int)a.Item1 > 2).All(a => a))
+			if (operations.Count == 1 && operations.First.Value.Item1 != minus) result = operations.First.Value.Item2 as ComplexExpr; else if ((from a in operations select (int)a.Item1 > 2).All(a => a))
 			{
 				result = new MltExpr();
 				LinkedListNode<Tuple<ArithOp, Expr>> memNode = operations.First;

@@ -279,8 +279,9 @@ namespace StmParser
                 var curr_refs =
                     UnUsedDic.SelectMany(a => a.GetAllFRefs()).Where(a => a is DynamicStmBlockRef).ToList();
                 // Dynamic references are targets computed at run time; looping stops once their
-                // set no longer changes between passes.
-                run = curr_refs.Count > 0 && !prev_refs.SequenceEqual(curr_refs);
+                // set no longer changes between passes. Optimizing gives new objects each pass,
+                // so the references are compared by their text.
+                run = curr_refs.Count > 0 && !prev_refs.Select(a => a.ToString()).SequenceEqual(curr_refs.Select(a => a.ToString()));
                 prev_refs = curr_refs;
                 var ret_copy = new List<StmBlock>();
                 // Blocks that no other block references statically or by fall-through are marked
@@ -429,9 +430,9 @@ namespace StmParser
         {
             if (!entry_point.Contains("#"))
                 entry_point += "#";
-            // 10000 caps the operations one ExecuteNext step performs; the loop runs steps until
+            // 10000 caps how deeply calls may nest; the loop runs one block per step until
             // execution reports completion.
-            var sc = new ExecutingContext(this, sbs[entry_point], 10000); //Максимально длительность выполнения одного такта выч. машины в кол-ве вычис. операций
+            var sc = new ExecutingContext(this, sbs[entry_point], 10000);
             while (sc.ExecuteNext())
                 ;
             if (stoped != null)

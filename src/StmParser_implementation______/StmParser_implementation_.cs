@@ -87,11 +87,11 @@ namespace StmParser_implementation______
 					else
 						ind_lst.Add(stm_lst.Count);
 					// A final jump or call ends the chain, so bl.next is cleared; after a call it
-					// stays, since the call returns to its block's next.
+					// becomes where the call returns, the next of the block the call came from,
+					// since in a precompiled script the call's block is the one holding it.
 					if (stm_lst[stm_lst.Count - 1] is IJumpCallOper)
 					{
-						if (!(stm_lst[stm_lst.Count - 1] is ICallOper))
-							bl.next = null;
+						bl.next = stm_lst[stm_lst.Count - 1] is ICallOper ? stm_lst[stm_lst.Count - 1].Block.next : null;
 						result = false;
 						break;
 					}
