@@ -84,7 +84,7 @@ namespace ExprParser_implementation______
 				indexes = new List<int>();
 				// The loop stops once fewer than str.Length characters remain, so the comparison
 				// below never reads past the end.
-				while (n + str.Length - 1 < self.Length)
+				while (n + str.Length - 1 <= self.Length)
 				{
 					if (self[n - 1] == '\"') n = FindNext(self, n + 1, '\"'); else if (self[n - 1] == '(') n = FindNext(self, n + 1, ')'); else if (PABCImpl.To(1, str.Length).All(i => self[n + i - 2] == str[i - 1]))
 					{

@@ -29,7 +29,7 @@ namespace SAC
             FreeConsole();
             // The constructor itself runs the message loop, so this call blocks until the window
             // closes.
-            new ScriptExecutor.ScriptExecutionForm(path + "\\main.sac");
+            new ScriptExecutor.ScriptExecutionForm(Path.Combine(path, "Main.sac"));
             Halt();
         }
 
@@ -145,7 +145,7 @@ namespace SAC
                     Write(new string('-', ScriptAutoClicker.Program.ConsoleWidth));
                 }
                 Writeln(LocaleData.LocaleData.Translate("LibView|LibBack"));
-                row += (!NoProblems) ? 3 : 2;
+                row += (!NoProblems) ? 2 : 1;
                 NoProblems = false;
             }
             if (!NoProblems)
@@ -216,7 +216,7 @@ namespace SAC
             foreach (string item in Directory.EnumerateDirectories(dir))
             {
                 text = item;
-                if (File.Exists(text + "\\Main.sac"))
+                if (File.Exists(Path.Combine(text, "Main.sac")))
                 {
                     Scripts.Add(new ScriptFile(text));
                 }
