@@ -68,6 +68,8 @@ namespace ScriptAutoClicker.Tests
         [InlineData("s=\"b\"\nJumpIf s > \"a\" \"#y\" \"#n\"\n#y\nOutput \"y\"\nJumpIf \"B\" < s \"#y2\" \"#n\"\n#y2\nOutput \"y2\"\nJumpIf 10 < 9 \"#n\" \"#e\"\n#n\nOutput \"n\"\n#e\n", "y|y2")]
         // A block without a jump falls through into the next label.
         [InlineData("Output \"a\"\n#b\nOutput \"b\"\n#c\nOutput \"c\"\n", "a|b|c")]
+        // A line may end in a space.
+        [InlineData("x=1 \nOutput str(x) \n", "1")]
         // Call and CallIf, decided before the run or at run time, come back to the next line.
         [InlineData(Calls, "s1|after1|s2|after2|s1|after3")]
         // A loop that enters its first label by falling through from an earlier one.
