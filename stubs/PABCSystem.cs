@@ -139,10 +139,9 @@ namespace PABCSystem_implementation______
     public static bool console_alloc;
     public static NumberFormatInfo nfi = NumberFormatInfo.InvariantInfo;
 
+    /// <summary>The unit's state is set up where it is declared: the console, the number format.</summary>
     public static void ajs()
     {
-      PABCSystem.PABCSystem.CurrentIOSystem = new PABCSystem.IOStandardSystem();
-      nfi = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
     }
 
     public static void ajt() => Console.Out.Flush();

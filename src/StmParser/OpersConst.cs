@@ -58,29 +58,36 @@ namespace StmParser
     }
 
     /// <summary>
-    /// GetKey with a constant key code, already checked to be in 1..254.
+    /// GetKey and GetKeyTrigger with a constant key code, already checked to be in 1..254: the
+    /// variable gets 1 when the key's state has the bit Mask, else 0.
     /// </summary>
-    public sealed class OperConstGetKey : OperStmBase
+    public abstract class OperConstKeyStateBase : OperStmBase
     {
         public byte KeyCode;
         public string vname;
 
+        protected abstract byte Mask { get; }
+        protected abstract byte TypeByte { get; }
+        protected abstract string Name { get; }
+
         internal void Calc(ExecutingContext ec)
         {
-            // Bit 0x80: the key is held down.
-            ec.SetVar(vname, (OperGetKey.GetKeyState(KeyCode) & 128) == 128 ? 1.0 : 0.0);
+            ec.SetVar(vname, (OperGetKey.GetKeyState(KeyCode) & Mask) == Mask ? 1.0 : 0.0);
         }
 
-        public OperConstGetKey(byte key, string vname, StmBlock bl) : base()
+        protected OperConstKeyStateBase(byte key, string vname, StmBlock bl) : base()
         {
             KeyCode = key;
             this.vname = vname;
             Block = bl;
-            Script = bl.Script;
+            Script = bl?.Script;
         }
 
-        private OperConstGetKey() : base()
+        protected static OperStmBase Load(OperConstKeyStateBase s, BinaryReader br)
         {
+            s.KeyCode = br.ReadByte();
+            s.vname = br.ReadString();
+            return s;
         }
 
         /// <summary>
@@ -103,17 +110,9 @@ namespace StmParser
         {
             base.Save(bw);
             bw.Write((byte)StmGroup.device_oper);
-            bw.Write((byte)(0x80 | 2));
+            bw.Write((byte)(0x80 | TypeByte));
             bw.Write(KeyCode);
             bw.Write(vname);
-        }
-
-        public static OperStmBase Load(BinaryReader br)
-        {
-            var s = new OperConstGetKey();
-            s.KeyCode = br.ReadByte();
-            s.vname = br.ReadString();
-            return s;
         }
 
         public override IEnumerable<Action<ExecutingContext>> GetCalc()
@@ -123,75 +122,40 @@ namespace StmParser
 
         public override string ToString()
         {
-            return string.Format("GetKey {0} {1} //Const", KeyCode, vname);
+            return string.Format("{0} {1} {2} //Const", Name, KeyCode, vname);
         }
     }
 
     /// <summary>
-    /// GetKeyTrigger with a constant key code, already checked to be in 1..254.
+    /// GetKey with a constant key code: bit 0x80, the key is held down.
     /// </summary>
-    public sealed class OperConstGetKeyTrigger : OperStmBase
+    public sealed class OperConstGetKey : OperConstKeyStateBase
     {
-        public byte KeyCode;
-        public string vname;
+        protected override byte Mask => 128;
+        protected override byte TypeByte => 2;
+        protected override string Name => "GetKey";
 
-        internal void Calc(ExecutingContext ec)
-        {
-            // Bit 0x01: the key is toggled on.
-            ec.SetVar(vname, (OperGetKeyTrigger.GetKeyState(KeyCode) & 1) == 1 ? 1.0 : 0.0);
-        }
-
-        public OperConstGetKeyTrigger(byte key, string vname, StmBlock bl) : base()
-        {
-            KeyCode = key;
-            this.vname = vname;
-            Block = bl;
-            Script = bl.Script;
-        }
-
-        private OperConstGetKeyTrigger() : base()
+        public OperConstGetKey(byte key, string vname, StmBlock bl) : base(key, vname, bl)
         {
         }
 
-        public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn)
+        public static OperStmBase Load(BinaryReader br) => Load(new OperConstGetKey(0, null, null), br);
+    }
+
+    /// <summary>
+    /// GetKeyTrigger with a constant key code: bit 0x01, the key is toggled on.
+    /// </summary>
+    public sealed class OperConstGetKeyTrigger : OperConstKeyStateBase
+    {
+        protected override byte Mask => 1;
+        protected override byte TypeByte => 3;
+        protected override string Name => "GetKeyTrigger";
+
+        public OperConstGetKeyTrigger(byte key, string vname, StmBlock bl) : base(key, vname, bl)
         {
-            nvn.Add(vname);
-            svn.Remove(vname);
-            return this;
         }
 
-        public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
-        {
-            ovn.Remove(vname);
-            return Optimize(nvn, svn);
-        }
-
-        public override void Save(BinaryWriter bw)
-        {
-            base.Save(bw);
-            bw.Write((byte)StmGroup.device_oper);
-            bw.Write((byte)(0x80 | 3));
-            bw.Write(KeyCode);
-            bw.Write(vname);
-        }
-
-        public static OperStmBase Load(BinaryReader br)
-        {
-            var s = new OperConstGetKeyTrigger();
-            s.KeyCode = br.ReadByte();
-            s.vname = br.ReadString();
-            return s;
-        }
-
-        public override IEnumerable<Action<ExecutingContext>> GetCalc()
-        {
-            return new Action<ExecutingContext>[] { Calc };
-        }
-
-        public override string ToString()
-        {
-            return string.Format("GetKeyTrigger {0} {1} //Const", KeyCode, vname);
-        }
+        public static OperStmBase Load(BinaryReader br) => Load(new OperConstGetKeyTrigger(0, null, null), br);
     }
 
     public sealed partial class OperGetMousePos
