@@ -80,6 +80,22 @@ namespace ScriptAutoClicker.Tests
         [InlineData("a=1\nb=a*10\na=5\nOutput str(b)\nOutput str(a)\n", "10|5")]
         // A label computed at run time.
         [InlineData("Random r\nJump \"#l\"+str(r*0+2)\n#l1\nOutput \"one\"\n#l2\nOutput \"two\"\n", "two")]
+        // A value set in a called block is still there after its Return.
+        [InlineData("x=1\nRandom r\nCallIf r < 1 \"#s\" \"#s\"\nOutput str(x)\nJump \"#e\"\n#s\nx=x+1\nReturn\n#e\n", "2")]
+        // A call decided before the run reads the caller's values in the called block.
+        [InlineData("x=1\nCallIf x = 1 \"#s\" \"#n\"\nOutput str(x)\nJump \"#e\"\n#s\nx=x+1\nReturn\n#n\nReturn\n#e\n", "2")]
+        // An expression copied into a use in another block reads its own variables.
+        [InlineData("Random r\nt=str(r*0)\nCall \"#s\"\nJumpIf t = \"0b\" \"#ok\" \"#bad\"\n#s\nt=t+\"b\"\nReturn\n#ok\nOutput \"ok\"\nJump \"#e\"\n#bad\nOutput \"bad\"\n#e\n", "ok")]
+        // An assignment moved to its use after a call stays in the block that holds both.
+        [InlineData("Random r\nt=str(r*0)\nCall \"#s\"\nOutput t\n#s\nt=t+\"b\"\nReturn\n", "0b")]
+        // A called block that jumps on comes back after its Return.
+        [InlineData("Call \"#r\"\nOutput \"done\"\nJump \"#e\"\n#r\nRandom q\nJumpIf q > 2 \"#x\" \"#y\"\n#x\nOutput \"x\"\nReturn\n#y\nOutput \"y\"\nReturn\n#e\n", "y|done")]
+        // A block copied into a call keeps falling through into the next label.
+        [InlineData("Random r\nCallIf r < 2 \"#b\" \"#b\"\n#a\nOutput \"a\"\n#b\nOutput \"b\"\nReturn\n#d\nCall \"#a\"\n", "b|a|b")]
+        // A call returns to the line after it, also where its block was copied elsewhere.
+        [InlineData("Random r\nJump \"#main\"\n#s\nOutput \"a\"\n#t\nOutput \"b\"\nReturn\n#main\nCall \"#s\"\nCallIf r < 2 \"#s\" \"#t\"\nOutput \"c\"\n", "a|b|a|b|c")]
+        // A called block that only returns.
+        [InlineData("Call \"#b\"\nOutput \"a\"\nJump \"#e\"\n#b\nReturn\n#e\n", "a")]
         public void ControlFlow(string script, string expected)
         {
             Assert.Equal(expected, string.Join("|", Run(new Script(Write("main.sac", script)))));
@@ -157,6 +173,16 @@ namespace ScriptAutoClicker.Tests
                 bw.Write(false); bw.Write(1); bw.Write((byte)9);
             }
             Assert.Contains("9", Assert.Throws<InvalidStmTException>(() => new Script(f)).Message);
+        }
+
+        // A script that waits in a loop of its own loads and keeps running.
+        [Fact]
+        public void Job10_WaitingLoop()
+        {
+            var scr = new Script(Write("main.sac", "#wait\nJump \"#wait\"\n"));
+            var ec = new ExecutingContext(scr, scr.sbs[scr.read_start_lbl_name + "#"], 1);
+            for (int i = 0; i < 100; i++)
+                Assert.True(ec.ExecuteNext());
         }
 
         // Halt ends the process, so it is not run here: the lines after it are dropped and its

@@ -156,27 +156,27 @@ namespace ExprParser
 		}
 		
 		/// <summary>
-		/// Substitutes oe for vn in place and returns this. Types are deduced before the
-		/// substitution, so names coming only from oe get no slot unless oe is already fixed to its
-		/// own arrays.
+		/// Substitutes oe for vn in place and returns this. oe holds names, not slots (an unfixed
+		/// tree): types are deduced after the substitution, and oe's names start untyped, so they
+		/// get slots here too.
 		/// </summary>
 		public OptExprWrapper ReplaceVar(string vn, OptExprBase oe)
         {
 			OptExprWrapper res;
 		    var o2 = (IOptExpr)GetMain();
 		    var o = o2.UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
+		    o = o.ReplaceVar(vn, oe);
 		    var un_VarsNames = new HashSet<string>();
 		    var us_VarsNames = new HashSet<string>();
 		    var uo_VarsNames = new HashSet<string>();
 		    // The global sets are empty, so only the types the tree already knows are kept.
-		    o.DeduseVarsTypes(new HashSet<string>(n_vars_names), new HashSet<string>(s_vars_names), new HashSet<string>(o_vars_names), new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), un_VarsNames, us_VarsNames, uo_VarsNames, true, true);
+		    o.DeduseVarsTypes(new HashSet<string>(n_vars_names), new HashSet<string>(s_vars_names), new HashSet<string>(o_vars_names.Concat(oe.GetVarNames(null, null, null))), new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), un_VarsNames, us_VarsNames, uo_VarsNames, true, true);
 		    var n_vars = PABCSystem.PABCSystem.ArrFill<double>(un_VarsNames.Count, 0.0);
 		    var s_vars = PABCSystem.PABCSystem.ArrFill<string>(us_VarsNames.Count, "");
 		    var o_vars = PABCSystem.PABCSystem.ArrFill<object>(uo_VarsNames.Count, null);
 		    var o_n_vars_names = un_VarsNames.ToArray();
 		    var o_s_vars_names = us_VarsNames.ToArray();
 		    var o_o_vars_names = uo_VarsNames.ToArray();
-		    o = o.ReplaceVar(vn, oe);
 		    o = o.FixVarExprs(n_vars, s_vars, o_vars, o_n_vars_names, o_s_vars_names,o_o_vars_names);
 		    o = (IOptExpr)(o.Optimize());
 		    res = this;

@@ -1236,9 +1236,10 @@ namespace StmParser
         
         internal void Calc(ExecutingContext ec)
         {
-            // The return point is the block after the containing one, not this statement. The
-            // called block's flow comes back there once the pushed entry is taken.
-            ec.Push(Block.next);
+            // The return point is the block after the running one, which ends in this call, not
+            // this statement. The called block's flow comes back there once the pushed entry is
+            // taken.
+            ec.Push(ec.curr.next);
             ec.next = CalledBlock;
         }
         
@@ -1334,9 +1335,9 @@ namespace StmParser
         
         internal void Calc(ExecutingContext ec)
         {
-            // The return point is pushed before the target is resolved. If GetBlock throws, the
-            // pushed entry stays on the stack.
-            ec.Push(Block.next);
+            // The return point, the block after the running one, is pushed before the target is
+            // resolved. If GetBlock throws, the pushed entry stays on the stack.
+            ec.Push(ec.curr.next);
             ec.next = CalledBlock.GetBlock(ec.curr);
         }
         

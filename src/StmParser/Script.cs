@@ -338,8 +338,9 @@ namespace StmParser
                     {
                         var var_usg = new List<Tuple<StmBase, OptExprWrapper>>();
                         var stms = sb.Statements.SkipWhile(a => a != expr).Skip(1);
-                        // A block that ends in a jump or call may go where the value is read.
-                        var force_res = sb.Statements.Last() is IJumpCallOper;
+                        // A block that ends in a jump or call may go where the value is read,
+                        // and one with no next block returns to where it was called from.
+                        var force_res = sb.next == null || sb.Statements.Last() is IJumpCallOper;
                         foreach (var curr_stm in stms)
                         {
                             var_usg.AddRange(curr_stm.FindVarUsages(expr.e.vname).Where(a => a != null).Select(a => Tuple.Create(curr_stm, a)));
@@ -384,8 +385,10 @@ namespace StmParser
                         // uses; the assignment is removed only when no later block reads it.
                         if (main_expr is IOptSimpleExpr || var_usg.Count < 2) //Частный случай, который нужен для выражений на простых типах
                         {
+                            // The uses take the expression by its variables' names, not by the
+                            // slots of the assignment's own wrapper.
                             foreach(var us in var_usg)
-                                us.Item2.ReplaceVar(expr.e.vname, main_expr);
+                                us.Item2.ReplaceVar(expr.e.vname, (OptExprBase)((IOptExpr)main_expr).UnFixVarExprs(expr.e.e.n_vars_names, expr.e.e.s_vars_names, expr.e.e.o_vars_names));
                             if (allow_remove && !force_res) //Убираем значение переменной, если оно больше не используется
                                 sb.Statements.Remove(expr);
                             if (var_usg.Count != 0 || !force_res)
@@ -396,7 +399,7 @@ namespace StmParser
                             // Otherwise the assignment is moved to just before its first use,
                             // which shortens the span where the value is live.
                             var r = var_usg[0];
-                            var l = r.Item1.Block.Statements;
+                            var l = sb.Statements;
                             var uu_idx = l.IndexOf(r.Item1);
                             if (l.IndexOf(expr) + 1 != uu_idx) {
                                 l.Remove(expr);

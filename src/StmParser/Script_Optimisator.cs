@@ -54,9 +54,9 @@ namespace StmParser
 		internal void Calc(ExecutingContext ec){
 			OperCallIf i=this;
 			var rs=ec;
-			// The caller's continuation is pushed before the branch is chosen, so the called block
-			// returns to the statement after this one.
-			rs.Push(Block.next);
+			// The caller's continuation, the block after the running one, is pushed before the
+			// branch is chosen, so the called block returns to the statement after this one.
+			rs.Push(rs.curr.next);
 			var o1=LeftExpr.Calc(rs.nvs,rs.svs);
 			var o2=RightExpr.Calc(rs.nvs,rs.svs);
 			// A false comparison selects the second block; a true one selects the first.

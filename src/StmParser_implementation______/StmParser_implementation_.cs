@@ -24,13 +24,14 @@ namespace StmParser_implementation______
 		/// <summary>
 		/// Flattens the optimized statements of a chain of blocks into stm_lst, following the next
 		/// links and constant calls. Returns false once a loop or a jump ends the chain. ind_lst
-		/// records where each block's statements end.
+		/// records where each block's statements end. An inlined called chain goes on with the
+		/// caller's variable types, nvn, svn and ovn.
 		/// </summary>
-		public static bool GetBlockChain(StmBlock bl, List<StmBlock> bl_lst, List<StmBase> stm_lst, List<int> ind_lst, bool allow_final_opt)
+		public static bool GetBlockChain(StmBlock bl, List<StmBlock> bl_lst, List<StmBase> stm_lst, List<int> ind_lst, bool allow_final_opt, HashSet<string> nvn = null, HashSet<string> svn = null, HashSet<string> ovn = null)
 		{
 			bool result = true;
 			StmBlock CurrBlock = bl;
-			HashSet<string> nvn = new HashSet<string>(), svn = new HashSet<string>(), ovn = new HashSet<string>();
+			nvn = nvn ?? new HashSet<string>(); svn = svn ?? new HashSet<string>(); ovn = ovn ?? new HashSet<string>();
 			while (CurrBlock != null)
 			{
 				int ind = bl_lst.IndexOf(CurrBlock);
@@ -75,27 +76,35 @@ namespace StmParser_implementation______
 					{
 						PABCImpl.Deconstruct<OperConstCall>(ps, ref call);
 						// The call is replaced by the statements of the called block, inlined
-						// recursively.
+						// recursively, when they run to their end. A called chain that jumps or
+						// loops comes back only through its Return, so the call stays. The
+						// called block keeps its own next either way.
+						var kept = stm_lst.ToList();
+						var called_next = call.CalledBlock.next;
 						PABCImpl.RemoveLast<StmBase>(stm_lst);
 						ind_lst.Add(stm_lst.Count);
-						if (!GetBlockChain(call.CalledBlock, bl_lst, stm_lst, ind_lst, allow_final_opt))
+						var returned = GetBlockChain(call.CalledBlock, bl_lst, stm_lst, ind_lst, allow_final_opt, nvn, svn, ovn);
+						call.CalledBlock.next = called_next;
+						if (!returned)
 						{
-							result = false;
-							break;
+							stm_lst.Clear();
+							stm_lst.AddRange(kept);
 						}
 					}
 					else
 						ind_lst.Add(stm_lst.Count);
 					// A final jump or call ends the chain, so bl.next is cleared; after a call it
-					// becomes where the call returns, the next of the block the call came from,
-					// since in a precompiled script the call's block is the one holding it.
-					if (stm_lst[stm_lst.Count - 1] is IJumpCallOper)
+					// becomes where the call returns, the next of the block that ends in the call,
+					// which is what the call pushes when bl runs.
+					if (stm_lst.Count != 0 && stm_lst[stm_lst.Count - 1] is IJumpCallOper)
 					{
-						bl.next = stm_lst[stm_lst.Count - 1] is ICallOper ? stm_lst[stm_lst.Count - 1].Block.next : null;
+						bl.next = stm_lst[stm_lst.Count - 1] is ICallOper ? CurrBlock.next : null;
 						result = false;
 						break;
 					}
 				}
+				else
+					ind_lst.Add(0);
 				CurrBlock = CurrBlock.next;
 			}
 			return result;
