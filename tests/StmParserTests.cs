@@ -86,7 +86,7 @@ namespace ScriptAutoClicker.Tests
         [InlineData("x=1\nCallIf x = 1 \"#s\" \"#n\"\nOutput str(x)\nJump \"#e\"\n#s\nx=x+1\nReturn\n#n\nReturn\n#e\n", "2")]
         // An expression copied into a use in another block reads its own variables.
         [InlineData("Random r\nt=str(r*0)\nCall \"#s\"\nJumpIf t = \"0b\" \"#ok\" \"#bad\"\n#s\nt=t+\"b\"\nReturn\n#ok\nOutput \"ok\"\nJump \"#e\"\n#bad\nOutput \"bad\"\n#e\n", "ok")]
-        // An assignment moved to its use after a call stays in the block that holds both.
+        // An assignment read twice after an inlined call moves to its first use in the same block.
         [InlineData("Random r\nt=str(r*0)\nCall \"#s\"\nOutput t\n#s\nt=t+\"b\"\nReturn\n", "0b")]
         // A called block that jumps on comes back after its Return.
         [InlineData("Call \"#r\"\nOutput \"done\"\nJump \"#e\"\n#r\nRandom q\nJumpIf q > 2 \"#x\" \"#y\"\n#x\nOutput \"x\"\nReturn\n#y\nOutput \"y\"\nReturn\n#e\n", "y|done")]
