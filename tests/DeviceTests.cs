@@ -6,7 +6,9 @@ using Xunit;
 namespace ScriptAutoClicker.Tests
 {
     // Job 12 through the device stand-in (stubs/device): the key-state file named by
-    // SAC_KEYSTATE holds the keys, the cursor lives in the library.
+    // SAC_KEYSTATE holds the keys, the cursor lives in the library. Tests that set the variable
+    // share one collection, so they never run at the same time.
+    [Collection("SAC_KEYSTATE")]
     public class DeviceTests
     {
         [Fact]

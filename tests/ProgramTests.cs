@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using SAC;
 using Xunit;
 
@@ -11,9 +13,10 @@ namespace ScriptAutoClicker.Tests
     /// The program's start as a user runs it: `mono ScriptAutoClicker.exe …` in a folder. Jobs that
     /// end in Halt run as their own process; the library menu runs here on redirected console.
     /// </summary>
+    [Collection("SAC_KEYSTATE")]
     public class ProgramTests : IDisposable
     {
-        static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScriptAutoClicker.exe");
+        static readonly string Exe = typeof(Program).Assembly.Location;
 
         readonly string dir = Path.Combine(Path.GetTempPath(), "sac" + Guid.NewGuid().ToString("N"));
 
@@ -120,6 +123,63 @@ namespace ScriptAutoClicker.Tests
                 }
                 Assert.True(p.WaitForExit(20000));
                 Assert.Equal("", p.StandardOutput.ReadToEnd());
+            }
+        }
+
+        // Needs a display. The window as the program builds it, in this process: a script under a
+        // lib folder is titled from "lib" on; "Set hotkey" records every key held in the next
+        // gesture, lists them, and they then toggle Running. The window's threads never end but
+        // through Halt, so they are left to the process's end: the tests run in one AppDomain
+        // (xunit.runner.json), which is never unloaded.
+        [Fact]
+        public void Job4_6_WindowTitleAndSetHotkey()
+        {
+            string keys = Path.Combine(dir, "keys"), main = Path.Combine(dir, "lib", "X", "Main.sac");
+            var state = new byte[256];
+            File.WriteAllBytes(keys, state);
+            Directory.CreateDirectory(Path.GetDirectoryName(main));
+            File.WriteAllText(main, "#a\nOutput \"run\"\nSusp\nJump \"#a\"\n");
+            LocaleData.LocaleData.LoadLocale("#SAC");
+            Environment.SetEnvironmentVariable("SAC_KEYSTATE", keys);
+            var ui = new Thread(() => new ScriptExecutor.ScriptExecutionForm(main));
+            ui.Start();
+            ScriptExecutor.ScriptExecutionForm form = null;
+            try
+            {
+                while ((form = Application.OpenForms.OfType<ScriptExecutor.ScriptExecutionForm>().FirstOrDefault()) == null || !form.IsHandleCreated)
+                    Thread.Sleep(50);
+                string Text(Control c) => (string)form.Invoke(new Func<string>(() => c.Text));
+                void Press(params int[] codes)
+                {
+                    foreach (byte down in new byte[] { 0x80, 0 })
+                    {
+                        foreach (int k in codes)
+                            state[k] = down;
+                        using (var f = new FileStream(keys, FileMode.Open, FileAccess.Write))
+                            f.Write(state, 0, 256);
+                        Thread.Sleep(300);
+                    }
+                }
+                Assert.Equal("SAC: lib\\X\\Main.sac", Text(form));
+                var boxes = form.Controls.OfType<RichTextBox>().ToList();
+                form.Invoke(new Action(form.Controls.OfType<Button>().First().PerformClick));
+                Thread.Sleep(300);
+                Press(17, 65);
+                Assert.Equal("17 : Ctrl\n65 : A\n", Text(boxes[1]));
+                Press(17, 65);
+                for (int i = 0; i < 100 && !Text(boxes[0]).Contains("run"); i++)
+                    Thread.Sleep(50);
+                Assert.Equal("run\n", Text(boxes[0]));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SAC_KEYSTATE", null);
+                if (form != null)
+                {
+                    form.ScriptThread.IsBackground = form.PauseThread.IsBackground = true;
+                    form.Invoke(new Action(form.Close));
+                }
+                ui.Join();
             }
         }
     }

@@ -131,6 +131,17 @@ namespace ScriptAutoClicker.Tests
             Assert.Equal(expected, Run(loaded));
         }
 
+        // The saved path of a file in a sub-folder holds '\', which must load on this system too.
+        [Fact]
+        public void Job8_PrecompiledFileInASubFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            var src = new Script(Write("main.sac", "a=4\nJump \"@/sub/util.sac#twice\"\n#back\nOutput t\n", "sub/util.sac", "#twice\nt=str(a*2)\nJump \"@/main.sac#back\"\n"));
+            src.Save(File.Create(Path.Combine(dir, "pre.sac")));
+            Directory.Delete(Path.Combine(dir, "sub"), true);
+            Assert.Equal(new[] { "8" }, Run(new Script(Path.Combine(dir, "pre.sac"))));
+        }
+
         [Theory]
         [InlineData("Sleep\n", typeof(InsufficientOperParamCount), "Sleep")]
         [InlineData("JumpIf 1 <= 2 \"#a\" \"#b\"\n", typeof(InvalidCompNameException), "<=")]

@@ -433,16 +433,16 @@ namespace ScriptExecutor
                 Height = Output.Bottom + 48;
                 // Text after the first '#' in the entry point is dropped for the title.
                 Text = Path.GetFullPath(entry_point.Split(new char[1] { '#' }, 2)[0]);
-                if (Text.ToLower().Contains("\\lib\\"))
+                if (Text.ToLower().Replace('/', '\\').Contains("\\lib\\"))
                 {
                     // Scripts under a lib folder are titled from "lib" onward, for example
                     // C:\x\lib\a\main.sac becomes "SAC: lib\a\main.sac"; otherwise only the file
-                    // name is shown.
-                    Text = "SAC: " + string.Join("\\", Text.Split(new char[1] { '\\' }).SkipWhile((string a) => a.ToLower() != "lib"));
+                    // name is shown. '/' separates too.
+                    Text = "SAC: " + string.Join("\\", Text.Split(new char[2] { '\\', '/' }).SkipWhile((string a) => a.ToLower() != "lib"));
                 }
                 else
                 {
-                    Text = "SAC: " + Text.Split(new char[1] { '\\' }).Last();
+                    Text = "SAC: " + Text.Split(new char[2] { '\\', '/' }).Last();
                 }
                 pause_thr = new Thread(PollPauseKeys);
                 scr.Output = (StmParser.OutputCallback)Delegate.Combine(scr.Output, (StmParser.OutputCallback)AppendOutput);

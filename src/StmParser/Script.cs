@@ -201,7 +201,8 @@ namespace StmParser
 
         /// <summary>
         /// Each leading "..\" strips one directory from p1; for example p1 = "C:\a\b", p2 =
-        /// "..\c.txt" gives "C:\a\c.txt". Only backslash separators are recognised.
+        /// "..\c.txt" gives "C:\a\c.txt". Only backslash separators are recognised; the
+        /// backslashes left in p2 become the system's separator.
         /// </summary>
         internal static string CombinePaths(string p1, string p2)
         {
@@ -211,7 +212,7 @@ namespace StmParser
                 p1 = Path.GetDirectoryName(p1);
                 p2 = p2.Remove(0, 3);
             }
-            res = Path.Combine(p1, p2);
+            res = Path.Combine(p1, p2.Replace('\\', Path.DirectorySeparatorChar));
             return res;
         }
 
