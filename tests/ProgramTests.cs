@@ -51,6 +51,19 @@ namespace ScriptAutoClicker.Tests
             }
         }
 
+        // Holds the keys down in the key-state file, then releases them.
+        static void Press(string keys, byte[] state, params int[] codes)
+        {
+            foreach (byte down in new byte[] { 0x80, 0 })
+            {
+                foreach (int k in codes)
+                    state[k] = down;
+                using (var f = new FileStream(keys, FileMode.Open, FileAccess.Write))
+                    f.Write(state, 0, 256);
+                Thread.Sleep(300);
+            }
+        }
+
         [Fact]
         public void Job1_HelpWithoutLibFolder()
         {
@@ -114,13 +127,7 @@ namespace ScriptAutoClicker.Tests
             using (var p = Start("a.sac", keys))
             {
                 Assert.False(p.WaitForExit(6000));
-                foreach (byte down in new byte[] { 0x80, 0 })
-                {
-                    state[19] = state[114] = state[145] = down;
-                    using (var f = new FileStream(keys, FileMode.Open, FileAccess.Write))
-                        f.Write(state, 0, 256);
-                    Thread.Sleep(300);
-                }
+                Press(keys, state, 19, 114, 145);
                 Assert.True(p.WaitForExit(20000));
                 Assert.Equal("", p.StandardOutput.ReadToEnd());
             }
@@ -149,24 +156,13 @@ namespace ScriptAutoClicker.Tests
                 while ((form = Application.OpenForms.OfType<ScriptExecutor.ScriptExecutionForm>().FirstOrDefault()) == null || !form.IsHandleCreated)
                     Thread.Sleep(50);
                 string Text(Control c) => (string)form.Invoke(new Func<string>(() => c.Text));
-                void Press(params int[] codes)
-                {
-                    foreach (byte down in new byte[] { 0x80, 0 })
-                    {
-                        foreach (int k in codes)
-                            state[k] = down;
-                        using (var f = new FileStream(keys, FileMode.Open, FileAccess.Write))
-                            f.Write(state, 0, 256);
-                        Thread.Sleep(300);
-                    }
-                }
                 Assert.Equal("SAC: lib\\X\\Main.sac", Text(form));
                 var boxes = form.Controls.OfType<RichTextBox>().ToList();
                 form.Invoke(new Action(form.Controls.OfType<Button>().First().PerformClick));
                 Thread.Sleep(300);
-                Press(17, 65);
+                Press(keys, state, 17, 65);
                 Assert.Equal("17 : Ctrl\n65 : A\n", Text(boxes[1]));
-                Press(17, 65);
+                Press(keys, state, 17, 65);
                 for (int i = 0; i < 100 && !Text(boxes[0]).Contains("run"); i++)
                     Thread.Sleep(50);
                 Assert.Equal("run\n", Text(boxes[0]));
