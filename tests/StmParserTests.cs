@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using StmParser;
 using Xunit;
 
@@ -96,9 +97,14 @@ namespace ScriptAutoClicker.Tests
         [InlineData("Random r\nJump \"#main\"\n#s\nOutput \"a\"\n#t\nOutput \"b\"\nReturn\n#main\nCall \"#s\"\nCallIf r < 2 \"#s\" \"#t\"\nOutput \"c\"\n", "a|b|a|b|c")]
         // A called block that only returns.
         [InlineData("Call \"#b\"\nOutput \"a\"\nJump \"#e\"\n#b\nReturn\n#e\n", "a")]
+        // A loop whose condition is known before the run loads as soon as a short one.
+        [InlineData("n=0\n#a\nn=n+1\nJumpIf n < 3000 \"#a\" \"#b\"\n#b\nOutput str(n)\n", "3000")]
         public void ControlFlow(string script, string expected)
         {
-            Assert.Equal(expected, string.Join("|", Run(new Script(Write("main.sac", script)))));
+            // A script that never ends loading fails here instead of holding up the test run.
+            var run = Task.Run(() => string.Join("|", Run(new Script(Write("main.sac", script)))));
+            Assert.True(run.Wait(20000), "loaded and ran in 20 s");
+            Assert.Equal(expected, run.Result);
         }
 
         const string Lib = "Output \"lib\"\n#hello\nOutput \"hello\"\nReturn\n#loop\nk=k+1\nJumpIf k < 2 \"#loop\" \"#e\"\n#e\nOutput \"k\"+str(k)\n";

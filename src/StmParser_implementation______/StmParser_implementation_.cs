@@ -35,6 +35,16 @@ namespace StmParser_implementation______
 			while (CurrBlock != null)
 			{
 				int ind = bl_lst.IndexOf(CurrBlock);
+				// A block that an earlier pass already copied into this chain is a loop too: the
+				// chain is cut back to where the copy began, and bl.next points to the block.
+				int copied = ind == -1 ? stm_lst.FindIndex(a => a.Block == CurrBlock) : -1;
+				if (copied != -1)
+				{
+					bl.next = CurrBlock;
+					stm_lst.RemoveRange(copied, stm_lst.Count - copied);
+					result = false;
+					break;
+				}
 				if (ind != -1)
 					if (ind != 0)
 					{
