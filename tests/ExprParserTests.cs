@@ -65,6 +65,10 @@ namespace ScriptAutoClicker.Tests
         [InlineData("\"hello\"[4..1]", "ello")]
         [InlineData("b[1..1]+str(a)", "y3")]
         [InlineData("null+1", 1.0)]
+        // A base that folds to 1, and exponents on a negative base: (x^2)^0.5 is |x|.
+        [InlineData("(2-1)^a", 1.0)]
+        [InlineData("(0-a)^2^0.5", 3.0)]
+        [InlineData("(0-a)^2^(a-2.5)^2", 9.0)]
         public void Evaluates(string s, object expected)
         {
             foreach (var typed in new[] { false, true })
@@ -85,6 +89,16 @@ namespace ScriptAutoClicker.Tests
             Assert.Equal("6", s.CalcS(Nvs, Svs));
             var bad = OptExprWrapper.FromExpr(Expr.FromString("b+1"), o => OptExprBase.AsDefinitelyNumExpr(o, null)).Optimize(new HashSet<string>(), new HashSet<string>());
             Assert.Throws<ExpectedNumValueException>(() => bad.Calc(Nvs, Svs));
+            Assert.Throws<ExpectedNumValueException>(() => SaveAndLoad(bad).Calc(Nvs, Svs));
+        }
+
+        // Optimising leaves the source tree as it was, so it gives the same value again.
+        [Fact]
+        public void OptimisingKeepsTheSourceTree()
+        {
+            var src = OptExprWrapper.FromExpr(Expr.FromString("2^a^3"), null);
+            foreach (var pass in new[] { 1, 2 })
+                Assert.Equal(512.0, src.Optimize(new HashSet<string>(), new HashSet<string>()).Calc(Nvs, Svs));
         }
 
         [Theory]

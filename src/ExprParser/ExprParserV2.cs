@@ -313,7 +313,8 @@ namespace ExprParser
             ExprContextArea res;
 
             List<SimpleExprContextArea> lst = new List<SimpleExprContextArea>(a.SelectMany(SimpleExprContextArea.GetAllSimpleAreas));
-            lst.ForEach(area => area.debug_name = "");
+            // Copies without debug names are merged, so the caller's areas keep theirs.
+            lst = lst.ConvertAll(area => new SimpleExprContextArea(area.StartPos, area.EndPos));
             while (MergeOverlappingAreas(lst)) ;
 
             if (lst.Count == 1)

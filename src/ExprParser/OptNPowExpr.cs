@@ -111,9 +111,9 @@ namespace ExprParser
 	}
 	else
 	opt1res = optc;
-	// Literal exponents equal to 1 are dropped, since x^1 = x. An operand that is the same object
-	// as this node's first operand is never removed.
-	opt1res.Positive.RemoveAll(a=>a!=Positive[0]&&a is OptNLiteralExpr&&a.res==1);
+	// Literal exponents equal to 1 are dropped, since x^1 = x. The base, the first operand, is
+	// never removed.
+	opt1res.Positive.RemoveAll(a=>a!=opt1res.Positive[0]&&a is OptNLiteralExpr&&a.res==1);
 	// With one operand left, the power reduces to that operand.
 	if (opt1res.Positive.Count==1) return opt1res.Positive[0];
 	var n = opt1res.Positive.Count(a=>a is IOptLiteralExpr);
@@ -131,6 +131,8 @@ namespace ExprParser
 	// in the chain. This relies on (a^x)^b being equal to (a^b)^x.
 	if (opt1res.Positive[0] is OptNLiteralExpr lit)
 	{//подставляем показатели-константы в основание-константу
+	// A new literal takes the powers, so the source tree keeps its own.
+	lit = new OptNLiteralExpr(lit.res);
 	var opt2res = new OptNPowExpr();
 	opt2res.Positive.Add(lit);
 	foreach (var q in opt1res.Positive.Skip(1))
@@ -145,15 +147,21 @@ namespace ExprParser
 	else
 	{
 	var opt2res = new OptNPowExpr();
-	// Finite literal exponents on a non-literal base are multiplied together, since (x^a)^b =
-	// x^(a*b); e.g. x^2^3 becomes x^6. Infinite literals stay as separate operands.
+	// Neighbouring finite integer literal exponents on a non-literal base are multiplied
+	// together, since (x^a)^b = x^(a*b) for integers a and b, whatever the sign of x; e.g. x^2^3
+	// becomes x^6. Other exponents stay as separate operands in their place, as x^2^0.5 is |x|.
 	double opt3dres = 1;
 	opt2res.Positive.Add(opt1res.Positive[0]);
 	foreach (var q in opt1res.Positive.Skip(1))
-	if (q is IOptLiteralExpr&&!double.IsInfinity(q.res))
+	if (q is IOptLiteralExpr&&!double.IsInfinity(q.res)&&Math.Floor(q.res)==q.res)
 	opt3dres*=q.res;
 	else
+	{
+	if (opt3dres!=1)
+	opt2res.Positive.Add(new OptNLiteralExpr(opt3dres));
+	opt3dres = 1;
 	opt2res.Positive.Add(q);
+	}
 	// A product of 1 is left out, since x^1 = x.
 	if (opt3dres!=1)
 	opt2res.Positive.Add(new OptNLiteralExpr(opt3dres));

@@ -212,7 +212,7 @@ namespace ExprParser
 	StringBuilder sb = new StringBuilder();
 	sb.Append(name);
 	sb.Append("(");
-	// At least one parameter is assumed. A function with zero parameters throws here.
+	if (par.Length>0)
 	sb.Append(par[0].ToString(nvn, svn, ovn));
 	for (int i = 1; i<par.Length; ++i)
 	{

@@ -360,7 +360,8 @@ namespace ExprParser_implementation______
 
     public void InitDeflyNum()
     {
-      return;
+      // Every constructor starts with the default callback, so a loaded node has one too.
+      ifnot = this.DefaultIfNot;
     }
 
     public override void CheckParams()
