@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using SAC;
 using Xunit;
@@ -92,10 +93,12 @@ namespace ScriptAutoClicker.Tests
             LocaleData.LocaleData.LoadLocale("#SAC");
             var output = new StringWriter();
             Console.SetOut(output);
-            Console.SetIn(new StringReader("TOOLS\n5\nnothing\nback\n0\n-1\n1\n"));
+            // The last answer ends the input without a line break; the window has fewer rows
+            // than the listing.
+            Console.SetIn(new StringReader("TOOLS\n5\nnothing\nback\n0\n-1\n1"));
             PABCSystem.PABCSystem.CurrentIOSystem = new PABCSystem.IOStandardSystem();
             Program.ConsoleWidth = 60;
-            Program.ConsoleHeight = 50;
+            Program.ConsoleHeight = 5;
             try
             {
                 var root = new Lib(Path.Combine(dir, "lib"), null);
@@ -104,7 +107,9 @@ namespace ScriptAutoClicker.Tests
                 Assert.Same(root, tools.AskUser());
                 Assert.Same(tools, root.AskUser());
                 Assert.Same(root, tools.AskUser());
-                Assert.Equal("Counter", ((ScriptFile)root.AskUser()).name);
+                var last = Task.Run(root.AskUser);
+                Assert.True(last.Wait(10000), "the last answer was read");
+                Assert.Equal("Counter", ((ScriptFile)last.Result).name);
                 Assert.Contains("There is no entry number 5", output.ToString());
                 Assert.Contains("Nothing is named \"nothing\"", output.ToString());
             }

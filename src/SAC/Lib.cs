@@ -66,9 +66,11 @@ namespace SAC
             object obj = null;
             int row = 0;
             // Wipes from the prompt row to the end of the window, so a retry overwrites the
-            // previous error and prompt instead of scrolling.
+            // previous error and prompt instead of scrolling. A listing longer than the window has
+            // scrolled it, so the prompt is then on its last row.
             void ClearRow()
             {
+                row = Min(row, ScriptAutoClicker.Program.ConsoleHeight - 1);
                 Console.SetCursorPosition(0, row);
                 Write(new string(' ', (ScriptAutoClicker.Program.ConsoleHeight - row) * ScriptAutoClicker.Program.ConsoleWidth - 1));
                 Console.SetCursorPosition(0, row);

@@ -269,18 +269,21 @@ namespace PABCSystem
     
     public virtual void read(ref System.String x)
     {
+      // Console.Read returns -1 at end of input, 65535 as a char: the text ends there too.
+      System.Char eof = unchecked(((System.Char)65535));
       if (PABCSystem_implementation______.PABCSystem_implementation______.IsWDE())
       {
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
         // The first character is consumed before any test. On an empty line the line break's first
         // character is used up and the result is empty.
         System.Char c = this.read_symbol();
-        if (c != '\r' && c != '\n')
+        if (c != '\r' && c != '\n' && c != eof)
           sb.Append(c);
-        for (; c != '\r' && c != '\n';)
+        for (; c != '\r' && c != '\n' && c != eof;)
         {
           c = this.read_symbol();
-          sb.Append(c);
+          if (c != '\r' && c != '\n' && c != eof)
+            sb.Append(c);
           c = ((System.Char)this.peek());
         }
         x = sb.ToString();
@@ -289,9 +292,9 @@ namespace PABCSystem
       {
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
         System.Char c = ((System.Char)this.peek());
-        // Stops at CR or LF without consuming it. The terminator stays in the peek slot, so a
-        // following readln or read_symbol takes it first.
-        for (; c != '\r' && c != '\n';)
+        // Stops at CR, LF or the end of input without consuming it. The terminator stays in the
+        // peek slot, so a following readln or read_symbol takes it first.
+        for (; c != '\r' && c != '\n' && c != eof;)
         {
           c = this.read_symbol();
           if (c != '\r' && c != '\n')
@@ -958,8 +961,8 @@ namespace MiscData
         if (!System.IO.File.Exists("Errors.txt"))
           MiscData.WTF("Errors.txt", new System.Object[] { "Started|", MiscData.StartTime });
         System.Boolean retry;
-        // Retries until the write succeeds. Every exception is swallowed, so the call blocks while
-        // the file cannot be written.
+        // Retries while another writer holds the file, a moment apart; any other failure, such as
+        // a read-only file, goes to the caller.
         for (retry = true; retry;)
         {
           try
@@ -968,7 +971,7 @@ namespace MiscData
             MiscData.WTF("Errors.txt", PABCSystem_implementation______.PABCSystem_implementation______.ajm<System.Object>(new System.Object[] { System.DateTime.Now, '|' }, obj));
             retry = false;
           }
-          catch (System.Exception){}
+          catch (System.IO.IOException) { System.Threading.Thread.Sleep(100); }
         }
       }
       finally
