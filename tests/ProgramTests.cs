@@ -142,7 +142,8 @@ namespace ScriptAutoClicker.Tests
         // lib folder is titled from "lib" on; "Set hotkey" records every key held in the next
         // gesture, lists them, and they then toggle Running. The window's threads never end but
         // through Halt, so they are left to the process's end: the tests run in one AppDomain
-        // (xunit.runner.json), which is never unloaded.
+        // (xunit.runner.json), which is never unloaded. Controls refuse other threads, as under a
+        // debugger.
         [Fact]
         public void Job4_6_WindowTitleAndSetHotkey()
         {
@@ -153,6 +154,7 @@ namespace ScriptAutoClicker.Tests
             File.WriteAllText(main, "#a\nOutput \"run\"\nSusp\nJump \"#a\"\n");
             LocaleData.LocaleData.LoadLocale("#SAC");
             Environment.SetEnvironmentVariable("SAC_KEYSTATE", keys);
+            Control.CheckForIllegalCrossThreadCalls = true;
             var ui = new Thread(() => new ScriptExecutor.ScriptExecutionForm(main));
             ui.Start();
             ScriptExecutor.ScriptExecutionForm form = null;

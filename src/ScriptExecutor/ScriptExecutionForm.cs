@@ -110,7 +110,7 @@ namespace ScriptExecutor
             }
 
             // Records a new combination on a separate thread so the UI thread stays free to
-            // repaint the key list while polling.
+            // repaint the key list while polling; the controls are changed on the UI thread.
             void SetKeyClick(object sender, EventArgs e)
             {
                 new Thread((ThreadStart)delegate
@@ -123,10 +123,13 @@ namespace ScriptExecutor
                     }
                     lock (n_pause_keys)
                     {
-                        SetKey.Enabled = false;
-                        Running.Enabled = false;
-                        Running.AutoCheck = false;
-                        KeyList.Focus();
+                        SetKey.Invoke((MethodInvoker)delegate
+                        {
+                            SetKey.Enabled = false;
+                            Running.Enabled = false;
+                            Running.AutoCheck = false;
+                            KeyList.Focus();
+                        });
                         // The hotkey poller is stopped so keys pressed while recording do not
                         // toggle the script.
                         pause_thr.Suspend();
@@ -150,14 +153,17 @@ namespace ScriptExecutor
                             used_keys.UnionWith(pressed_keys);
                             n_pause_keys.Clear();
                             n_pause_keys.AddRange(used_keys.OrderBy((byte k) => k));
-                            UpdateKeyList();
+                            KeyList.Invoke(UpdateKeyList);
                             Sleep(10);
                             pressed_keys = enumerable.ToList();
                         }
                         pause_thr.Resume();
-                        Running.AutoCheck = true;
-                        SetKey.Enabled = true;
-                        Running.Enabled = true;
+                        SetKey.Invoke((MethodInvoker)delegate
+                        {
+                            Running.AutoCheck = true;
+                            SetKey.Enabled = true;
+                            Running.Enabled = true;
+                        });
                     }
                 }).Start();
             }
@@ -270,7 +276,7 @@ namespace ScriptExecutor
                             kl += "Win";
                             break;
                         case 111:
-                            kl += "\\";
+                            kl += "/";
                             break;
                         case 106:
                             kl += "*";
@@ -393,7 +399,8 @@ namespace ScriptExecutor
                 Output.Font = new System.Drawing.Font("Courier New", 8f);
                 Output.Multiline = true;
                 // Output is sized to 80 by 30 characters of the monospace font.
-                Output.Bounds = new System.Drawing.Rectangle(10, 10, Ceil(CreateGraphics().MeasureString(" ", Output.Font).Width * 80f), Ceil(CreateGraphics().MeasureString(" ", Output.Font).Height * 30f));
+                using (var g = CreateGraphics())
+                    Output.Bounds = new System.Drawing.Rectangle(10, 10, Ceil(g.MeasureString(" ", Output.Font).Width * 80f), Ceil(g.MeasureString(" ", Output.Font).Height * 30f));
                 Running = new CheckBox();
                 Controls.Add(Running);
                 Running.AutoSize = true;
