@@ -148,6 +148,16 @@ namespace ScriptAutoClicker.Tests
             Assert.Equal(new[] { "8" }, Run(new Script(Path.Combine(dir, "pre.sac"))));
         }
 
+        // A file two folders above the start file is saved as "..\..\lib.sac".
+        [Fact]
+        public void Job7_8_PrecompiledFileInAParentFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "a", "b"));
+            var src = new Script(Write("a/b/main.sac", "Call \"@/lib.sac#hello\"\nOutput \"back\"\n", "lib.sac", Lib));
+            src.Save(File.Create(Path.Combine(dir, "a", "b", "pre.sac")));
+            Assert.Equal(new[] { "hello", "back" }, Run(new Script(Path.Combine(dir, "a", "b", "pre.sac"))));
+        }
+
         [Theory]
         [InlineData("Sleep\n", typeof(InsufficientOperParamCount), "Sleep")]
         [InlineData("JumpIf 1 <= 2 \"#a\" \"#b\"\n", typeof(InvalidCompNameException), "<=")]

@@ -109,6 +109,7 @@ namespace StmParser
                 fs.Position = buf.Length;
                 BinaryReader br = new BinaryReader(fs);
                 Load(fname, br);
+                br.Close();
             }
             else
             {
@@ -218,9 +219,8 @@ namespace StmParser
 
         /// <summary>
         /// Builds a path from directory p1 to p2 using backslash segments ('/' separates too).
-        /// For example p1 = "C:\a\b" and p2 = "C:\a\c\f.txt" give two matching positions... only "C:" and "a" match,
-        /// so ni = 2 and the result is "..\c\f.txt". The count is of matching positions, not of a
-        /// common prefix, and pp2 must have at least as many segments as pp1.
+        /// For example p1 = "C:\a\b" and p2 = "C:\a\c\f.txt" share the leading "C:" and "a",
+        /// so ni = 2 and the result is "..\c\f.txt".
         /// </summary>
         internal static string GetRelativePath(string p1, string p2)
         {
@@ -228,7 +228,7 @@ namespace StmParser
             var sb = new StringBuilder();
             var pp1 = p1.Split('\\', '/');
             var pp2 = p2.Split('\\', '/');
-            int ni = pp1.Numerate(0).Count(a => a.Item2 == pp2[a.Item1]);
+            int ni = pp1.Numerate(0).TakeWhile(a => a.Item1 < pp2.Length && a.Item2 == pp2[a.Item1]).Count();
             for (int i = 1; i <= pp1.Length - ni; i++)
                 sb.Append("..\\");
             string s = "";
