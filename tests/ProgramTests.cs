@@ -93,24 +93,27 @@ namespace ScriptAutoClicker.Tests
             LocaleData.LocaleData.LoadLocale("#SAC");
             var output = new StringWriter();
             Console.SetOut(output);
-            // The last answer ends the input without a line break; the window has fewer rows
-            // than the listing.
-            Console.SetIn(new StringReader("TOOLS\n5\nnothing\nback\n0\n-1\n1"));
+            // The last answer ends the input without a line break.
+            Console.SetIn(new StringReader("TOOLS\n5\nback\n0\nnothing\n-1\n1"));
             PABCSystem.PABCSystem.CurrentIOSystem = new PABCSystem.IOStandardSystem();
             Program.ConsoleWidth = 60;
-            Program.ConsoleHeight = 5;
+            Program.ConsoleHeight = 50;
             try
             {
                 var root = new Lib(Path.Combine(dir, "lib"), null);
                 var tools = (Lib)root.AskUser();
                 Assert.Equal("Tools", tools.name);
                 Assert.Same(root, tools.AskUser());
+                // A retry clears the window from the row under the listing, which takes 8 rows of
+                // 60 in Tools, after the prompt's ": ".
+                Assert.Contains(": " + new string(' ', (50 - 8) * 60 - 1) + "There is no entry number 5", output.ToString());
+                // A window with fewer rows than the listing.
+                Program.ConsoleHeight = 5;
                 Assert.Same(tools, root.AskUser());
                 Assert.Same(root, tools.AskUser());
                 var last = Task.Run(root.AskUser);
                 Assert.True(last.Wait(10000), "the last answer was read");
                 Assert.Equal("Counter", ((ScriptFile)last.Result).name);
-                Assert.Contains("There is no entry number 5", output.ToString());
                 Assert.Contains("Nothing is named \"nothing\"", output.ToString());
             }
             finally
