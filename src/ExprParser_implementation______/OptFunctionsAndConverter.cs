@@ -18,7 +18,6 @@ namespace ExprParser_implementation______
     public void ResetCurrent()
     {
       this.curr.Initialize();
-      return;
     }
 
     /// <summary>
@@ -28,12 +27,11 @@ namespace ExprParser_implementation______
     /// </summary>
     public void AddOperation(ArithOp a)
     {
-      var i1_1 = a;
       this.curr.Index2 = Counter.Index - 1;
       this.Coords.Add(this.curr);
       Counter.Index = Counter.Index + 1;
       this.curr.Index1 = Counter.Index;
-      this.curr.Op = i1_1;
+      this.curr.Op = a;
     }
 
     public ExprCoordTracker() => this.ResetCurrent();
@@ -44,13 +42,11 @@ namespace ExprParser_implementation______
   {
     public void InitLength()
     {
-      return;
     }
 
     public override void CheckParams()
     {
-      var verbatim_temp = this;
-      verbatim_temp.CheckParamsBase();
+      CheckParamsBase();
     }
 
     public override Type[] GetTps()
@@ -68,17 +64,14 @@ namespace ExprParser_implementation______
         res = (a as string).Length;
       else
       {
-        var obj_1 = a;
         throw new ExprParser.InvalidFuncParamTypesException(
-          (object)this,
+          this,
           name,
           0,
           typeof(string),
-          obj_1 != null ? obj_1.GetType() : null
+          a?.GetType()
         );
       }
-
-      return;
     }
 
     public IEnumerable<Action> GetBaseLengthCalc() => base.GetCalc();
@@ -97,7 +90,6 @@ namespace ExprParser_implementation______
       bw.Write((byte)5);
       bw.Write((byte)1);
       base.Save(bw);
-      return;
     }
 
     public OptFunc_Length(
@@ -123,7 +115,7 @@ namespace ExprParser_implementation______
     }
 
     public override ExprParser.IOptFuncExpr Copy(ExprParser.OptExprBase[] par) =>
-      (ExprParser.IOptFuncExpr)new OptFunc_Length(par);
+      new OptFunc_Length(par);
 
     /// <summary>
     /// Leaves par unset, so parameters must be assigned before any check or calculation.
@@ -135,14 +127,13 @@ namespace ExprParser_implementation______
   {
     public void InitNum()
     {
-      return;
     }
 
     public override void CheckParams()
     {
       if (!(par.Length == 1))
         throw new ExprParser.InvalidFuncParamCountException(
-          (object)this,
+          this,
           name,
           1,
           par.Length
@@ -165,19 +156,16 @@ namespace ExprParser_implementation______
         res = (double)a;
       else if (a == null)
         res = 0.0;
-      else if (!PABCSystem.PABCSystem.TryStrToFloat((string)(a as string), ref res))
+      else if (!PABCSystem.PABCSystem.TryStrToFloat(a as string, ref res))
       {
-        var obj_1 = a;
         throw new ExprParser.InvalidFuncParamTypesException(
-          (object)this,
+          this,
           name,
           0,
           typeof(double),
-          obj_1 != null ? obj_1.GetType() : null
+          a?.GetType()
         );
       }
-
-      return;
     }
 
     public IEnumerable<Action> GetBaseNumCalc() => base.GetCalc();
@@ -191,29 +179,29 @@ namespace ExprParser_implementation______
 
     public override ExprParser.IOptExpr Optimize()
     {
-      ExprParser.OptExprBase obj_8 =
+      ExprParser.OptExprBase arg =
         par[0].Optimize() as ExprParser.OptExprBase;
       // A new node is built only when optimizing the argument produced a different object;
       // otherwise this instance is reused.
-      OptFunc_Num obj_7_1 =
-        (object)obj_8 == (object)par[0]
+      OptFunc_Num func =
+        (object)arg == (object)par[0]
           ? this
           : new OptFunc_Num(
             new ExprParser.OptExprBase[1]
             {
-              obj_8
+              arg
             }
           );
       // A numeric argument makes the call a no-op, so the argument itself is returned.
-      if (obj_7_1.par[0] is ExprParser.OptNExprBase)
-        return obj_7_1.par[0];
-      else if (obj_7_1.par[0] is ExprParser.IOptLiteralExpr)
+      if (func.par[0] is ExprParser.OptNExprBase)
+        return func.par[0];
+      else if (func.par[0] is ExprParser.IOptLiteralExpr)
       {
-        obj_7_1.Calc();
-        return (ExprParser.IOptExpr)new ExprParser.OptNLiteralExpr(obj_7_1.res);
+        func.Calc();
+        return new ExprParser.OptNLiteralExpr(func.res);
       }
       else
-        return (ExprParser.IOptExpr)obj_7_1;
+        return func;
     }
 
     public override void Save(BinaryWriter bw)
@@ -221,7 +209,6 @@ namespace ExprParser_implementation______
       bw.Write((byte)5);
       bw.Write((byte)2);
       base.Save(bw);
-      return;
     }
 
     public OptFunc_Num(
@@ -247,7 +234,7 @@ namespace ExprParser_implementation______
     }
 
     public override ExprParser.IOptFuncExpr Copy(ExprParser.OptExprBase[] par) =>
-      (ExprParser.IOptFuncExpr)new OptFunc_Num(par);
+      new OptFunc_Num(par);
 
     protected internal OptFunc_Num() => this.InitNum();
   }
@@ -256,13 +243,11 @@ namespace ExprParser_implementation______
   {
     public void InitOrd()
     {
-      return;
     }
 
     public override void CheckParams()
     {
-      var verbatim_temp = this;
-      verbatim_temp.CheckParamsBase();
+      CheckParamsBase();
     }
 
     public override Type[] GetTps()
@@ -275,36 +260,22 @@ namespace ExprParser_implementation______
     public void Calc()
     {
       var a = par[0].GetRes();
-      var stringr_1 = "";
-      var b = "";
-      var matched_1 = false;
-      if (PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<string>(a, ref stringr_1))
-      {
-        matched_1 = true;
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<string>(
-          stringr_1,
-          ref b
-        );
-      }
       // Only a string of exactly one character is accepted; empty, longer and non-string values
       // all throw. The result is that character's UTF-16 code unit, so "A" gives 65.
-      if (matched_1 && b.Length == 1)
+      if (a is string b && b.Length == 1)
       {
         res = (double)b[0];
       }
       else
       {
-        var obj_1 = a;
         throw new ExprParser.InvalidFuncParamTypesException(
-          (object)this,
+          this,
           name,
           0,
           typeof(string),
-          obj_1 != null ? obj_1.GetType() : null
+          a?.GetType()
         );
       }
-
-      return;
     }
 
     public IEnumerable<Action> GetBaseOrdCalc() => base.GetCalc();
@@ -325,7 +296,6 @@ namespace ExprParser_implementation______
       bw.Write((byte)5);
       bw.Write((byte)3);
       base.Save(bw);
-      return;
     }
 
     public OptFunc_Ord(
@@ -345,7 +315,7 @@ namespace ExprParser_implementation______
     }
 
     public override ExprParser.IOptFuncExpr Copy(ExprParser.OptExprBase[] par) =>
-      (ExprParser.IOptFuncExpr)new OptFunc_Ord(par);
+      new OptFunc_Ord(par);
 
     protected internal OptFunc_Ord() => this.InitOrd();
   }
@@ -368,7 +338,7 @@ namespace ExprParser_implementation______
     {
       if (!(par.Length == 1))
         throw new ExprParser.InvalidFuncParamCountException(
-          (object)this,
+          this,
           name,
           1,
           par.Length
@@ -397,33 +367,33 @@ namespace ExprParser_implementation______
 
     internal void DefaultIfNot()
     {
-      throw new ExprParser.ExpectedNumValueException((object)this);
+      throw new ExprParser.ExpectedNumValueException(this);
     }
 
     public override ExprParser.IOptExpr Optimize()
     {
-      ExprParser.OptExprBase obj_7 =
+      ExprParser.OptExprBase arg =
         par[0].Optimize() as ExprParser.OptExprBase;
-      OptFunc_DeflyNum obj_6_1 =
-        (object)obj_7 == (object)par[0]
+      OptFunc_DeflyNum func =
+        (object)arg == (object)par[0]
           ? this
           : new OptFunc_DeflyNum(
             new ExprParser.OptExprBase[1]
             {
-              obj_7
+              arg
             },
-            ifnot != null ? new ActionWrapper(ifnot) : (ActionWrapper)null
+            ifnot != null ? new ActionWrapper(ifnot) : null
           );
       // This checks this instance, not the rebuilt copy. When the original argument is
       // string-typed, ifnot runs during optimization and by default throws.
       this.CheckParams();
       // An argument that is already numeric replaces the call entirely.
-      if (obj_6_1.par[0] is ExprParser.OptNExprBase)
-        return obj_6_1.par[0];
-      else if (obj_6_1.par[0] is ExprParser.OptNullLiteralExpr)
-        return (ExprParser.IOptExpr)new ExprParser.OptNLiteralExpr(0.0);
+      if (func.par[0] is ExprParser.OptNExprBase)
+        return func.par[0];
+      else if (func.par[0] is ExprParser.OptNullLiteralExpr)
+        return new ExprParser.OptNLiteralExpr(0.0);
       else
-        return (ExprParser.IOptExpr)obj_6_1;
+        return func;
     }
 
     public IEnumerable<Action> GetBaseDeflyNumCalc() => base.GetCalc();
@@ -443,7 +413,6 @@ namespace ExprParser_implementation______
       bw.Write((byte)5);
       bw.Write((byte)4);
       base.Save(bw);
-      return;
     }
 
     public OptFunc_DeflyNum(
@@ -465,12 +434,10 @@ namespace ExprParser_implementation______
       this.InitDeflyNum();
       this.par = par;
       name = "DeflyNum";
-      var a = this;
-      var cb_t = ifnot;
       // A null callback falls back to DefaultIfNot, which throws ExpectedNumValueException. The
       // callback must be assigned before CheckParams, because CheckParams may invoke it.
-      var i1_1 = cb_t != null ? ifnot : new ActionWrapper(this.DefaultIfNot);
-      a.ifnot = i1_1 != null ? new Action(i1_1.Invoke) : (Action)null;
+      var callback = ifnot != null ? ifnot : new ActionWrapper(this.DefaultIfNot);
+      this.ifnot = new Action(callback.Invoke);
       this.CheckParams();
     }
 
@@ -479,7 +446,7 @@ namespace ExprParser_implementation______
     /// carried over.
     /// </summary>
     public override ExprParser.IOptFuncExpr Copy(ExprParser.OptExprBase[] par) =>
-      (ExprParser.IOptFuncExpr)new OptFunc_DeflyNum(par, (ActionWrapper)null);
+      new OptFunc_DeflyNum(par, null);
 
     protected internal OptFunc_DeflyNum() => this.InitDeflyNum();
   }
@@ -488,14 +455,13 @@ namespace ExprParser_implementation______
   {
     public void InitStr()
     {
-      return;
     }
 
     public override void CheckParams()
     {
       if (!(par.Length == 1))
         throw new ExprParser.InvalidFuncParamCountException(
-          (object)this,
+          this,
           name,
           1,
           par.Length
@@ -514,27 +480,27 @@ namespace ExprParser_implementation______
 
     public override ExprParser.IOptExpr Optimize()
     {
-      ExprParser.OptExprBase obj_6 =
+      ExprParser.OptExprBase arg =
         par[0].Optimize() as ExprParser.OptExprBase;
-      OptFunc_Str obj_5_1 =
-        (object)obj_6 == (object)par[0]
+      OptFunc_Str func =
+        (object)arg == (object)par[0]
           ? this
           : new OptFunc_Str(
             new ExprParser.OptExprBase[1]
             {
-              obj_6
+              arg
             }
           );
       // A string-typed argument is returned as is; literals are converted to a string literal at
       // optimization time.
-      if (obj_5_1.par[0] is ExprParser.OptSExprBase)
-        return obj_5_1.par[0];
-      else if (obj_5_1.par[0] is ExprParser.IOptLiteralExpr)
-        return (ExprParser.IOptExpr)new ExprParser.OptSLiteralExpr(
-          ExprParser.OptExprBase.ObjToStr(obj_5_1.par[0].GetRes())
+      if (func.par[0] is ExprParser.OptSExprBase)
+        return func.par[0];
+      else if (func.par[0] is ExprParser.IOptLiteralExpr)
+        return new ExprParser.OptSLiteralExpr(
+          ExprParser.OptExprBase.ObjToStr(func.par[0].GetRes())
         );
       else
-        return (ExprParser.IOptExpr)obj_5_1;
+        return func;
     }
 
     public IEnumerable<Action> GetBaseStrCalc() => base.GetCalc();
@@ -551,7 +517,6 @@ namespace ExprParser_implementation______
       bw.Write((byte)5);
       bw.Write((byte)5);
       base.Save(bw);
-      return;
     }
 
     public OptFunc_Str(
@@ -577,7 +542,7 @@ namespace ExprParser_implementation______
     }
 
     public override ExprParser.IOptFuncExpr Copy(ExprParser.OptExprBase[] par) =>
-      (ExprParser.IOptFuncExpr)new OptFunc_Str(par);
+      new OptFunc_Str(par);
 
     protected internal OptFunc_Str() => this.InitStr();
   }
@@ -586,13 +551,11 @@ namespace ExprParser_implementation______
   {
     public void InitCutStr()
     {
-      return;
     }
 
     public override void CheckParams()
     {
-      var verbatim_temp = this;
-      verbatim_temp.CheckParamsBase();
+      CheckParamsBase();
     }
 
     public override Type[] GetTps()
@@ -610,62 +573,61 @@ namespace ExprParser_implementation______
     /// </summary>
     public void Calc()
     {
-      var left_12 = false;
-      var num1_1 =
+      var bound1 =
         ExprParser.OptExprBase.ObjToNum(par[1].GetRes());
-      var num1_2 =
+      var bound2 =
         ExprParser.OptExprBase.ObjToNum(par[2].GetRes());
       if (
-      double.IsNaN(num1_1) ? true : (left_12 |= double.IsInfinity(num1_1))
+      double.IsNaN(bound1) || double.IsInfinity(bound1)
       )
         throw new ExprParser.CannotConvertToIntException(
-          (object)this,
-          (object)num1_1
+          this,
+          bound1
         );
       if (
-      double.IsNaN(num1_2) ? true : (left_12 |= double.IsInfinity(num1_2))
+      double.IsNaN(bound2) || double.IsInfinity(bound2)
       )
         throw new ExprParser.CannotConvertToIntException(
-          (object)this,
-          (object)num1_2
+          this,
+          bound2
         );
       // Rounds half up by adding 0.5, then the BigInteger constructor truncates toward zero: 2.4
       // gives 2, 2.5 gives 3, and -0.7 gives 0. The NaN and infinity checks above must run first,
       // because that constructor throws OverflowException on them.
-      var bi1_1 = new BigInteger(num1_1 + 0.5);
-      var bi2_1 = new BigInteger(num1_2 + 0.5);
+      var big1 = new BigInteger(bound1 + 0.5);
+      var big2 = new BigInteger(bound2 + 0.5);
       // Reversed bounds are accepted and swapped, so a 4..1 cut on "hello" gives the same result
       // as 1..4, which is "ello".
-      if (bi2_1 < bi1_1)
-        PABCSystem.PABCSystem.Swap(ref bi1_1, ref bi2_1);
+      if (big2 < big1)
+        PABCSystem.PABCSystem.Swap(ref big1, ref big2);
       // The source string is converted only after both bounds have been validated, and the range
       // checks below test against the converted string's length.
       res = ExprParser.OptExprBase.ObjToStr(par[0].GetRes());
       if (
-      PABCSystem.PABCSystem.ajh(bi1_1, 0) ? true : (left_12 |= PABCSystem.PABCSystem.ajh(bi2_1, 0))
+      big1 < 0 || big2 < 0
       )
         throw new ExprParser.CutOutOfRangeException(
-          (object)this,
+          this,
           res,
-          bi1_1,
-          bi2_1
+          big1,
+          big2
         );
       if (
-      PABCSystem.PABCSystem.aji(bi1_1, res.Length) ? true : (left_12 |= PABCSystem.PABCSystem.aji(bi2_1, res.Length))
+      big1 >= res.Length || big2 >= res.Length
       )
         throw new ExprParser.CutOutOfRangeException(
-          (object)this,
+          this,
           res,
-          bi1_1,
-          bi2_1
+          big1,
+          big2
         );
       // These casts rely on the two range checks above having already bounded both values by zero
       // and the string length.
-      var i1_1 = (int)bi1_1;
-      var i2_1 = (int)bi2_1;
+      var i1 = (int)big1;
+      var i2 = (int)big2;
       // Both ends are inclusive, so the length is i2 - i1 + 1. For "hello" with bounds 1 and 3
       // this yields "ell"; with equal bounds it yields one character.
-      res = res.Substring(i1_1, i2_1 - i1_1 + 1);
+      res = res.Substring(i1, i2 - i1 + 1);
     }
 
     public IEnumerable<Action> GetBaseCutStrCalc() => base.GetCalc();
@@ -686,7 +648,6 @@ namespace ExprParser_implementation______
       bw.Write((byte)5);
       bw.Write((byte)6);
       base.Save(bw);
-      return;
     }
 
     public OptFunc_CutStr(
@@ -712,7 +673,7 @@ namespace ExprParser_implementation______
     }
 
     public override ExprParser.IOptFuncExpr Copy(ExprParser.OptExprBase[] par) =>
-      (ExprParser.IOptFuncExpr)new OptFunc_CutStr(par);
+      new OptFunc_CutStr(par);
 
     protected internal OptFunc_CutStr() => this.InitCutStr();
   }
@@ -728,7 +689,6 @@ namespace ExprParser_implementation______
 
     public void InitFilter()
     {
-      return;
     }
 
     public VarNameFilter(HashSet<string> _svn, HashSet<string> _nvn)
@@ -740,14 +700,12 @@ namespace ExprParser_implementation______
 
     public bool IsStringVar(string a)
     {
-      var string_1 = a;
-      return StringVarNames.Contains(string_1);
+      return StringVarNames.Contains(a);
     }
 
     public bool IsNumVar(string a)
     {
-      var string_1 = a;
-      return NumVarNames.Contains(string_1);
+      return NumVarNames.Contains(a);
     }
 
     protected internal VarNameFilter() => this.InitFilter();
@@ -765,7 +723,6 @@ namespace ExprParser_implementation______
 
     public void InitFilter()
     {
-      return;
     }
 
     public ThreeWayVarNameFilter(HashSet<string> _svn, HashSet<string> _ovn, HashSet<string> _nvn)
@@ -778,14 +735,12 @@ namespace ExprParser_implementation______
 
     public bool IsStringVar(string a)
     {
-      var string_1 = a;
-      return StringVarNames.Contains(string_1);
+      return StringVarNames.Contains(a);
     }
 
     public bool IsObjectVar(string a)
     {
-      var string_1 = a;
-      return ObjectVarNames.Contains(string_1);
+      return ObjectVarNames.Contains(a);
     }
 
     /// <summary>
@@ -793,14 +748,12 @@ namespace ExprParser_implementation______
     /// </summary>
     public bool HasObjectVar(string a)
     {
-      var string_1 = a;
-      return ObjectVarNames.Contains(string_1);
+      return ObjectVarNames.Contains(a);
     }
 
     public bool IsNumVar(string a)
     {
-      var string_1 = a;
-      return NumVarNames.Contains(string_1);
+      return NumVarNames.Contains(a);
     }
 
     protected internal ThreeWayVarNameFilter() => this.InitFilter();
@@ -815,7 +768,6 @@ namespace ExprParser_implementation______
 
     public static void InitConverter()
     {
-      return;
     }
 
     static OptConverter()
@@ -849,7 +801,6 @@ namespace ExprParser_implementation______
         ExprParser.OptExprBase[],
         ExprParser.IOptFuncExpr
       >(OptConverter.CreateCutStrFunc));
-      return;
     }
 
     internal static ExprParser.OptNLiteralExpr GetOptLiteralExpr(
@@ -876,7 +827,7 @@ namespace ExprParser_implementation______
           OptConverter.ConvertNegativeTerm
         )
       );
-      return (ExprParser.IOptPlusExpr)a;
+      return a;
     }
 
     internal static ExprParser.IOptMltExpr GetOptMltExpr(ExprParser.MltExpr e)
@@ -893,19 +844,19 @@ namespace ExprParser_implementation______
           OptConverter.ConvertNegativeFactor
         )
       );
-      return (ExprParser.IOptMltExpr)a;
+      return a;
     }
 
-    internal static void temp_raise_exp1()
+    internal static void RaiseCannotPowString()
     {
-      throw new ExprParser.CannotPowStringException((object)null);
+      throw new ExprParser.CannotPowStringException(null);
     }
 
     internal static ExprParser.IOptPowExpr GetOptPowExpr(ExprParser.PowExpr e)
     {
       // Negative exponent terms are rejected before any base is converted.
       if (e.Negative.Any<ExprParser.Expr>())
-        throw new ExprParser.UnexpectedNegativePow((object)e);
+        throw new ExprParser.UnexpectedNegativePow(e);
       ExprParser.OptNPowExpr a =
         new ExprParser.OptNPowExpr();
       a.Positive = e.Positive.ConvertAll<ExprParser.OptNExprBase>(
@@ -913,7 +864,7 @@ namespace ExprParser_implementation______
           OptConverter.ConvertPowBase
         )
       );
-      return (ExprParser.IOptPowExpr)a;
+      return a;
     }
 
     internal static ExprParser.IOptFuncExpr GetOptFuncExpr(
@@ -922,21 +873,21 @@ namespace ExprParser_implementation______
     {
       // Lookup is case-insensitive because the registered keys are all lower case; a new function
       // must be added with a lower-case key.
-      var name_1 = e.name.ToLower();
-      if (FuncTypes.ContainsKey(name_1))
+      var name = e.name.ToLower();
+      if (FuncTypes.ContainsKey(name))
       {
-        var func_3 = FuncTypes[name_1];
-        var args_1 =
+        var create = FuncTypes[name];
+        var args =
           PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll<ExprParser.Expr, ExprParser.OptExprBase>(
             e.Arguments,
             new Func<ExprParser.Expr, ExprParser.OptExprBase>(OptConverter.ConvertArgExpr)
           );
-        return (ExprParser.IOptFuncExpr)func_3(args_1);
+        return create(args);
       }
       else
         throw new ExprParser.UnknownFunctionNameException(
-          (object)e,
-          (string)e.name
+          e,
+          e.name
         );
     }
 
@@ -944,13 +895,13 @@ namespace ExprParser_implementation______
     {
       // "null", "nan" and "inf" are reserved in any letter case and never become variables.
       if (e.name.ToLower() == "null")
-        return (ExprParser.IOptExpr)new ExprParser.OptNullLiteralExpr();
+        return new ExprParser.OptNullLiteralExpr();
       else if (e.name.ToLower() == "nan")
-        return (ExprParser.IOptExpr)new ExprParser.OptNLiteralExpr(
+        return new ExprParser.OptNLiteralExpr(
           double.NaN
         );
       else if (e.name.ToLower() == "inf")
-        return (ExprParser.IOptExpr)new ExprParser.OptNLiteralExpr(
+        return new ExprParser.OptNLiteralExpr(
           double.PositiveInfinity
         );
       else
@@ -962,40 +913,40 @@ namespace ExprParser_implementation______
         // otherwise the name is rejected.
         if (e.name.Contains("["))
         {
-          var i1_1 = ExprParser_implementation______.FindNext(e.name, 1, '[');
-          var i2_1 = ExprParser_implementation______.FindNext(e.name, i1_1 + 1, ']');
-          if (!(i2_1 == e.name.Length))
+          var i1 = ExprParser_implementation______.FindNext(e.name, 1, '[');
+          var i2 = ExprParser_implementation______.FindNext(e.name, i1 + 1, ']');
+          if (!(i2 == e.name.Length))
             throw new ExprParser.InvalidVarException(
-              (string)e.name,
+              e.name,
               "Invalid use of indexing"
             );
-          var text_1 = e.name.Substring(i1_1, i2_1 - i1_1 - 1);
+          var range = e.name.Substring(i1, i2 - i1 - 1);
           // Only a range containing ".." becomes a CutStr call. Any other bracket content leaves
           // the name unchanged, brackets included.
-          if (text_1.Contains(".."))
+          if (range.Contains(".."))
           {
-            var arr_1 = ExprParser_implementation______.SmartSplit(text_1, "..", -1);
+            var bounds = ExprParser_implementation______.SmartSplit(range, "..", -1);
             // Exactly two parts are required, so forms such as "a[1..2..3]" are rejected.
-            if (!(arr_1.Length == 2))
+            if (!(bounds.Length == 2))
               throw new ExprParser.InvalidVarException(
-                (string)e.name,
+                e.name,
                 "Invalid use of string cuting"
               );
             // The bracket part is removed from the variable name, so the CutStr node reads the
             // bare variable.
-            a3.name = a3.name.Remove(i1_1 - 1);
-            a = (ExprParser.IOptExpr)new OptFunc_CutStr(
+            a3.name = a3.name.Remove(i1 - 1);
+            a = new OptFunc_CutStr(
               new ExprParser.OptExprBase[3]
               {
                 a3,
                 GetOptExpr(
                   ExprParser.Expr.FromString(
-                    arr_1[0]
+                    bounds[0]
                   )
                 ) as ExprParser.OptExprBase,
                 GetOptExpr(
                   ExprParser.Expr.FromString(
-                    arr_1[1]
+                    bounds[1]
                   )
                 ) as ExprParser.OptExprBase
               }
@@ -1006,7 +957,7 @@ namespace ExprParser_implementation______
         // as "[1..2]" is rejected here.
         if (a3.name.Length == 0)
           throw new ExprParser.InvalidVarException(
-            (string)e.name,
+            e.name,
             "Var name can't be empty"
           );
         return a;
@@ -1019,120 +970,29 @@ namespace ExprParser_implementation______
     /// </summary>
     internal static ExprParser.IOptExpr GetOptExpr(ExprParser.Expr e)
     {
-      var nliteralexpr_1 = default(ExprParser.NLiteralExpr);
-      var nliteralexpr_2 = default(ExprParser.NLiteralExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.NLiteralExpr>(
-          e,
-          ref nliteralexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.NLiteralExpr>(
-          nliteralexpr_1,
-          ref nliteralexpr_2
-        );
-        return (ExprParser.IOptExpr)GetOptLiteralExpr(nliteralexpr_2);
-      }
+      if (e is ExprParser.NLiteralExpr nliteralexpr)
+        return GetOptLiteralExpr(nliteralexpr);
 
-      var sliteralexpr_1 = default(ExprParser.SLiteralExpr);
-      var sliteralexpr_2 = default(ExprParser.SLiteralExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.SLiteralExpr>(
-          e,
-          ref sliteralexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.SLiteralExpr>(
-          sliteralexpr_1,
-          ref sliteralexpr_2
-        );
-        return (ExprParser.IOptExpr)GetOptLiteralExpr(sliteralexpr_2);
-      }
+      if (e is ExprParser.SLiteralExpr sliteralexpr)
+        return GetOptLiteralExpr(sliteralexpr);
 
-      var plusexpr_1 = default(ExprParser.PlusExpr);
-      var plusexpr_2 = default(ExprParser.PlusExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.PlusExpr>(
-          e,
-          ref plusexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.PlusExpr>(
-          plusexpr_1,
-          ref plusexpr_2
-        );
-        return (ExprParser.IOptExpr)GetOptPlusExpr(plusexpr_2);
-      }
+      if (e is ExprParser.PlusExpr plusexpr)
+        return GetOptPlusExpr(plusexpr);
 
-      var mltexpr_1 = default(ExprParser.MltExpr);
-      var mltexpr_2 = default(ExprParser.MltExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.MltExpr>(
-          e,
-          ref mltexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.MltExpr>(
-          mltexpr_1,
-          ref mltexpr_2
-        );
-        return (ExprParser.IOptExpr)GetOptMltExpr(mltexpr_2);
-      }
+      if (e is ExprParser.MltExpr mltexpr)
+        return GetOptMltExpr(mltexpr);
 
-      var powexpr_1 = default(ExprParser.PowExpr);
-      var powexpr_2 = default(ExprParser.PowExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.PowExpr>(
-          e,
-          ref powexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.PowExpr>(
-          powexpr_1,
-          ref powexpr_2
-        );
-        return (ExprParser.IOptExpr)GetOptPowExpr(powexpr_2);
-      }
+      if (e is ExprParser.PowExpr powexpr)
+        return GetOptPowExpr(powexpr);
 
-      var funcexpr_1 = default(ExprParser.FuncExpr);
-      var funcexpr_2 = default(ExprParser.FuncExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.FuncExpr>(
-          e,
-          ref funcexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.FuncExpr>(
-          funcexpr_1,
-          ref funcexpr_2
-        );
-        return (ExprParser.IOptExpr)GetOptFuncExpr(funcexpr_2);
-      }
+      if (e is ExprParser.FuncExpr funcexpr)
+        return GetOptFuncExpr(funcexpr);
 
-      var varexpr_1 = default(ExprParser.VarExpr);
-      var varexpr_2 = default(ExprParser.VarExpr);
-      if (
-        PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ExprParser.VarExpr>(
-          e,
-          ref varexpr_1
-        )
-      )
-      {
-        PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ExprParser.VarExpr>(
-          varexpr_1,
-          ref varexpr_2
-        );
-        return GetOptVarExpr(varexpr_2);
-      }
+      if (e is ExprParser.VarExpr varexpr)
+        return GetOptVarExpr(varexpr);
 
       throw new ExprParser.UnexpectedExprTypeException(
-        (object)e,
+        e,
         e != null ? e.GetType() : null
       );
     }
@@ -1142,62 +1002,62 @@ namespace ExprParser_implementation______
       Func<ExprParser.OptExprBase, ExprParser.OptExprBase> conv
     )
     {
-      ExprParser.OptExprWrapper optexprwrapper_1 = null;
-      var ioptexpr_1 = GetOptExpr(e);
+      ExprParser.OptExprWrapper wrapper = null;
+      var expr = GetOptExpr(e);
       // The optional conv is applied before the wrapper kind is chosen, so a conversion that
       // changes the expression's type also changes which wrapper is built.
       if (conv != null)
-        ioptexpr_1 = conv(ioptexpr_1 as ExprParser.OptExprBase);
+        expr = conv(expr as ExprParser.OptExprBase);
       // Anything neither numeric nor string falls through to the object wrapper.
-      if (ioptexpr_1 is ExprParser.OptNExprBase)
-        optexprwrapper_1 = new ExprParser.OptNExprWrapper(
-          ioptexpr_1 as ExprParser.OptNExprBase
+      if (expr is ExprParser.OptNExprBase)
+        wrapper = new ExprParser.OptNExprWrapper(
+          expr as ExprParser.OptNExprBase
         );
-      else if (ioptexpr_1 is ExprParser.OptSExprBase)
-        optexprwrapper_1 = new ExprParser.OptSExprWrapper(
-          ioptexpr_1 as ExprParser.OptSExprBase
+      else if (expr is ExprParser.OptSExprBase)
+        wrapper = new ExprParser.OptSExprWrapper(
+          expr as ExprParser.OptSExprBase
         );
       else
-        optexprwrapper_1 = new ExprParser.OptOExprWrapper(
-          ioptexpr_1 as ExprParser.OptOExprBase
+        wrapper = new ExprParser.OptOExprWrapper(
+          expr as ExprParser.OptOExprBase
         );
       // Every variable is registered as an object variable. The numeric and string name and value
       // arrays stay empty, and each object slot starts as null.
-      optexprwrapper_1.n_vars_names = new string[0];
-      optexprwrapper_1.s_vars_names = new string[0];
-      optexprwrapper_1.o_vars_names = ioptexpr_1.GetVarNames(
-        (string[])null,
-        (string[])null,
-        (string[])null
+      wrapper.n_vars_names = new string[0];
+      wrapper.s_vars_names = new string[0];
+      wrapper.o_vars_names = expr.GetVarNames(
+        null,
+        null,
+        null
       ).ToArray<string>();
-      optexprwrapper_1.n_vars = new double[0];
-      optexprwrapper_1.s_vars = new string[0];
-      optexprwrapper_1.o_vars = PABCSystem.PABCSystem.ArrFill<object>(
-        optexprwrapper_1.o_vars_names.Length,
-        (object)null
+      wrapper.n_vars = new double[0];
+      wrapper.s_vars = new string[0];
+      wrapper.o_vars = PABCSystem.PABCSystem.ArrFill<object>(
+        wrapper.o_vars_names.Length,
+        null
       );
       // FixVarExprs must run after the name and value arrays exist, since it receives those same
       // array instances.
-      ioptexpr_1 = ioptexpr_1.FixVarExprs(
-        optexprwrapper_1.n_vars,
-        optexprwrapper_1.s_vars,
-        optexprwrapper_1.o_vars,
-        optexprwrapper_1.n_vars_names,
-        optexprwrapper_1.s_vars_names,
-        optexprwrapper_1.o_vars_names
+      expr = expr.FixVarExprs(
+        wrapper.n_vars,
+        wrapper.s_vars,
+        wrapper.o_vars,
+        wrapper.n_vars_names,
+        wrapper.s_vars_names,
+        wrapper.o_vars_names
       );
       // GetCalc is enumerated twice, once for the type test and once to build the delegate.
       // Delegate.Combine returns null for an empty sequence, in which case MainCalcProc stays
       // null.
-      optexprwrapper_1.MainCalcProc = ((Delegate.Combine(ioptexpr_1.GetCalc().Cast<
+      wrapper.MainCalcProc = ((Delegate.Combine(expr.GetCalc().Cast<
         Delegate
       >().ToArray<Delegate>()) as Action)
         is Action
           ? new ExprParser.CalcProcDelegate(
-            (Delegate.Combine(ioptexpr_1.GetCalc().Cast<Delegate>().ToArray<Delegate>()) as Action).Invoke
+            (Delegate.Combine(expr.GetCalc().Cast<Delegate>().ToArray<Delegate>()) as Action).Invoke
           )
           : (ExprParser.CalcProcDelegate)null);
-      return optexprwrapper_1;
+      return wrapper;
     }
 
     /// <summary>
@@ -1215,45 +1075,35 @@ namespace ExprParser_implementation______
 
     internal static ExprParser.IOptFuncExpr CreateLengthFunc(ExprParser.OptExprBase[] a)
     {
-      ExprParser.OptExprBase[] optexprbase_1 =
-        a;
-      return (ExprParser.IOptFuncExpr)new OptFunc_Length(
-        optexprbase_1
+      return new OptFunc_Length(
+        a
       );
     }
 
     internal static ExprParser.IOptFuncExpr CreateNumFunc(ExprParser.OptExprBase[] a)
     {
-      ExprParser.OptExprBase[] optexprbase_1 =
-        a;
-      return (ExprParser.IOptFuncExpr)new OptFunc_Num(optexprbase_1);
+      return new OptFunc_Num(a);
     }
 
     internal static ExprParser.IOptFuncExpr CreateOrdFunc(ExprParser.OptExprBase[] a)
     {
-      ExprParser.OptExprBase[] optexprbase_1 =
-        a;
-      return (ExprParser.IOptFuncExpr)new OptFunc_Ord(optexprbase_1);
+      return new OptFunc_Ord(a);
     }
 
     internal static ExprParser.IOptFuncExpr CreateDeflyNumFunc(
       ExprParser.OptExprBase[] a
     )
     {
-      ExprParser.OptExprBase[] optexprbase_1 =
-        a;
-      return (ExprParser.IOptFuncExpr)new OptFunc_DeflyNum(
-        optexprbase_1,
-        (ActionWrapper)null
+      return new OptFunc_DeflyNum(
+        a,
+        null
       );
     }
 
     internal static ExprParser.IOptFuncExpr CreateStrFunc(ExprParser.OptExprBase[] a)
     {
-      ExprParser.OptExprBase[] optexprbase_1 =
-        a;
-      return (ExprParser.IOptFuncExpr)new OptFunc_Str(
-        optexprbase_1
+      return new OptFunc_Str(
+        a
       );
     }
 
@@ -1261,45 +1111,38 @@ namespace ExprParser_implementation______
       ExprParser.OptExprBase[] a
     )
     {
-      ExprParser.OptExprBase[] optexprbase_1 =
-        a;
-      return (ExprParser.IOptFuncExpr)new OptFunc_CutStr(
-        optexprbase_1
+      return new OptFunc_CutStr(
+        a
       );
     }
 
     internal static ExprParser.OptExprBase ConvertPositiveTerm(ExprParser.Expr a)
     {
-      ExprParser.Expr expr_1 = a;
-      return GetOptExpr(expr_1) as ExprParser.OptExprBase;
+      return GetOptExpr(a) as ExprParser.OptExprBase;
     }
 
     internal static ExprParser.OptExprBase ConvertNegativeTerm(ExprParser.Expr a)
     {
-      ExprParser.Expr expr_1 = a;
-      return GetOptExpr(expr_1) as ExprParser.OptExprBase;
+      return GetOptExpr(a) as ExprParser.OptExprBase;
     }
 
     internal static ExprParser.OptExprBase ConvertPositiveFactor(ExprParser.Expr a)
     {
-      ExprParser.Expr expr_1 = a;
-      return GetOptExpr(expr_1) as ExprParser.OptExprBase;
+      return GetOptExpr(a) as ExprParser.OptExprBase;
     }
 
     internal static ExprParser.OptExprBase ConvertNegativeFactor(ExprParser.Expr a)
     {
-      ExprParser.Expr expr_1 = a;
-      return GetOptExpr(expr_1) as ExprParser.OptExprBase;
+      return GetOptExpr(a) as ExprParser.OptExprBase;
     }
 
     internal static ExprParser.OptNExprBase ConvertPowBase(ExprParser.Expr a)
     {
-      ExprParser.Expr expr_1 = a;
       // Each power operand must be numeric. A string operand raises CannotPowStringException,
       // which carries no source expression.
       return ExprParser.OptExprBase.AsDefinitelyNumExpr(
-        GetOptExpr(expr_1) as ExprParser.OptExprBase,
-        new Action(OptConverter.temp_raise_exp1)
+        GetOptExpr(a) as ExprParser.OptExprBase,
+        new Action(OptConverter.RaiseCannotPowString)
       );
     }
 
@@ -1314,8 +1157,7 @@ namespace ExprParser_implementation______
 
     internal static ExprParser.OptExprBase ConvertArgExpr(ExprParser.Expr a)
     {
-      ExprParser.Expr expr_1 = a;
-      return GetOptExpr(expr_1) as ExprParser.OptExprBase;
+      return GetOptExpr(a) as ExprParser.OptExprBase;
     }
   }
 }
