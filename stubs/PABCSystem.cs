@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Numerics;
 using System.Text;
 
 namespace PABCSystem
@@ -48,7 +47,7 @@ namespace PABCSystem
     /// <summary>Ends the whole process.</summary>
     public static void Halt()
     {
-      PABCSystem_implementation______.PABCSystem_implementation______.ajt();
+      PABCSystem_implementation______.PABCSystem_implementation______.FinalizeUnit();
       Environment.Exit(0);
     }
 
@@ -106,15 +105,6 @@ namespace PABCSystem
       return true;
     }
 
-    /// <summary>a &lt; b</summary>
-    public static bool ajh(BigInteger a, int b) => a < b;
-
-    /// <summary>A bound at or past the end of a string of length b.</summary>
-    public static bool aji(BigInteger a, int b) => a >= b;
-
-    /// <summary>a &lt;&gt; b</summary>
-    public static bool ajk(BigInteger a, int b) => a != b;
-
     /// <summary>Type codes of values that need initialising: nothing here sets one, so the value stays.</summary>
     public static object RuntimeInitialize(byte typeCode, object value) => value;
 
@@ -140,11 +130,12 @@ namespace PABCSystem_implementation______
     public static NumberFormatInfo nfi = NumberFormatInfo.InvariantInfo;
 
     /// <summary>The unit's state is set up where it is declared: the console, the number format.</summary>
-    public static void ajs()
+    public static void InitUnit()
     {
     }
 
-    public static void ajt() => Console.Out.Flush();
+    /// <summary>The unit's last work as the program ends: what is written reaches the console.</summary>
+    public static void FinalizeUnit() => Console.Out.Flush();
 
     /// <summary>The process's own standard streams serve as its console here.</summary>
     public static void AllocConsole() => console_alloc = true;
@@ -219,7 +210,7 @@ namespace PABCExtensions_implementation______
   public static class PABCExtensions_implementation______
   {
     /// <summary>The Extensions unit has no state of its own to set up.</summary>
-    public static void aju()
+    public static void InitUnit()
     {
     }
   }

@@ -25,7 +25,7 @@ namespace ScriptAutoClicker
       InitializeOnce();
       ReservedHook();
       RunApplication();
-      PABCSystem_implementation______.PABCSystem_implementation______.ajt();
+      PABCSystem_implementation______.PABCSystem_implementation______.FinalizeUnit();
     }
     
     public static void OpenLib()
@@ -46,21 +46,13 @@ namespace ScriptAutoClicker
       ConsoleHeight = System.Console.BufferHeight;
       Lib CurrentLib = new Lib("lib", null);
       System.Object Choice;
-      ScriptFile MatchedScript = default(ScriptFile);
-      ScriptFile SelectedScript = default(ScriptFile);
       // This loop has no exit of its own; it runs until something called from it ends the program.
       while (true)
       {
         Choice = CurrentLib.AskUser();
-        System.Boolean IsScript = false;
         // A choice is either a script, which is started, or is taken as the next library to show.
         // A value of any other type makes CurrentLib null through the "as" cast.
-        if (PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<ScriptFile>(Choice, ref MatchedScript))
-        {
-          IsScript = true;
-          PABCSystem_implementation______.PABCSystem_implementation______.Deconstruct<ScriptFile>(MatchedScript, ref SelectedScript);
-        }
-        if (IsScript)
+        if (Choice is ScriptFile SelectedScript)
         {
           SelectedScript.Start();
         }
@@ -86,9 +78,7 @@ namespace ScriptAutoClicker
     
     public static void StartScript()
     {
-      System.Boolean cont = false;
       System.Boolean conf = false;
-      System.Func<System.String, System.Boolean> TT = new System.Func<System.String, System.Boolean>(ParseBoolArg);
       ScriptExecutor.ExecParams _eps = default(ScriptExecutor.ExecParams);
       // Debug is reset before parsing so that a "!debug" switch can override it.
       _eps.ResetDebug();
@@ -101,9 +91,9 @@ namespace ScriptAutoClicker
         // parse.
         System.String[] arg = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(_arg, "=", 2);
         if (arg[0] == "!conf")
-          conf = arg.Length == 1 || cont | TT(arg[1]);
+          conf = arg.Length == 1 || ParseBoolArg(arg[1]);
         else if (arg[0] == "!debug")
-          _eps.debug = arg.Length == 1 || cont | TT(arg[1]);
+          _eps.debug = arg.Length == 1 || ParseBoolArg(arg[1]);
         else
         {
           // An unknown switch is reported and the program waits for Enter before halting, so the
@@ -123,20 +113,16 @@ namespace ScriptAutoClicker
     public static System.Boolean ParseBoolArg(System.String v)
     {
       System.Boolean Res = false;
-      System.String s = v;
       // Accepts true or false in any letter case. Failing that, an integer of any size is accepted
-      // and compared with 0 through ajk.
-      if (!System.Boolean.TryParse(s, out Res))
+      // and compared with 0.
+      if (!System.Boolean.TryParse(v, out Res))
       {
         System.Numerics.BigInteger BI;
-        if (System.Numerics.BigInteger.TryParse(s, out BI))
-          Res = PABCSystem.PABCSystem.ajk(BI, 0);
+        if (System.Numerics.BigInteger.TryParse(v, out BI))
+          Res = BI != 0;
         else
         {
-          // ArgBuffer5 is resized to hold exactly the one argument for the format string.
-          System.Array.Resize<System.Object>(ref ArgBuffer5, 1);
-          ArgBuffer5[0] = s;
-          PABCSystem.PABCSystem.WritelnFormat(LocaleData.LocaleData.Translate("CanNotParseBoolArg"), ArgBuffer5);
+          PABCSystem.PABCSystem.WritelnFormat(LocaleData.LocaleData.Translate("CanNotParseBoolArg"), new System.Object[] { v });
           PABCSystem.PABCSystem.Readln();
           PABCSystem.PABCSystem.Halt();
         }
@@ -183,8 +169,8 @@ namespace ScriptAutoClicker
         // guard above ensures that.
         PABCSystem.PABCSystem.__CONFIG__.Add("locale", "ru");
         PABCSystem.PABCSystem.__CONFIG__.Add("full_locale", "ru-RU");
-        PABCSystem_implementation______.PABCSystem_implementation______.ajs();
-        PABCExtensions_implementation______.PABCExtensions_implementation______.aju();
+        PABCSystem_implementation______.PABCSystem_implementation______.InitUnit();
+        PABCExtensions_implementation______.PABCExtensions_implementation______.InitUnit();
         StmParser_implementation______.StmParser_implementation______.LoadParsingLocale();
         // Log files are deleted on every start, so each run begins with no old logs.
         ScriptExecutor_implementation______.ScriptExecutor_implementation______.DeleteLogFiles();
