@@ -26,7 +26,7 @@ namespace ScriptExecutor
         /// <summary>
         /// Default hotkey set; all keys in the list must be held together to toggle.
         /// </summary>
-        internal static byte[] DefaultPauseKeys = new byte[3] { 19, 114, 145 };
+        internal static byte[] DefaultPauseKeys = new byte[3] { (byte)Keys.Pause, (byte)Keys.F3, (byte)Keys.Scroll };
 
         internal List<byte> pause_keys = Lst(DefaultPauseKeys);
 
@@ -133,18 +133,18 @@ namespace ScriptExecutor
                         // The hotkey poller is stopped so keys pressed while recording do not
                         // toggle the script.
                         pause_thr.Suspend();
-                        IEnumerable<byte> enumerable = ((IEnumerable<byte>)SeqGen(256, (int n) => (byte)n)).Where((byte p) => (byte)(NGetKeyState(p) & 128) == 128);
+                        IEnumerable<byte> downKeys = SeqGen(256, (int n) => (byte)n).Where((byte p) => (NGetKeyState(p) & 128) == 128);
                         // First wait until every key is released, so the click's own mouse button
                         // is not recorded, then wait for the first key down.
-                        while (enumerable.Any())
+                        while (downKeys.Any())
                         {
                             Sleep(1);
                         }
-                        while (!enumerable.Any())
+                        while (!downKeys.Any())
                         {
                             Sleep(1);
                         }
-                        List<byte> pressed_keys = enumerable.ToList();
+                        List<byte> pressed_keys = downKeys.ToList();
                         HashSet<byte> used_keys = new HashSet<byte>();
                         // Keys accumulate until all are released, so the recorded set is every key
                         // held at any point of the gesture, sorted by code.
@@ -155,7 +155,7 @@ namespace ScriptExecutor
                             n_pause_keys.AddRange(used_keys.OrderBy((byte k) => k));
                             KeyList.Invoke(UpdateKeyList);
                             Sleep(10);
-                            pressed_keys = enumerable.ToList();
+                            pressed_keys = downKeys.ToList();
                         }
                         pause_thr.Resume();
                         SetKey.Invoke((MethodInvoker)delegate
@@ -241,7 +241,6 @@ namespace ScriptExecutor
             // in the empty case branch show no name at all.
             void RefreshKeyList()
             {
-                char[] source = new char[1] { '\n' };
                 string kl = "";
                 foreach (byte pkit in n_pause_keys)
                 {
@@ -384,7 +383,7 @@ namespace ScriptExecutor
                 }
                 // Each line takes about 13 pixels, plus 5 of margin, and the box never extends
                 // below the output pane: 3 keys give 4 split parts, so 4*13+5 = 57.
-                KeyList.Height = Min(kl.Split(source).Length * 13 + 5, Output.Height - KeyList.Top + Output.Top);
+                KeyList.Height = Min(kl.Split('\n').Length * 13 + 5, Output.Height - KeyList.Top + Output.Top);
                 KeyList.Text = kl;
             }
             try
@@ -452,10 +451,10 @@ namespace ScriptExecutor
                     Text = "SAC: " + Text.Split(new char[2] { '\\', '/' }).Last();
                 }
                 pause_thr = new Thread(PollPauseKeys);
-                scr.Output = (StmParser.OutputCallback)Delegate.Combine(scr.Output, (StmParser.OutputCallback)AppendOutput);
-                scr.susp_called = (StmParser.SuspendCallback)Delegate.Combine(scr.susp_called, (StmParser.SuspendCallback)SuspendOnCallback);
+                scr.Output += AppendOutput;
+                scr.susp_called += SuspendOnCallback;
                 // When the script stops, the whole process halts, not just this window.
-                scr.stoped = (StmParser.StopCallback)Delegate.Combine(scr.stoped, (StmParser.StopCallback)Halt);
+                scr.stoped += Halt;
                 // Both threads start before the message loop; the poller's Invoke calls wait until
                 // the window handle exists.
                 scr_thr.Start();
