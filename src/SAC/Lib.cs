@@ -85,72 +85,46 @@ namespace SAC
             // Row tracks how many console lines the header and listing use, so ClearRow starts
             // just below them; the header is two lines, plus one when a parent is shown.
             row = (root != null) ? 3 : 2;
-            bool NoProblems = true;
+            bool nothingListed = true;
             if (SubLibs.Count > 0)
             {
                 Writeln(LocaleData.LocaleData.Translate("LibView|SubLibs"));
-                int count = SubLibs.Count;
-                int num = count - 1;
-                int x = 0;
-                if (x <= num)
+                for (int x = 0; x < SubLibs.Count; x++)
                 {
-                    do
-                    {
-                        WritelnFormat(LocaleData.LocaleData.Translate("LibView|LibElement"), x, SubLibs[x].name);
-                        if (x != num)
-                        {
-                            x++;
-                            continue;
-                        }
-                        break;
-                    }
-                    while (true);
+                    WritelnFormat(LocaleData.LocaleData.Translate("LibView|LibElement"), x, SubLibs[x].name);
                 }
                 // One heading line plus one line per sub-library.
                 row += 1 + SubLibs.Count;
-                NoProblems = false;
+                nothingListed = false;
             }
             if (Scripts.Count > 0)
             {
-                if (!NoProblems)
+                if (!nothingListed)
                 {
                     Write(new string('-', ScriptAutoClicker.Program.ConsoleWidth));
                 }
                 Writeln(LocaleData.LocaleData.Translate("LibView|Scripts"));
-                int count2 = Scripts.Count;
-                int num2 = count2 - 1;
-                int x2 = 0;
-                if (x2 <= num2)
+                for (int x = 0; x < Scripts.Count; x++)
                 {
-                    do
-                    {
-                        // Script numbers continue after the sub-libraries: with 2 sub-libraries
-                        // the first script is shown as 2.
-                        WritelnFormat(LocaleData.LocaleData.Translate("LibView|LibElement"), x2 + SubLibs.Count, Scripts[x2].name);
-                        if (x2 != num2)
-                        {
-                            x2++;
-                            continue;
-                        }
-                        break;
-                    }
-                    while (true);
+                    // Script numbers continue after the sub-libraries: with 2 sub-libraries
+                    // the first script is shown as 2.
+                    WritelnFormat(LocaleData.LocaleData.Translate("LibView|LibElement"), x + SubLibs.Count, Scripts[x].name);
                 }
                 // The extra line is the separator printed only when sub-libraries came first.
-                row += Scripts.Count + (!NoProblems ? 2 : 1);
-                NoProblems = false;
+                row += Scripts.Count + (!nothingListed ? 2 : 1);
+                nothingListed = false;
             }
             if (root != null)
             {
-                if (!NoProblems)
+                if (!nothingListed)
                 {
                     Write(new string('-', ScriptAutoClicker.Program.ConsoleWidth));
                 }
                 Writeln(LocaleData.LocaleData.Translate("LibView|LibBack"));
-                row += (!NoProblems) ? 2 : 1;
-                NoProblems = false;
+                row += (!nothingListed) ? 2 : 1;
+                nothingListed = false;
             }
-            if (!NoProblems)
+            if (!nothingListed)
             {
                 Write(new string('=', ScriptAutoClicker.Program.ConsoleWidth));
                 row += 1;
@@ -214,17 +188,15 @@ namespace SAC
             path = dir;
             name = Path.GetFileName(dir);
             this.root = root;
-            string text = "";
-            foreach (string item in Directory.EnumerateDirectories(dir))
+            foreach (string subDir in Directory.EnumerateDirectories(dir))
             {
-                text = item;
-                if (File.Exists(Path.Combine(text, "Main.sac")))
+                if (File.Exists(Path.Combine(subDir, "Main.sac")))
                 {
-                    Scripts.Add(new ScriptFile(text));
+                    Scripts.Add(new ScriptFile(subDir));
                 }
                 else
                 {
-                    SubLibs.Add(new Lib(text, this));
+                    SubLibs.Add(new Lib(subDir, this));
                 }
             }
             // Lists are never added to after construction, so spare capacity is trimmed.
