@@ -46,8 +46,7 @@ namespace ExprParser_implementation______
         /// </summary>
         public Boolean MatchCharAt(int a)
         {
-            int b = a;
-            return self_copy[(Pattern.Offset+b)-(1)-(1)]==Pattern.Holder.str[b-(1)];
+            return self_copy[Pattern.Offset + a - 2] == Pattern.Holder.str[a - 1];
         }
 		public PatternState Pattern;
 		
@@ -88,16 +87,9 @@ namespace ExprParser_implementation______
         {
             if (this.text == null) this.text="";
         }
-        /// <summary>
-        /// b is reset and then overwritten by the copy of a, so only a's fields reach
-        /// GetSimpleExpr.
-        /// </summary>
         public Tuple<ArithOp, ExprParser.Expr> GetOpExpr(ExprCoord a)
         {
-            var b = new ExprCoord();
-            b.Initialize();
-            b = a;
-            return Tuple.Create(b.Op, ExprParser_implementation______.GetSimpleExpr(text, b));
+            return Tuple.Create(a.Op, ExprParser_implementation______.GetSimpleExpr(text, a));
         }
 		public string text;
 		

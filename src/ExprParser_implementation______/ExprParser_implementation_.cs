@@ -121,18 +121,15 @@ namespace ExprParser_implementation______
 		/// </summary>
 		public static bool SmartCheckAll(string self, Func<char, bool> f, params char[] allowed_chars)
 		{
-			bool result;
 			for (int i = 1, _to = self.Length; i <= _to; i++)
 			{
 				if (!(f(self[i - 1]) || allowed_chars.Contains(self[i - 1])))
 				{
-					result = false;
-					return result;
+					return false;
 				}
 				if (self[i - 1] == '(') i = FindNext(self, i + 1, ')'); else if (self[i - 1] == '\"') i = FindNext(self, i + 1, '\"'); else if (self[i - 1] == '[') i = FindNext(self, i + 1, ']');
 			}
-			result = true;
-			return result;
+			return true;
 		}
 		
 		/// <summary>
@@ -201,12 +198,12 @@ namespace ExprParser_implementation______
 					// exponents are not accepted here.
 					if (double.TryParse(part, System.Globalization.NumberStyles.AllowDecimalPoint, new System.Globalization.NumberFormatInfo(), out number))
 						return new NLiteralExpr(number);
-					else if (SmartCheckAll(part, a => PABCImpl.IsLetter(a) || PABCImpl.IsDigit(a), '_', '[', '.')) return new VarExpr(text.Substring(si1 - 1, si2 - si1 + 1)); else if (!SmartCheckAll(part, a => a != '(') && (FindNext(text.Substring(si1 - 1, si2 - si1 + 1), FindNext(text.Substring(si1 - 1, si2 - si1 + 1), 1, '(') + 1, ')') == si2 - si1 + 1))
+					else if (SmartCheckAll(part, a => PABCImpl.IsLetter(a) || PABCImpl.IsDigit(a), '_', '[', '.')) return new VarExpr(part); else if (!SmartCheckAll(part, a => a != '(') && (FindNext(part, FindNext(part, 1, '(') + 1, ')') == si2 - si1 + 1))
 					{
-						int openInd = FindNext(text.Substring(si1 - 1, si2 - si1 + 1), 1, '(');
-						return new FuncExpr(text.Substring(si1 - 1, si2 - si1 + 1).Substring(0, openInd - 1), SmartSplit(text.Substring(si1 - 1, si2 - si1 + 1).Substring(openInd, text.Substring(si1 - 1, si2 - si1 + 1).Length - openInd - 1), ",", -1));
+						int openInd = FindNext(part, 1, '(');
+						return new FuncExpr(part.Substring(0, openInd - 1), SmartSplit(part.Substring(openInd, part.Length - openInd - 1), ",", -1));
 					}
-					else throw new CanNotParseException(text.Substring(si1 - 1, si2 - si1 + 1));
+					else throw new CanNotParseException(part);
 				}
 				return result;
 			}
