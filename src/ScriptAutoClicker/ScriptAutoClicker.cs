@@ -364,7 +364,7 @@ namespace PABCSystem
     
     public virtual unsafe void write(void* p)
     {
-      this.write(((System.Object)PABCSystem.PointerToString(p)));
+      this.write(PABCSystem.PointerToString(p));
     }
     
     public virtual void writeln()
@@ -459,21 +459,21 @@ namespace PABCSystem
         //Записываем
       {
         if ((vals[i] & 128) == 128)
-          this.table.Add(((System.Object)(i * 8)), ((System.Object)(i * 8)));
+          this.table.Add(i * 8, i * 8);
         if ((vals[i] & 64) == 64)
-          this.table.Add(((System.Object)(i * 8 + 1)), ((System.Object)(i * 8 + 1)));
+          this.table.Add(i * 8 + 1, i * 8 + 1);
         if ((vals[i] & 32) == 32)
-          this.table.Add(((System.Object)(i * 8 + 2)), ((System.Object)(i * 8 + 2)));
+          this.table.Add(i * 8 + 2, i * 8 + 2);
         if ((vals[i] & 16) == 16)
-          this.table.Add(((System.Object)(i * 8 + 3)), ((System.Object)(i * 8 + 3)));
+          this.table.Add(i * 8 + 3, i * 8 + 3);
         if ((vals[i] & 8) == 8)
-          this.table.Add(((System.Object)(i * 8 + 4)), ((System.Object)(i * 8 + 4)));
+          this.table.Add(i * 8 + 4, i * 8 + 4);
         if ((vals[i] & 4) == 4)
-          this.table.Add(((System.Object)(i * 8 + 5)), ((System.Object)(i * 8 + 5)));
+          this.table.Add(i * 8 + 5, i * 8 + 5);
         if ((vals[i] & 2) == 2)
-          this.table.Add(((System.Object)(i * 8 + 6)), ((System.Object)(i * 8 + 6)));
+          this.table.Add(i * 8 + 6, i * 8 + 6);
         if ((vals[i] & 1) == 1)
-          this.table.Add(((System.Object)(i * 8 + 7)), ((System.Object)(i * 8 + 7)));
+          this.table.Add(i * 8 + 7, i * 8 + 7);
         i++;
       }
     }
@@ -491,15 +491,15 @@ namespace PABCSystem
       {
         while (En.MoveNext())
         {
-          k = ((System.Object)En.Current);
+          k = En.Current;
           System.String s = System.Convert.ToString(k);
           if (s.Length > len)
           {
             System.String sl = s.Substring(0, len);
-            new_ht.Add(((System.Object)sl), ((System.Object)sl));
+            new_ht.Add(sl, sl);
           }
           else
-            new_ht.Add(((System.Object)s), ((System.Object)s));
+            new_ht.Add(s, s);
         }
       }
       finally
@@ -614,8 +614,8 @@ namespace PABCSystem
       {
         while (En.MoveNext())
         {
-          k = ((System.Object)En.Current);
-          if (this.IsInDiapason(((System.Object)k)))
+          k = En.Current;
+          if (this.IsInDiapason(k))
             if (this.low_bound != null)
             {
               System.Object conv = PABCSystem_implementation______.PABCSystem_implementation______.convert_elem(k);
@@ -662,9 +662,7 @@ namespace PABCSystem
     
     public System.Collections.IEnumerator GetEnumerator()
     {
-      System.Collections.IEnumerator Result = default(System.Collections.IEnumerator);
-      Result = (this.table.Keys.GetEnumerator());
-      return Result;
+      return this.table.Keys.GetEnumerator();
     }
     
     public override string ToString()
@@ -674,7 +672,7 @@ namespace PABCSystem
       System.Collections.IEnumerator En = this.GetEnumerator();
       System.Collections.ArrayList als = new System.Collections.ArrayList();
       System.Type Last_elem = null;
-      System.Boolean First = false;
+      System.Boolean written = false;
       // Comparable elements of the first comparable type seen are collected and sorted.
       // Non-comparable elements, and comparable ones of any other type, are written in enumeration
       // order and come before the sorted group. For example, integer keys 3 and 1 give "[1,3]",
@@ -684,7 +682,7 @@ namespace PABCSystem
         if (!(En.Current is System.IComparable))
         {
           Result = "" + PABCSystem_implementation______.PABCSystem_implementation______.FormatStr(En.Current) + "";
-          First = true;
+          written = true;
         }
         else
         {
@@ -696,15 +694,15 @@ namespace PABCSystem
       {
         if (!(En.Current is System.IComparable))
         {
-          Result = (First ? Result + "," : "") + PABCSystem_implementation______.PABCSystem_implementation______.FormatStr(En.Current);
-          First = true;
+          Result = (written ? Result + "," : "") + PABCSystem_implementation______.PABCSystem_implementation______.FormatStr(En.Current);
+          written = true;
         }
         else
         {
           if (Last_elem != null && Sort && Last_elem != En.Current.GetType())
           {
-            Result = (First ? Result + "," : "") + PABCSystem_implementation______.PABCSystem_implementation______.FormatStr(En.Current);
-            First = true;
+            Result = (written ? Result + "," : "") + PABCSystem_implementation______.PABCSystem_implementation______.FormatStr(En.Current);
+            written = true;
           }
           else
           {
@@ -719,7 +717,7 @@ namespace PABCSystem
         System.Int32 i = 1;
         // If nothing was written yet, the first sorted element goes in without a leading comma and
         // the loop starts at 1.
-        if (!First)
+        if (!written)
           Result = "" + PABCSystem_implementation______.PABCSystem_implementation______.FormatStr(als[0]) + "";
         else
           i = 0;
@@ -818,9 +816,7 @@ namespace PABCSystem
     
     public override System.String ToString()
     {
-      System.String Result = "";
-      Result = PABCSystem.Format("file of {0}", new System.Object[] { this.ElementType });
-      return Result;
+      return PABCSystem.Format("file of {0}", new System.Object[] { this.ElementType });
     }
   }
   public sealed class BinaryFile : AbstractBinaryFile
@@ -859,9 +855,7 @@ namespace PABCSystem
     
     public override System.String ToString()
     {
-      System.String Result = "";
-      Result = "file";
-      return Result;
+      return "file";
     }
   }
 }
