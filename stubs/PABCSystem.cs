@@ -174,8 +174,6 @@ namespace PABCSystem_implementation______
 
     public static void ajn(ref StringBuilder sb, string s) => sb.Append(s);
 
-    public static T[] ajm<T>(T[] a, T[] b) => a.Concat(b).ToArray();
-
     public static IEnumerable<Tuple<int, T>> Numerate<T>(this IEnumerable<T> seq, int from) =>
       seq.Select((x, i) => Tuple.Create(from + i, x));
 

@@ -8,7 +8,7 @@ namespace MiscData
     public static DateTime StartTime = DateTime.Now;
 
     /// <summary>Appends one line, the objects' text one after another, to the file.</summary>
-    public static void WTF(string fname, object[] objs)
+    public static void WriteToFile(string fname, object[] objs)
     {
       lock (fname)
         File.AppendAllText(fname, string.Concat(objs) + "\r\n");

@@ -939,7 +939,7 @@ namespace MiscData
         // The "Started|" header with the start time is written only when the log file does not
         // exist yet.
         if (!System.IO.File.Exists("Errors.txt"))
-          MiscData.WTF("Errors.txt", new System.Object[] { "Started|", MiscData.StartTime });
+          MiscData.WriteToFile("Errors.txt", new System.Object[] { "Started|", MiscData.StartTime });
         System.Boolean retry;
         // Retries while another writer holds the file, a moment apart; any other failure, such as
         // a read-only file, goes to the caller.
@@ -947,8 +947,8 @@ namespace MiscData
         {
           try
           {
-            // The entry given to WTF is built from the current time, a '|' separator and obj.
-            MiscData.WTF("Errors.txt", PABCSystem_implementation______.PABCSystem_implementation______.ajm<System.Object>(new System.Object[] { System.DateTime.Now, '|' }, obj));
+            // The entry written is built from the current time, a '|' separator and obj.
+            MiscData.WriteToFile("Errors.txt", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new System.Object[] { System.DateTime.Now, '|' }, obj)));
             retry = false;
           }
           catch (System.IO.IOException) { System.Threading.Thread.Sleep(100); }
