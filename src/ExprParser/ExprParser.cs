@@ -41,10 +41,9 @@ LocalObjectVars = _lovn;
 
 public void DeduceAll(IOptExpr a)
 {
-IOptExpr x=a;
 // The two trailing flags allow both numeric and string types, so any expression may be checked
 // here.
-x.DeduseVarsTypes(AllNumericVars, AllStringVars, AllObjectVars, GlobalNumericVars, GlobalStringVars, GlobalObjectVars, LocalNumericVars, LocalStringVars, LocalObjectVars, true, true);
+a.DeduseVarsTypes(AllNumericVars, AllStringVars, AllObjectVars, GlobalNumericVars, GlobalStringVars, GlobalObjectVars, LocalNumericVars, LocalStringVars, LocalObjectVars, true, true);
 }
 
 protected internal TypeDeducer()
@@ -203,21 +202,19 @@ public void InitNumericChildMapper()
 public OptNExprBase MapNegativeChild(OptNExprBase a)
 {
 OptNExprBase b;
-OptNExprBase x=a;
 // The as cast gives null when the transform returns a non-numeric node, so the numeric lists can
 // end up holding null.
-b=Mapper.Transform(x) as OptNExprBase;
+b=Mapper.Transform(a) as OptNExprBase;
 // Compares references, not values: an equal but new node still forces the parent to be copied.
-if (x != b) need_copy = true;
+if (a != b) need_copy = true;
 return b;
 }
 
 public OptNExprBase MapPositiveChild(OptNExprBase a)
 {
 OptNExprBase b;
-OptNExprBase x=a;
-b=Mapper.Transform(x) as OptNExprBase;
-if (x != b) need_copy = true;
+b=Mapper.Transform(a) as OptNExprBase;
+if (a != b) need_copy = true;
 return b;
 }
 
@@ -245,14 +242,12 @@ ObjectVarNames = _no;
 
 public IEnumerable<string> CollectNegativeVarNames(OptNExprBase a)
 {
-OptNExprBase x=a;
-return x.GetVarNames(NumericVarNames, StringVarNames, ObjectVarNames);
+return a.GetVarNames(NumericVarNames, StringVarNames, ObjectVarNames);
 }
 
 public IEnumerable<string> CollectPositiveVarNames(OptNExprBase a)
 {
-OptNExprBase x=a;
-return x.GetVarNames(NumericVarNames, StringVarNames, ObjectVarNames);
+return a.GetVarNames(NumericVarNames, StringVarNames, ObjectVarNames);
 }
 
 protected internal NumericVarNameCollector()
@@ -291,9 +286,8 @@ LocalObjectVars = _lovn;
 
 public void DeduceNumeric(IOptExpr a)
 {
-IOptExpr x=a;
 // Only a numeric type is allowed; children that would need a string type raise a conflict.
-x.DeduseVarsTypes(AllNumericVars, AllStringVars, AllObjectVars, GlobalNumericVars, GlobalStringVars, GlobalObjectVars, LocalNumericVars, LocalStringVars, LocalObjectVars, true, false);
+a.DeduseVarsTypes(AllNumericVars, AllStringVars, AllObjectVars, GlobalNumericVars, GlobalStringVars, GlobalObjectVars, LocalNumericVars, LocalStringVars, LocalObjectVars, true, false);
 }
 
 protected internal NumericDeducer()
@@ -329,15 +323,14 @@ res -= Negative[i].res;
 
 protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
 {
-var PCE = new NodeMapper(f);
 // need_copy becomes true as soon as any child maps to a different object, so an unchanged subtree
 // keeps its identity and is not rebuilt.
-NumericChildMapper  ПCEinst = new NumericChildMapper();ПCEinst.Mapper = PCE;ПCEinst.need_copy = false;
-var p  = Positive.ConvertAll<OptNExprBase>(                                             ПCEinst.MapPositiveChild );
-var n  = Negative.ConvertAll<OptNExprBase>(                                             ПCEinst.MapNegativeChild );
+NumericChildMapper  mapper = new NumericChildMapper();mapper.Mapper = new NodeMapper(f);mapper.need_copy = false;
+var p  = Positive.ConvertAll<OptNExprBase>(                                             mapper.MapPositiveChild );
+var n  = Negative.ConvertAll<OptNExprBase>(                                             mapper.MapNegativeChild );
 // When a child changed, a new node is built from the mapped lists; the original node is never
 // modified in place.
-if (ПCEinst.need_copy)
+if (mapper.need_copy)
 {
 var result = new OptNNPlusExpr();
 result.Positive = p;
@@ -359,10 +352,10 @@ return  Negative.Cast<OptExprBase>();
 
 public override IEnumerable<String> GetVarNames(String[] nn, String[] ns, String[] no)
 {
-var VNE = new NumericVarNameCollector(nn, ns, no);
+var collector = new NumericVarNameCollector(nn, ns, no);
 // Names from the positive terms come before those from the negative terms; duplicates are kept.
-return Positive.SelectMany(                                              VNE.CollectPositiveVarNames  ).Concat(
-Negative.SelectMany(                                              VNE.CollectNegativeVarNames  ));
+return Positive.SelectMany(                                              collector.CollectPositiveVarNames  ).Concat(
+Negative.SelectMany(                                              collector.CollectNegativeVarNames  ));
 }
 
 public override IOptExpr Optimize()
@@ -370,7 +363,7 @@ public override IOptExpr Optimize()
 // Children are optimized first so that sums and literals produced below are visible to the
 // flattening and folding that follow.
 var t = TransformAllSubExprs(
-(a) => { var x=a; return x.Optimize(); }
+(a) => a.Optimize()
 ) as OptNNPlusExpr;
 OptNNPlusExpr tt;
 // Flattening goes only one level, which is enough because the children were already optimized, so
@@ -380,13 +373,7 @@ if (t.Positive.Concat(t.Negative).Any(a => a is IOptPlusExpr))
 tt = new OptNNPlusExpr();
 foreach(var ij in t.Positive)
 {
-var bool380i00 = false;
-OptNNPlusExpr i = null;if (ij is OptNNPlusExpr)
-{
-bool380i00 = true;
-i = (OptNNPlusExpr)ij;
-}
-if (bool380i00)
+if (ij is OptNNPlusExpr i)
 {
 tt.Positive.AddRange(                                                                                                             i.Positive);
 tt.Negative.AddRange(                                                                                                             i.Negative);
@@ -398,13 +385,7 @@ tt.Positive.Add(ij);
 }
 foreach(var ij in t.Negative)
 {
-var bool387i00 = false;
-OptNNPlusExpr i = null;if (ij is OptNNPlusExpr)
-{
-bool387i00 = true;
-i = (OptNNPlusExpr)ij;
-}
-if (bool387i00)
+if (ij is OptNNPlusExpr i)
 {
 // A nested sum under a minus sign has its signs swapped when flattened: a-(b-c) becomes a+c-b with
 // b negative and c positive.
@@ -420,8 +401,8 @@ tt.Negative.Add(ij);
 else tt = t;
 // Zero literals are dropped from both sides before the single-term and all-literal checks, so
 // (x+0) reduces to x and an all-zero sum becomes an empty literal sum.
-tt.Positive.RemoveAll(  (a) => { var x=a; return (x is IOptLiteralExpr) & ((double)x.res == (double)0.0); }  );
-tt.Negative.RemoveAll(  (a) => { var x=a; return (x is IOptLiteralExpr) & ((double)x.res == (double)0.0); }  );
+tt.Positive.RemoveAll(  (a) => (a is IOptLiteralExpr) & (a.res == 0.0)  );
+tt.Negative.RemoveAll(  (a) => (a is IOptLiteralExpr) & (a.res == 0.0)  );
 // A sum with one positive term and no negatives is replaced by that term itself; with a negative
 // term it must stay a sum to keep the minus sign.
 if (tt.Positive.Count == 1 & tt.Negative.Count == 0)
@@ -504,10 +485,10 @@ a.ClampLists();
 
 public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
 {
-var DVTE  = new NumericDeducer(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn);
+var deducer = new NumericDeducer(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn);
 // A sum is always numeric, so asking it to take any other type is a type conflict.
 if (!CB_N) throw new ConflictingExprTypesException(null, null);
-ExecuteOnEverySubExpr(DVTE.DeduceNumeric);
+ExecuteOnEverySubExpr(deducer.DeduceNumeric);
 }
 
 /// <summary>
@@ -630,9 +611,8 @@ public void InitStringChildMapper()
 public OptSExprBase MapStringChild(OptSExprBase a)
 {
 OptSExprBase b;
-OptSExprBase x=a;
-b=Mapper.Transform(x) as OptSExprBase;
-if (x != b) need_copy = true;
+b=Mapper.Transform(a) as OptSExprBase;
+if (a != b) need_copy = true;
 return b;
 }
 
@@ -660,8 +640,7 @@ ObjectVarNames = _no;
 
 public IEnumerable<string> CollectStringVarNames(OptSExprBase a)
 {
-OptSExprBase x=a;
-return x.GetVarNames(NumericVarNames, StringVarNames, ObjectVarNames);
+return a.GetVarNames(NumericVarNames, StringVarNames, ObjectVarNames);
 }
 
 protected internal StringVarNameCollector()
@@ -700,9 +679,8 @@ LocalObjectVars = _lovn;
 
 public void DeduceString(IOptExpr a)
 {
-IOptExpr x=a;
 // Only a string type is allowed; a numeric child raises a conflict.
-x.DeduseVarsTypes(AllNumericVars, AllStringVars, AllObjectVars, GlobalNumericVars, GlobalStringVars, GlobalObjectVars, LocalNumericVars, LocalStringVars, LocalObjectVars, false, true);
+a.DeduseVarsTypes(AllNumericVars, AllStringVars, AllObjectVars, GlobalNumericVars, GlobalStringVars, GlobalObjectVars, LocalNumericVars, LocalStringVars, LocalObjectVars, false, true);
 }
 
 protected internal StringDeducer()
