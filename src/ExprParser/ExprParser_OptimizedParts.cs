@@ -19,7 +19,7 @@ namespace ExprParser
         }
 		public string name;
 		
-		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { var r=new string[1]; var i=0; while(i<1) {r[i]=""; i+=1;}; r[0] = name; return r; }
+		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { return new[] { name }; }
 		
 		/// <summary>
 		/// Picks the slot table by name, checking numeric names first, then text. Anything else
@@ -174,7 +174,7 @@ namespace ExprParser
 		
 		public int id;
 		
-		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { var r=new string[1]; var i=0; while(i<1) {r[i]=""; i+=1;}; r[0] = nn[id]; return r; }
+		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { return new[] { nn[id] }; }
 		
 		public override IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
         {
@@ -188,7 +188,7 @@ namespace ExprParser
 			res = source[id];
 		}
 		
-		public override IEnumerable<Action> GetCalc() { var r=new Action[1]; r[0] = new Action(Calc); return r; }
+		public override IEnumerable<Action> GetCalc() { return new Action[] { Calc }; }
 		
 		public override void Save(BinaryWriter bw)
         {
@@ -233,7 +233,7 @@ namespace ExprParser
 		
 		public int id;
 		
-		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { var r=new string[1]; var i=0; while(i<1) {r[i]=""; i+=1;}; r[0] = ns[id]; return r; }
+		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { return new[] { ns[id] }; }
 		
 		public override IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
         {
@@ -245,7 +245,7 @@ namespace ExprParser
 			res = source[id];
 		}
 		
-		public override IEnumerable<Action> GetCalc() { var r=new Action[1]; r[0] = new Action(Calc); return r; }
+		public override IEnumerable<Action> GetCalc() { return new Action[] { Calc }; }
 		
 		public override void Save(BinaryWriter bw)
         {
@@ -288,7 +288,7 @@ namespace ExprParser
 		
 		public int id;
 		
-		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { var r=new string[1]; var i=0; while(i<1) {r[i]=""; i+=1;}; r[0] = no[id]; return r; }
+		public override IEnumerable<string> GetVarNames(string[] nn, string[] ns, string[] no) { return new[] { no[id] }; }
 		
 		public override IOptExpr UnFixVarExprs(string[] nn, string[] ns, string[] no)
         {
@@ -301,7 +301,7 @@ namespace ExprParser
 			res = source[id];
 		}
 		
-		public override IEnumerable<Action> GetCalc() { var r=new Action[1]; r[0] = new Action(Calc); return r; }
+		public override IEnumerable<Action> GetCalc() { return new Action[] { Calc }; }
 		
 		public override void Save(BinaryWriter bw)
         {
