@@ -45,8 +45,7 @@ namespace ExprParser
 		public OptExprWrapper Optimize(HashSet<string> nvn, HashSet<string> svn)
         {
 		    OptExprWrapper res;
-		    var o2 = (IOptExpr)GetMain();
-		    var o = o2.UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
+		    var o = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 		    var cs = new VarNameFilter(svn, nvn);
 		    // Names that are already fixed numeric cannot be requested as text, and the same holds
 		    // the other way round.
@@ -65,7 +64,7 @@ namespace ExprParser
 		    var o_s_vars_names = CalculatedS_VarsNames.ToArray();
 		    var o_o_vars_names = CalculatedO_VarsNames.ToArray();
 		    o = o.FixVarExprs(n_vars, s_vars, o_vars, o_n_vars_names, o_s_vars_names,o_o_vars_names);
-		    o = (IOptExpr)(o.Optimize());
+		    o = o.Optimize();
 		    // If nothing changed, this wrapper is reused, but its slot arrays and names are still
 		    // replaced below.
 		    if (o==GetMain())
@@ -108,8 +107,7 @@ namespace ExprParser
 		public OptExprWrapper FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
 		    OptExprWrapper res;
-		    var o2 = (IOptExpr)GetMain();
-		    var o = o2.UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
+		    var o = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 		    var cs = new ThreeWayVarNameFilter(svn, ovn, nvn);
 		    if (n_vars_names.Any(cs.IsStringVar)) throw new ConflictingExprTypesException(typeof(double), typeof(string));
 		    if (n_vars_names.Any(cs.HasObjectVar)) throw new ConflictingExprTypesException(typeof(double), typeof(object));
@@ -126,7 +124,7 @@ namespace ExprParser
 		    var o_s_vars_names = CalculatedS_VarsNames.ToArray();
 		    var o_o_vars_names = CalculatedO_VarsNames.ToArray();
 		    o = o.FinalFixVarExprs(n_vars, s_vars, o_vars, o_n_vars_names, o_s_vars_names,o_o_vars_names);
-		    o = (IOptExpr)(o.Optimize());
+		    o = o.Optimize();
 		    if (o==GetMain())
 		    {
 		    	res = this;
@@ -163,8 +161,7 @@ namespace ExprParser
 		public OptExprWrapper ReplaceVar(string vn, OptExprBase oe)
         {
 			OptExprWrapper res;
-		    var o2 = (IOptExpr)GetMain();
-		    var o = o2.UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
+		    var o = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 		    o = o.ReplaceVar(vn, oe);
 		    var un_VarsNames = new HashSet<string>();
 		    var us_VarsNames = new HashSet<string>();
@@ -178,7 +175,7 @@ namespace ExprParser
 		    var o_s_vars_names = us_VarsNames.ToArray();
 		    var o_o_vars_names = uo_VarsNames.ToArray();
 		    o = o.FixVarExprs(n_vars, s_vars, o_vars, o_n_vars_names, o_s_vars_names,o_o_vars_names);
-		    o = (IOptExpr)(o.Optimize());
+		    o = o.Optimize();
 		    res = this;
 		    this.SetMain(o as OptExprBase);
 		    res.n_vars_names = o_n_vars_names;

@@ -41,7 +41,7 @@ namespace ExprParser
         /// A result that is not an OptNExprBase comes back as null, and need_copy is still set.
         /// </summary>
         public OptNExprBase Transform(OptNExprBase a) 
-        {OptNExprBase result;var source = a;result = Outer.f.Invoke(source) as OptNExprBase;if (!Object.ReferenceEquals(source, result)) need_copy = true;return result;}
+        {var result = Outer.f.Invoke(a) as OptNExprBase;if (!Object.ReferenceEquals(a, result)) need_copy = true;return result;}
         
         
         public PowArgVisitor() => InitFields();
@@ -70,7 +70,7 @@ namespace ExprParser
         }
         
         public IEnumerable<String> GetVarNames(OptNExprBase a) 
-        {var expr = a;return expr.GetVarNames(nn, ns, no);}
+        {return a.GetVarNames(nn, ns, no);}
         
         
         protected internal PowVarNames() => InitFields();
@@ -114,7 +114,7 @@ namespace ExprParser
         /// The final arguments are always true and false.
         /// </summary>
         public void DeduceTypes(IOptExpr a) 
-        {var expr = a;expr.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, true, false);}
+        {a.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, true, false);}
         
         
         protected internal PowTypeDeducer() => InitFields();
