@@ -99,7 +99,6 @@ namespace ExprParser
 	/// </summary>
 	protected internal void CheckParamsBase()
 	{
-	bool flag = true;
 	var tps = GetTps();//получаем типы параметров
 	// The count is checked first, so the type loop below can index par safely.
 	if (par.Length!=tps.Length)
@@ -108,7 +107,7 @@ namespace ExprParser
 	{
 	// A parameter whose result type is object is accepted in place of any expected type. Any other
 	// mismatch throws, reporting the index of the parameter.
-	if (par[i].GetResType()!=tps[i]&&flag
+	if (par[i].GetResType()!=tps[i]
 	&&par[i].GetResType()!=typeof(object))
 	throw new InvalidFuncParamTypesException(this,
 	name, i, tps[i], par[i].GetResType());
