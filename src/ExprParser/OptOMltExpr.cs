@@ -26,15 +26,13 @@ namespace ExprParser
 
         internal void Calc()
         {
-            var f_double = false;
             // Text mode is chosen from the runtime results of the operands, so Calc expects every
             // operand to have already been computed (GetCalc yields operand steps before this
             // node's own).
             if (
                 Enumerable.Any(Enumerable.Concat((this).Positive, (this).Negative), a =>
                 {
-                    var expr = a;
-                    return expr.GetRes() is string;
+                    return a.GetRes() is string;
                 })
             )
             {
@@ -51,7 +49,7 @@ namespace ExprParser
                         if (res_string == null)
                             res_string = (string)(o);
                         else
-                            throw new CannotMltALotStringsException((object)this, (this).Positive.Select(x => x.GetRes()).Where(x => x is string));
+                            throw new CannotMltALotStringsException(this, (this).Positive.Select(x => x.GetRes()).Where(x => x is string));
                     }
                     else if (o == null)
                     {
@@ -69,32 +67,30 @@ namespace ExprParser
                     var o = a.GetRes();
                     // Dividing by text is rejected. Numeric divisors are converted through
                     // ObjToNumUnsafe rather than a direct cast.
-                    if (o is string) throw new CannotDivStringExprException((object)this, (object)null, (object)null);
+                    if (o is string) throw new CannotDivStringExprException(this, null, null);
                     res_number /= OptExprBase.ObjToNumUnsafe(o);
                 }
 
-                // NaN and infinity cannot become a repeat count. f_double is never set to true
-                // here, so only those two values reach the throw.
-                if (double.IsNaN(res_number) || f_double || double.IsInfinity(res_number))
-                    throw new CannotConvertToIntException((object)this, (object)res_number);
+                // NaN and infinity cannot become a repeat count.
+                if (double.IsNaN(res_number) || double.IsInfinity(res_number))
+                    throw new CannotConvertToIntException(this, res_number);
 
                 // The count is rounded half up before truncation. 2.4 gives 2, 2.5 gives 3, and
                 // -0.4 gives 0.
                 var n = new BigInteger(res_number + 0.5);
 
                 // No string is built for a negative count.
-                if (n < 0) throw new CanNotMltNegStringException((object)this, n);
+                if (n < 0) throw new CanNotMltNegStringException(this, n);
 
                 // The total length is checked in BigInteger before the int cast, so that a count
                 // such as 1e12 on "ab" is rejected instead of overflowing. A zero count gives "".
                 var len = n * res_string.Length;
-                if ((len > int.MaxValue)) throw new TooBigStringException((object)this, len);
+                if ((len > int.MaxValue)) throw new TooBigStringException(this, len);
                 StringBuilder sb = new StringBuilder((int)len);
                 for (int i = 1, count = (int)n; i <= count; i++)
                     sb.Append(res_string);
 
-                res = (object)sb.ToString();
-                return;
+                res = sb.ToString();
 
             }
             else
@@ -121,7 +117,6 @@ namespace ExprParser
 
 
                 res = res_number;
-                return;
             }
 
 
@@ -240,12 +235,12 @@ namespace ExprParser
                 return (base_res).Positive[0];
             }
             var exprs = Enumerable.Concat((base_res).Positive, (base_res).Negative);
-            var litCounts = (Enumerable.Count(exprs, x => x is OptSExprBase));
+            var stringCount = (Enumerable.Count(exprs, x => x is OptSExprBase));
 
             // The count of OptSExprBase operands is made after flattening, so two strings in
             // nested products are still caught here.
-            if (litCounts > 1) throw new CannotMltALotStringsException((object)this, Enumerable.Where(exprs, x => x is OptSExprBase));
-            if (litCounts == 1)
+            if (stringCount > 1) throw new CannotMltALotStringsException(this, Enumerable.Where(exprs, x => x is OptSExprBase));
+            if (stringCount == 1)
             {//Если есть строка
                 // A text operand found among the divisors is not taken as Base. It goes to
                 // AsDefinitelyNumExpr together with the other divisors.

@@ -23,11 +23,11 @@ namespace ExprParser
             // a count, the count is rounded half up (2.5 gives 3), it must not be negative, and the
             // result must fit in a string.
             if (double.IsNaN(k) || double.IsInfinity(k))
-                throw new CannotConvertToIntException((object)this, (object)k);
+                throw new CannotConvertToIntException(this, k);
             var n = new BigInteger(k + 0.5);
-            if (n < 0) throw new CanNotMltNegStringException((object)this, n);
+            if (n < 0) throw new CanNotMltNegStringException(this, n);
             var len = n * Base.res.Length;
-            if (len > int.MaxValue) throw new TooBigStringException((object)this, len);
+            if (len > int.MaxValue) throw new TooBigStringException(this, len);
             var sb = new StringBuilder((int)len);
             // An empty text gives "" whatever the count, so the count is cast only when it is
             // bounded by the length.
