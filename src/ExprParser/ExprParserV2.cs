@@ -690,9 +690,9 @@ namespace ExprParser
         public virtual IOptExpr ReplaceVar(string vn, OptExprBase oe) => TransformAllSubExprs(a => a.ReplaceVar(vn, oe));
         public virtual void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
         {
-            if ((this as object is OptNExprBase) & !CB_N)
+            if ((this is OptNExprBase) & !CB_N)
                 throw new ConflictingExprTypesException(null, null);
-            if ((this as object is OptSExprBase) & !CB_S)
+            if ((this is OptSExprBase) & !CB_S)
                 throw new ConflictingExprTypesException(null, null);
 
             ExecuteOnEverySubExpr(new TypeDeducer(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn).DeduceAll);
