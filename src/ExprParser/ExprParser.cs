@@ -92,13 +92,13 @@ public override void Save(System.IO.BinaryWriter bw)
 {
 bw.Write((Byte)1);
 bw.Write((Byte)1);
-bw.Write( (double)res);
+bw.Write(res);
 }
 
 public override string ToString(string[] nvn, string[] svn, string[] ovn)
 {
 var s = "";
-s = ((double)res).ToString(OptExprBase.OptNumberFormat);
+s = res.ToString(OptExprBase.OptNumberFormat);
 return s;
 }
 
@@ -126,7 +126,7 @@ public override void Save(System.IO.BinaryWriter bw)
 {
 bw.Write((Byte)1);
 bw.Write((Byte)2);
-bw.Write( (string)res);
+bw.Write(res);
 }
 
 public override string ToString(string[] nvn, string[] svn, string[] ovn)
@@ -134,7 +134,7 @@ public override string ToString(string[] nvn, string[] svn, string[] ovn)
 var s = "";
 // Strings of 100 chars or more are cut to 100 and shown with their full length, e.g. a 250-char
 // string prints as "first 100 chars..."[250].
-s = ((string)res).Length >= 100 ? String.Format("\"{0}...\"[{1}]", ((string)res).Substring(0, 100),((string)res).Length) : String.Format("\"{0}\"",((string)res));
+s = res.Length >= 100 ? String.Format("\"{0}...\"[{1}]", res.Substring(0, 100),res.Length) : String.Format("\"{0}\"",res);
 return s;
 }
 
@@ -516,12 +516,12 @@ public override void Save(System.IO.BinaryWriter bw)
 {
 bw.Write((Byte)2);
 bw.Write((Byte)1);
-bw.Write( (int)Positive.Count);
+bw.Write(Positive.Count);
 foreach(  var a in  Positive  )
 {
 a.Save(bw);
 }
-bw.Write( (int)Negative.Count);
+bw.Write(Negative.Count);
 foreach(  var a in  Negative  )
 {
 a.Save(bw);

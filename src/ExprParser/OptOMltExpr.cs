@@ -354,12 +354,12 @@ namespace ExprParser
         {
             bw.Write((Byte)ExpressionType.OtherTypeExpr);
             bw.Write((Byte)OtherTypeExpressionType.MltExpr);
-            bw.Write((int)(this).Positive.Count);
+            bw.Write((this).Positive.Count);
             foreach (var a in (this).Positive)
             {
                 a.Save(bw);
             }
-            bw.Write((int)(this).Negative.Count);
+            bw.Write((this).Negative.Count);
             foreach (var a in (this).Negative)
             {
                 a.Save(bw);
