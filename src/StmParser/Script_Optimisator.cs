@@ -52,18 +52,16 @@ namespace StmParser
 		public void Initialize(){}
 		#region Calc
 		internal void Calc(ExecutingContext ec){
-			OperCallIf i=this;
-			var rs=ec;
 			// The caller's continuation, the block after the running one, is pushed before the
 			// branch is chosen, so the called block returns to the statement after this one.
-			rs.Push(rs.curr.next);
-			var o1=LeftExpr.Calc(rs.nvs,rs.svs);
-			var o2=RightExpr.Calc(rs.nvs,rs.svs);
+			ec.Push(ec.curr.next);
+			var o1=LeftExpr.Calc(ec.nvs,ec.svs);
+			var o2=RightExpr.Calc(ec.nvs,ec.svs);
 			// A false comparison selects the second block; a true one selects the first.
-			if(!i.comp_obj(o1,o2)){
-				rs.next=CalledBlock2.GetBlock(rs.curr);
+			if(!comp_obj(o1,o2)){
+				ec.next=CalledBlock2.GetBlock(ec.curr);
 			}else{
-				rs.next=CalledBlock1.GetBlock(rs.curr);
+				ec.next=CalledBlock1.GetBlock(ec.curr);
 			}
 		}
 		#endregion
@@ -136,11 +134,10 @@ namespace StmParser
 											this.Block=bl;
 											this.Script=bl.Script;}
 		public StmBase Simplify(ExprParser.OptExprWrapper ne1, ExprParser.OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase,StmBase> optf){
-			OperCallIf i=this;
 			// When both sides are literals the branch is decided now and the statement becomes a
 			// plain call of the chosen block, which is then optimized again through optf.
 			if(ne1.GetMain() is IOptLiteralExpr && ne2.GetMain() is IOptLiteralExpr){
-					return optf(new OperCall(i.comp_obj(ne1.GetMain().GetRes(),ne2.GetMain().GetRes())?nCalledBlock1:nCalledBlock2,Block));
+					return optf(new OperCall(comp_obj(ne1.GetMain().GetRes(),ne2.GetMain().GetRes())?nCalledBlock1:nCalledBlock2,Block));
 			}else if(LeftExpr==ne1&RightExpr==ne2&CalledBlock1==nCalledBlock1&CalledBlock2==nCalledBlock2) return this;//compareble
 			return new OperCallIf(ne1,ne2,compr,nCalledBlock1,nCalledBlock2,Block);
 		}
@@ -149,12 +146,12 @@ namespace StmParser
 			public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn){
 			// A new optimizer over the same sets is built so Simplify can optimize the replacement
 			// statement with the same variable knowledge.
-			OperCallIf i=this;var Col=new ForwardOptimizer(nvn,svn);var nvnn=Col.NumericVarNames;var snvn=Col.StringVarNames;
-			return i.Simplify(LeftExpr.Optimize(nvnn,snvn),RightExpr.Optimize(nvnn,snvn),CalledBlock1.Optimize(Block,nvnn,snvn),CalledBlock2.Optimize(Block,nvnn,snvn),Col.OptimizeStm);
+			var optimizer=new ForwardOptimizer(nvn,svn);
+			return Simplify(LeftExpr.Optimize(nvn,svn),RightExpr.Optimize(nvn,svn),CalledBlock1.Optimize(Block,nvn,svn),CalledBlock2.Optimize(Block,nvn,svn),optimizer.OptimizeStm);
 		}
 		public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn){
-			OperCallIf i=this;var Col=new FinalOptimizer(nvn,svn,ovn);var nvnn=Col.NumericVarNames;var snvn=Col.StringVarNames;var ovnn=Col.ObjectVarNames;
-			return i.Simplify(LeftExpr.FinalOptimize(nvnn,snvn,ovnn),RightExpr.FinalOptimize(nvnn,snvn,ovnn),CalledBlock1.FinalOptimize(Block,nvnn,snvn,ovnn),CalledBlock2.FinalOptimize(Block,nvnn,snvn,ovnn),Col.FinalOptimizeStm);
+			var optimizer=new FinalOptimizer(nvn,svn,ovn);
+			return Simplify(LeftExpr.FinalOptimize(nvn,svn,ovn),RightExpr.FinalOptimize(nvn,svn,ovn),CalledBlock1.FinalOptimize(Block,nvn,svn,ovn),CalledBlock2.FinalOptimize(Block,nvn,svn,ovn),optimizer.FinalOptimizeStm);
 		}
 		#endregion optimize
 		public override OptExprWrapper[] FindVarUsages(string vn) {
@@ -390,8 +387,8 @@ this.Script=bl.Script;
 				// A static length is checked once here and replaced by a constant sleep, so the
 				// negative check moves from run time to optimization.
 				if(nl is SInputNValue){
-					int l=NumToInt((Script)null,nl.res);
-					if(l<0)throw new InvalidSleepLengthException((Script)null,l);
+					int l=NumToInt(null,nl.res);
+					if(l<0)throw new InvalidSleepLengthException(null,l);
 					return new OperConstSleep(l,Block);
 				}
 				else if(nl==Length) return this;
@@ -400,12 +397,10 @@ this.Script=bl.Script;
 		#endregion Simplify
 		#region optimize
 			public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn){
-			OperSleep i=this;
-			return i.Simplify(Length.Optimize(nvn,svn));
+			return Simplify(Length.Optimize(nvn,svn));
 		}
 		public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn){
-			OperSleep i=this;
-			return i.Simplify(Length.FinalOptimize(nvn,svn,ovn));
+			return Simplify(Length.FinalOptimize(nvn,svn,ovn));
 		}
 		#endregion optimize
 		public override OptExprWrapper[] FindVarUsages(string vn) {
@@ -452,7 +447,7 @@ this.Script=bl.Script;
 		}
 		protected internal OperRandom():base(){Initialize();}
 		#region Simplify
-		public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string>ovn){StmBase i= this;
+		public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string>ovn){
 			// After this statement the variable holds a number, so it is moved into the numeric
 			// set and taken out of the string and object sets, letting later statements optimize
 			// with its type known.
@@ -460,15 +455,15 @@ this.Script=bl.Script;
 			svn.Remove(vname);
 			// The forward pass passes no object set, hence the null check.
 			if(ovn!=null)ovn.Remove(vname);
-			return i;
+			return this;
 		}
 		#endregion Simplify
 		#region optimize
-		public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn){OperRandom i=this;
-			return i.Simplify(nvn,svn,null);
+		public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn){
+			return Simplify(nvn,svn,null);
 		}
-		public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn){OperRandom i=this;
-			return i.Simplify(nvn,svn,ovn);
+		public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn){
+			return Simplify(nvn,svn,ovn);
 		}
 		#endregion optimize
 		public override void Save(BinaryWriter bw){
@@ -522,12 +517,10 @@ this.Script=bl.Script;
 		#endregion Simplify
 		#region optimize
 		public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn){
-			OperOutput i=this;
-			return i.Simplify(Source.Optimize(nvn,svn));
+			return Simplify(Source.Optimize(nvn,svn));
 		}
 		public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn){
-			OperOutput i=this;
-			return i.Simplify(Source.FinalOptimize(nvn,svn,ovn));
+			return Simplify(Source.FinalOptimize(nvn,svn,ovn));
 		}
 		#endregion optimize
 		public override OptExprWrapper[] FindVarUsages(string vn) {
@@ -563,13 +556,13 @@ namespace StmParser_implementation______
 {
 	public class StmExprPairFactory{public global::StmParser.StmBase Statement;
 	public void Initialize(){}
-	public Tuple<global::StmParser.StmBase,ExprParser.OptExprWrapper> CreatePair(ExprParser.OptExprWrapper ae){var nexpr=ae;return Tuple.Create(Statement,nexpr);}
+	public Tuple<global::StmParser.StmBase,ExprParser.OptExprWrapper> CreatePair(ExprParser.OptExprWrapper ae){return Tuple.Create(Statement,ae);}
 	public StmExprPairFactory()=>Initialize();}
 	public class ExprStmFilter{public global::StmParser.ExprStm Expr;
 	public void Initialize(){}
 	/// <summary>
 	/// Compares by reference, so only the exact held statement is filtered out, not an equal one.
 	/// </summary>
-	public bool IsNotExprStm(global::StmParser.StmBase a){var s=a;return (object)s!=(object)Expr;}
+	public bool IsNotExprStm(global::StmParser.StmBase a){return (object)a!=(object)Expr;}
 	public ExprStmFilter()=>Initialize();}
 }
