@@ -212,8 +212,8 @@ namespace StmParser
             }
             // Bit 0x80 of the returned state is tested, which means the key is currently held
             // down. The variable receives 1.0 if it is held, 0.0 if not.
-            bool is24 = ((GetKeyState((byte)byte_kk) & 128) == 128);
-            ec.SetVar(vname, is24 ? 1.0 : 0.0);
+            bool held = ((GetKeyState((byte)byte_kk) & 128) == 128);
+            ec.SetVar(vname, held ? 1.0 : 0.0);
         }
         
         /// <summary>
@@ -398,8 +398,8 @@ namespace StmParser
             }
             // Bit 0x01 of the returned state is tested, which is the toggle state, as with Caps
             // Lock. The variable receives 1.0 or 0.0.
-            bool is24 = ((GetKeyState((byte)byte_kk) & 1) == 1);
-            ec.SetVar(vname, is24 ? 1.0 : 0.0);
+            bool toggled = ((GetKeyState((byte)byte_kk) & 1) == 1);
+            ec.SetVar(vname, toggled ? 1.0 : 0.0);
         }
         
         /// <summary>
@@ -962,12 +962,11 @@ namespace StmParser
         
         internal void Calc(ExecutingContext ec)
         {
-            var me = this;
             // Both expressions are evaluated every time, even though only their comparison decides
             // the branch.
             object v1 = Expr1.Calc(ec.nvs, ec.svs);
             object v2 = Expr2.Calc(ec.nvs, ec.svs);
-            ec.next = (!me.comp_obj(v1, v2)) ? CalledBlock2.GetBlock(ec.curr) : CalledBlock1.GetBlock(ec.curr);
+            ec.next = (!comp_obj(v1, v2)) ? CalledBlock2.GetBlock(ec.curr) : CalledBlock1.GetBlock(ec.curr);
         }
         
         public IEnumerable<StmBlockRef> GetRefs()
@@ -995,7 +994,7 @@ namespace StmParser
             }
             // The operator must be exactly one character, one of '=', '<' or '>'. Anything else,
             // including "<=", throws InvalidCompNameException.
-            switch ((int)(par[2][0]))
+            switch (par[2][0])
             {
                 case '=':
                     compr = comprT.Equal;
@@ -1076,12 +1075,11 @@ namespace StmParser
         
         public StmBase Simplify(ExprParser.OptExprWrapper ne1, ExprParser.OptExprWrapper ne2, StmBlockRef nCalledBlock1, StmBlockRef nCalledBlock2, Func<StmBase, StmBase> optf)
         {
-            OperJumpIf me = this;
             // When both sides are literals, the comparison is decided here, once, and the
             // statement becomes a plain Jump to the chosen branch. That Jump is passed through
             // optf, so it is simplified by the same pass that called this method.
             if (ne1.GetMain() is ExprParser.IOptLiteralExpr && ne2.GetMain() is ExprParser.IOptLiteralExpr)
-                return optf(new OperJump((!me.comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes())) ? nCalledBlock2 : nCalledBlock1, Block));
+                return optf(new OperJump((!comp_obj(ne1.GetMain().GetRes(), ne2.GetMain().GetRes())) ? nCalledBlock2 : nCalledBlock1, Block));
             else if (ReferenceEquals(Expr1, ne1) && ReferenceEquals(Expr2, ne2) && ReferenceEquals(CalledBlock1, nCalledBlock1) && ReferenceEquals(CalledBlock2, nCalledBlock2))
                 return this;
             else return new OperJumpIf(ne1, ne2, compr, nCalledBlock1, nCalledBlock2, Block);
@@ -1095,11 +1093,10 @@ namespace StmParser
         /// <returns>Тот же оператор, но оптимизированный</returns>
         public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn)
         {
-            var me = this;
             // The optimizer is created to hand Simplify a callback that reuses the same variable
             // sets for the folded Jump.
-            var extres = new StmOptimizer(nvn, svn);
-            return me.Simplify(Expr1.Optimize(extres.NumVarNames, extres.StrVarNames), Expr2.Optimize(extres.NumVarNames, extres.StrVarNames), CalledBlock1.Optimize(Block, extres.NumVarNames, extres.StrVarNames), CalledBlock2.Optimize(Block, extres.NumVarNames, extres.StrVarNames), extres.OptimizeStmt);
+            var optimizer = new StmOptimizer(nvn, svn);
+            return Simplify(Expr1.Optimize(nvn, svn), Expr2.Optimize(nvn, svn), CalledBlock1.Optimize(Block, nvn, svn), CalledBlock2.Optimize(Block, nvn, svn), optimizer.OptimizeStmt);
         }
         
         /// <summary>
@@ -1111,11 +1108,10 @@ namespace StmParser
         /// <returns>Тот же оператор, но оптимизированный</returns>
         public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
         {
-            var me = this;
             // The same as Optimize, but the folded Jump goes through FinalOptimize with the object
             // set.
-            var extres = new FinalStmOptimizer(nvn, svn, ovn);
-            return me.Simplify(Expr1.FinalOptimize(extres.NumVarNames, extres.StrVarNames, extres.ObjVarNames), Expr2.FinalOptimize(extres.NumVarNames, extres.StrVarNames, extres.ObjVarNames), CalledBlock1.FinalOptimize(Block, extres.NumVarNames, extres.StrVarNames, extres.ObjVarNames), CalledBlock2.FinalOptimize(Block, extres.NumVarNames, extres.StrVarNames, extres.ObjVarNames), extres.FinalOptimizeStmt);
+            var optimizer = new FinalStmOptimizer(nvn, svn, ovn);
+            return Simplify(Expr1.FinalOptimize(nvn, svn, ovn), Expr2.FinalOptimize(nvn, svn, ovn), CalledBlock1.FinalOptimize(Block, nvn, svn, ovn), CalledBlock2.FinalOptimize(Block, nvn, svn, ovn), optimizer.FinalOptimizeStmt);
         }
         
         /// <summary>
@@ -1158,7 +1154,7 @@ namespace StmParser
             byte b = br.ReadByte();
             // Only three codes are valid. Any other byte in the file stops the load with
             // InvalidComprTException, instead of leaving a default comparison.
-            switch ((int)b)
+            switch (b)
             {
                 case 1:
                     s.compr = comprT.Equal;
