@@ -122,7 +122,7 @@ namespace StmParser
             // The layout is: base data, a group byte 3, a statement byte 1, then X and Y. Load
             // must read the fields in this same order.
             base.Save(bw);
-            bw.Write((byte)3);
+            bw.Write((byte)StmGroup.device_oper);
             bw.Write((byte)1);
             PosX.Save(bw);
             PosY.Save(bw);
@@ -313,7 +313,7 @@ namespace StmParser
             // The layout is: base data, a group byte 3, a type byte 2, the key code, then the
             // variable name as a length-prefixed string.
             base.Save(bw);
-            bw.Write((byte)3);
+            bw.Write((byte)StmGroup.device_oper);
             bw.Write((byte)2);
             KeyCode.Save(bw);
             bw.Write(vname);
@@ -497,7 +497,7 @@ namespace StmParser
         {
             // This shares the layout of GetKey and differs only in type byte 3.
             base.Save(bw);
-            bw.Write((byte)3);
+            bw.Write((byte)StmGroup.device_oper);
             bw.Write((byte)3);
             KeyCode.Save(bw);
             bw.Write(vname);
@@ -651,7 +651,7 @@ namespace StmParser
             // The group is 3 and the type is 4. Only the two variable names follow, with no
             // expressions.
             base.Save(bw);
-            bw.Write((byte)3);
+            bw.Write((byte)StmGroup.device_oper);
             bw.Write((byte)4);
             bw.Write(XVarName);
             bw.Write(YVarName);
@@ -809,7 +809,7 @@ namespace StmParser
         {
             // The group is 4 for jump statements. Type 1 is Jump, 2 is JumpIf and 3 is Call.
             base.Save(bw);
-            bw.Write((byte)4);
+            bw.Write((byte)StmGroup.call_oper);
             bw.Write((byte)1);
             CalledBlock.Save(bw);
         }
@@ -1131,7 +1131,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)4);
+            bw.Write((byte)StmGroup.call_oper);
             bw.Write((byte)2);
             Expr1.Save(bw);
             // The comparison byte sits between the two expressions. Load reads it in the same
@@ -1259,7 +1259,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)4);
+            bw.Write((byte)StmGroup.call_oper);
             // The high bit 0x80 marks the constant form of the same call type 3 as OperCall. The
             // loader must read a block index here instead of a StmBlockRef.
             bw.Write((byte)(0x80 | 3));
@@ -1418,7 +1418,7 @@ namespace StmParser
         public override void Save(BinaryWriter bw)
         {
             base.Save(bw);
-            bw.Write((byte)4);
+            bw.Write((byte)StmGroup.call_oper);
             bw.Write((byte)3);
             CalledBlock.Save(bw);
         }

@@ -159,10 +159,8 @@ namespace StmParser
 		}
 		public override void Save(BinaryWriter bw){
 			base.Save(bw);
-			// The group byte is written as the literal 4 rather than through StmGroup, unlike the
-			// other statements; Load expects the group and operation bytes to have been read
-			// already.
-			bw.Write((byte)4);
+			// Load expects the group and operation bytes to have been read already.
+			bw.Write((byte)StmGroup.call_oper);
 			bw.Write((byte)call_oper.If);
 			LeftExpr.Save(bw);
 			// The comparison byte must match Load: 1 is equ, 2 is less, 3 is more; any other value

@@ -22,8 +22,7 @@ namespace StmParser
     public delegate void StopCallback();
 
     /// <summary>
-    /// Group byte written after the statement kind. The jump and call operators write the literal
-    /// 4 and the device operators (MousePos, GetKey, GetKeyTrigger, GetMousePos) the literal 3.
+    /// Group byte written after the statement kind.
     /// </summary>
     public enum StmGroup : byte { drct_function = 1, common_oper = 2, device_oper = 3, call_oper = 4 }
 
