@@ -16,7 +16,6 @@ namespace StmParser
 		public string[] FileNames;
 		public void Initialize(){}
 		protected internal string ConvertFileName(string a){
-						string fn="";
 						// Each file name is parsed as an expression and must fold to a literal at
 						// load time; anything else throws.
 						var d=OptExprWrapper.FromExpr(Expr.FromString(a),null).GetMain();
@@ -24,24 +23,18 @@ namespace StmParser
 						d=d.Optimize() as OptExprBase;
 						if(!(d is IOptLiteralExpr)) throw new DrctFRefNotConstException(a,d);
 						// finish
-						fn=ObjToStr(d.GetRes());
-						return fn;
+						return ObjToStr(d.GetRes());
 		}
 		#region Calc
 		internal void Calc(ExecutingContext ec){
-					foreach(var i in FileNames){
-						var fn="";
-						fn=i;
+					foreach(var fn in FileNames){
 						Script.ReadFile(null,fn);
 					}
 		}
 		#endregion Calc
 		#region getRefs
 		public IEnumerable<StmBlockRef> GetRefs(){
-			return FileNames.Select(a=>{
-						var fn=a;
-						return new DynamicStmBlockRef(new SInputSValue(fn)).Optimize(Block);
-			});
+			return FileNames.Select(fn=>new DynamicStmBlockRef(new SInputSValue(fn)).Optimize(Block));
 		}
 		#endregion getRefs
 		public DrctFRef(string[] par): base(){
@@ -68,8 +61,7 @@ namespace StmParser
 			bw.Write((byte)drct_function.FRef);
 			// The count is written first so Load can size the array before reading the names.
 			bw.Write(FileNames.Length);// array count!
-			foreach(var i in FileNames){		
-				var fn="";fn=i;               
+			foreach(var fn in FileNames){
 				bw.Write(fn);
 			}
 		}
@@ -77,19 +69,13 @@ namespace StmParser
 			var r=new DrctFRef();
 			var count=br.ReadInt32();
 			r.FileNames=new string[count];
-			for(int i=0;i<count;i++)r.FileNames[i]="";
-			for(int i=0,l=r.FileNames.Length-1;i<=l;i++){
+			for(int i=0;i<count;i++){
 				r.FileNames[i]=br.ReadString();
 			}
 			return r;
 		}
 		public override string ToString(){
-			string r="";
-			r="!FRef"+PABCSystem_implementation______.PABCSystem_implementation______.JoinIntoString(FileNames.Select(a=>{string s="";
-									var fn=a;
-									s=" "+fn;
-									return s;}));
-			return r;
+			return "!FRef"+PABCSystem_implementation______.PABCSystem_implementation______.JoinIntoString(FileNames.Select(fn=>" "+fn));
 		}
 	}
 	#endregion DrctFRef
@@ -102,11 +88,11 @@ namespace ScriptExecutor{
 		public static bool operator==(ExecParams a,ExecParams b){
 			if(a.debug!=b.debug)return false;
 	// Equal exactly when the debug flags match.
-	return !false;
+	return true;
 		}
 		public static bool operator!=(ExecParams a,ExecParams b){
 			if(a.debug!=b.debug)return true;
-	return !true;
+	return false;
 		}
 	}
 }
