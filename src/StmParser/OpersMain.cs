@@ -1190,21 +1190,8 @@ namespace StmParser
         /// <returns>Строковое представление</returns>
         public override string ToString()
         {
-            string res = "";
-            
-            string fmt = "JumpIf {0} {1} {2} {3} {4}";
-            object[] parms = null;
-            int idx = (parms == null ? 0 : parms.Length);
-            System.Array.Resize(ref parms, idx + 5);
-            parms[idx + 0] = Expr1;
             // The comparison is printed by its enum name, not by the symbol it was parsed from.
-            parms[idx + 1] = System.Enum.GetName(((object)compr).GetType(), compr);
-            parms[idx + 2] = Expr2;
-            parms[idx + 3] = CalledBlock1;
-            parms[idx + 4] = CalledBlock2;
-            res = string.Format(fmt, parms);
-            
-            return res;
+            return string.Format("JumpIf {0} {1} {2} {3} {4}", Expr1, System.Enum.GetName(compr.GetType(), compr), Expr2, CalledBlock1, CalledBlock2);
         }
         
         protected internal OperJumpIf()
