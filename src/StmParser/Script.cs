@@ -231,10 +231,8 @@ namespace StmParser
             int ni = pp1.Numerate(0).TakeWhile(a => a.Item1 < pp2.Length && a.Item2 == pp2[a.Item1]).Count();
             for (int i = 1; i <= pp1.Length - ni; i++)
                 sb.Append("..\\");
-            string s = "";
-            foreach (var s2 in pp2.Skip(ni))
+            foreach (var s in pp2.Skip(ni))
             {
-                s = s2;
                 sb.Append(s);
                 sb.Append(@"\");
             }
@@ -509,9 +507,8 @@ namespace StmParser
         /// </summary>
         public void Load(string main_path, BinaryReader br)
         {
-            string pp2 = br.ReadString();
-            string n = main_path;
-            string last_lbl = n.Split('\\', '/').Last();
+            string saved_start_name = br.ReadString();
+            string opened_name = main_path.Split('\\', '/').Last();
             main_path = Path.GetDirectoryName(main_path);
             int ldr;
             for (ldr = br.ReadInt32(); ldr > 0; ldr--)
@@ -519,8 +516,8 @@ namespace StmParser
                 string fname = br.ReadString();
                 // The entry file's stored name is replaced by the name of the file actually
                 // opened, so a renamed precompiled file still loads.
-                if (fname == pp2)
-                    fname = last_lbl;
+                if (fname == saved_start_name)
+                    fname = opened_name;
                 fname = CombinePaths(main_path, fname);
                 // The file counts as read, so a reference to it finds these blocks.
                 LoadedFiles.Add(fname);

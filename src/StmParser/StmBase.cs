@@ -227,8 +227,7 @@ namespace StmParser {
             StartPos = br.ReadBoolean();
             var cnt = br.ReadInt32();
             Statements = new List<StmBase>(cnt);
-            var uid = cnt - 1;
-            for (int i = 0; i <= uid; ++i) {
+            for (int i = 0; i < cnt; ++i) {
                 // Each loaded statement gets this block and its script, as FromString does for
                 // parsed statements.
                 var stm = StmBase.Load(br, sbs);
