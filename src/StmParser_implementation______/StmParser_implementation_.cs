@@ -70,9 +70,9 @@ namespace StmParser_implementation______
 				foreach (StmBase CurrStm in CurrBlock.Statements)
 				{
 					
-					var tmp = !allow_final_opt ? CurrStm.Optimize(nvn, svn) : CurrStm.FinalOptimize(nvn, svn, ovn);
+					var optimized = !allow_final_opt ? CurrStm.Optimize(nvn, svn) : CurrStm.FinalOptimize(nvn, svn, ovn);
 					// A null result from a context jump stops this block and redirects bl.next.
-					if (tmp != null) stm_lst.Add(tmp); else if (CurrStm is IContextJumpOper)
+					if (optimized != null) stm_lst.Add(optimized); else if (CurrStm is IContextJumpOper)
 					{
 						bl.next = CurrStm.Block.next;
 						break;
