@@ -98,13 +98,6 @@ namespace PABCSystem
       return a;
     }
 
-    public static bool __TypeCheckAndAssignForIsMatch<T>(object o, ref T res)
-    {
-      if (!(o is T)) return false;
-      res = (T)o;
-      return true;
-    }
-
     /// <summary>Type codes of values that need initialising: nothing here sets one, so the value stays.</summary>
     public static object RuntimeInitialize(byte typeCode, object value) => value;
 
@@ -172,8 +165,6 @@ namespace PABCSystem_implementation______
 
     public static string FormatStr(object o) => o is string || o is char ? "'" + o + "'" : o.ToString();
 
-    public static void ajn(ref StringBuilder sb, string s) => sb.Append(s);
-
     public static IEnumerable<Tuple<int, T>> Numerate<T>(this IEnumerable<T> seq, int from) =>
       seq.Select((x, i) => Tuple.Create(from + i, x));
 
@@ -182,8 +173,6 @@ namespace PABCSystem_implementation______
     public static string JoinIntoString<T>(this IEnumerable<T> seq) => string.Join("", seq);
 
     public static T1[] ConvertAll<T, T1>(this T[] a, Func<T, T1> f) => Array.ConvertAll(a, x => f(x));
-
-    public static void Deconstruct<T>(T value, ref T res) => res = value;
 
     public static void RemoveLast<T>(List<T> l) => l.RemoveAt(l.Count - 1);
 

@@ -553,26 +553,26 @@ public override string ToString(string[] nvn, string[] svn, string[] ovn)
 {
 var s = "";
 var sb = new StringBuilder();
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, "(");
+sb.Append("(");
 // The first positive term gets no leading plus; each negative term is always written with a minus,
 // so (x-y) and (-y) both round-trip visually.
 if (Positive.Count != 0)  
 {
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, Positive[0].ToString(nvn, svn, ovn));
+sb.Append(Positive[0].ToString(nvn, svn, ovn));
 var jA = Positive.Count - 1;
 for (int i = 1; i <= jA; i++)
 {
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, "+");
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, Positive[i].ToString(nvn, svn, ovn));
+sb.Append("+");
+sb.Append(Positive[i].ToString(nvn, svn, ovn));
 }
 }
 var jB = Negative.Count - 1;
 for (int i = 0; i <= jB; i++)
 {
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, "-");
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, Negative[i].ToString(nvn, svn, ovn));
+sb.Append("-");
+sb.Append(Negative[i].ToString(nvn, svn, ovn));
 }
-PABCSystem_implementation______.PABCSystem_implementation______.ajn(    ref sb, ")");
+sb.Append(")");
 s = sb.ToString();
 return s;
 }

@@ -80,11 +80,8 @@ namespace StmParser_implementation______
 				}
 				if (stm_lst.Count != 0)
 				{
-					OperConstCall ps = null;
-					OperConstCall call = null;
-					if (PABCSystem.PABCSystem.__TypeCheckAndAssignForIsMatch<OperConstCall>(stm_lst[stm_lst.Count - 1], ref ps))
+					if (stm_lst[stm_lst.Count - 1] is OperConstCall call)
 					{
-						PABCImpl.Deconstruct<OperConstCall>(ps, ref call);
 						// The call is replaced by the statements of the called block, inlined
 						// recursively, when they run to their end. A called chain that jumps or
 						// loops comes back only through its Return, so the call stays. The
